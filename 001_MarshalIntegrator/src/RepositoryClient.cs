@@ -1,0 +1,25 @@
+using System.IO;
+using System.Configuration;
+using System.Web.Services;
+using System.Text;
+
+namespace Marshal.Integrator
+{
+    public class RepositoryClient
+    {
+        public static MemoryStream GetMarshalStructure(string jobID, string marshalService)
+        {
+            string repositoryLocation = ConfigurationManager.AppSettings["RepositoryLocation"];
+            if (string.IsNullOrEmpty(repositoryLocation))
+            {
+                return new Repository.Engine().GetMarshalStructureAsMemoryStream(jobID, marshalService);
+            }
+            WS_IRepository.Repository repoProxy = new WS_IRepository.Repository();
+            repoProxy.UseDefaultCredentials = true;
+            repoProxy.Url = repositoryLocation;
+            string structInnerXml = repoProxy.GetMarshalStructure(jobID, marshalService);
+            repoProxy.Dispose();
+            return string.IsNullOrEmpty(structInnerXml) ? null : new MemoryStream(System.Text.Encoding.UTF8.GetBytes(structInnerXml));
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Marshal.Archiver.Database.Config
+{
+	/// <summary>
+	/// Log detail levels: Full, or ErrorsOnly.
+	/// </summary>
+	public enum eJobLogLevel { Full, ErrorsOnly }
+}
