@@ -229,8 +229,6 @@ namespace Marshal.Archiver.Database.Config
         {
             foreach (XmlNode node in xmlNode.ChildNodes)
             {
-                // ExecuteImportStatements is written by WriteXml but has no branch here, so it is
-                // false after loading.
                 if (string.Compare("MarshalStructure", node.LocalName, true) == 0)
                     this.MarshalStructure = node.InnerText;
                 else if (string.Compare("RootDirectory", node.LocalName, true) == 0)
@@ -239,6 +237,8 @@ namespace Marshal.Archiver.Database.Config
                     this.ExportFilter = node.InnerText;
                 else if (string.Compare("PreProcessor", node.LocalName, true) == 0)
                     this.PreProcessor = node.InnerText;
+                else if (string.Compare("ExecuteImportStatements", node.LocalName, true) == 0)
+                    this.ExecuteImportStatements = bool.Parse(node.InnerText);
                 else if (string.Compare("CreateZipArchive", node.LocalName, true) == 0)
                 {
                     // An unparseable value falls back to false instead of failing the whole load.

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="Marshal.Repository.Publisher.Repository, Marshal.Repository.Publisher" %>
