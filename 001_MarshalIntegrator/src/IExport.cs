@@ -4,6 +4,7 @@ using System.Web;
 using System.Web.Services;
 using System.IO;
 using System.Text;
+using Marshal.Exporting;
 
 namespace Marshal.Integrator
 {

@@ -309,7 +309,7 @@ namespace Marshal.Archiver
 											{
 												if (msgIndex >= 0)
 												{
-													msgIndex = SendMessage(progressCallback, msgIndex, e.Data, State.PostProcess, MessageType.Error);
+													msgIndex = SendMessage(progressCallback, msgIndex, e.Data, State.PreProcess, MessageType.Error);
 													preProcessError = string.Format("Last error: {0}", e.Data);
 												}
 											};
@@ -317,7 +317,7 @@ namespace Marshal.Archiver
 											{
 												if (msgIndex >= 0)
 												{
-													msgIndex = SendMessage(progressCallback, msgIndex, e.Data, State.PostProcess, MessageType.Information);														
+													msgIndex = SendMessage(progressCallback, msgIndex, e.Data, State.PreProcess, MessageType.Information);														
 												}
 											};
 
@@ -426,7 +426,7 @@ namespace Marshal.Archiver
 							// Log stats
 							try
 							{
-								if (export.Stats != null && Job.LogLevel == eJobLogLevel.ALL)
+								if (export.Stats != null && Job.LogLevel == eJobLogLevel.Full)
 								{
 									EventLogger.Log("Execution statistics for step " + (Job.Steps.IndexOf(job) + 1) + " of job " + Job.Name + ".\r\n" + export.Stats.ToString(),
 																				EventLogEntryType.Information);
@@ -475,7 +475,7 @@ namespace Marshal.Archiver
 						//
 						// Invoke Import during the export JOB?
 						//
-						if (job.ExecuteImportStatements && Engine.HasImportRules(ms))
+						if (job.ExecuteImportStatements && Marshal.Exporting.Engine.HasImportRules(ms))
 						{
 							Import import = new Import();
 

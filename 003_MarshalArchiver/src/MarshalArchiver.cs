@@ -198,7 +198,7 @@ namespace Marshal.Archiver
 					}
 					else
 					{
-						if (timer.JobProcess.Job.LogLevel == eJobLogLevel.ALL)
+						if (timer.JobProcess.Job.LogLevel == eJobLogLevel.Full)
 						{
 							EventLogger.Log("Starting job: " + timer.JobProcess.Job.Name, EventLogEntryType.Information);
 						}

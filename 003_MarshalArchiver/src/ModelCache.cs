@@ -37,7 +37,7 @@ namespace Marshal.Archiver
 								using (MemoryStream ms = Marshal.Repository.Loader.LoadModel(msl.MarshalStructure, "Marshal.Archiver", string.IsNullOrEmpty(repositoryLocation) || string.Compare(repositoryLocation, "LocalRepository") == 0 ? null : repositoryLocation))
 								{
 									// Failures for one model are skipped so the others still load.
-									MemoryCache.Default.Set(msl.MarshalStructure, Archiver.Database.Engine.LoadStructure(ms), new CacheItemPolicy { AbsoluteExpiration = msl.ExpiryDate.Value });
+									MemoryCache.Default.Set(msl.MarshalStructure, Marshal.Exporting.Engine.LoadStructure(ms), new CacheItemPolicy { AbsoluteExpiration = msl.ExpiryDate.Value });
 									info.Add(string.Format("{0} expires {1:yyyy-MM-dd}", msl.MarshalStructure, msl.ExpiryDate.Value));
 								}
 							}
@@ -63,7 +63,7 @@ namespace Marshal.Archiver
 				string repositoryLocation = new Archiver.Database.Engine().Configuration.RepositoryLocation;
 				using (MemoryStream ms = Marshal.Repository.Loader.LoadModel(modelName, "Marshal.Archiver", string.IsNullOrEmpty(repositoryLocation) || string.Compare(repositoryLocation, "LocalRepository") == 0 ? null : repositoryLocation))
 				{
-					MemoryCache.Default.Set(modelName, Archiver.Database.Engine.LoadStructure(ms), new CacheItemPolicy { AbsoluteExpiration = DateTime.Now.AddDays(1) });
+					MemoryCache.Default.Set(modelName, Marshal.Exporting.Engine.LoadStructure(ms), new CacheItemPolicy { AbsoluteExpiration = DateTime.Now.AddDays(1) });
 				}
 			}
 

@@ -1,12 +1,9 @@
-using Marshal.Notification.Client;
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using Marshal.Archiver.Database.Config;
 using System.Diagnostics;
-using Marshal.Repository.Compression;
 using Marshal.Repository;
-using Marshal.Core;
 
 namespace Marshal.Archiver
 {
@@ -42,7 +39,7 @@ namespace Marshal.Archiver
 					return jr;
 				}
 
-				if (job.Job.LogLevel == eJobLogLevel.Normal) {
+				if (job.Job.LogLevel == eJobLogLevel.Full) {
 					EventLogger.Log("Starting job on demand: " + jobName, EventLogEntryType.Information);
 				}
 
@@ -84,7 +81,7 @@ namespace Marshal.Archiver
 					return jr;
 				}
 
-				if (job.Job.LogLevel == eJobLogLevel.Normal) {
+				if (job.Job.LogLevel == eJobLogLevel.Full) {
 					EventLogger.Log("Starting job on demand: " + jobName, EventLogEntryType.Information);
 				}
 
@@ -114,7 +111,7 @@ namespace Marshal.Archiver
 					return;
 				}
 
-				if (job.Job.LogLevel == eJobLogLevel.Normal) {
+				if (job.Job.LogLevel == eJobLogLevel.Full) {
 					EventLogger.Log("Starting job: " + jobName, EventLogEntryType.Information);
 				}
 

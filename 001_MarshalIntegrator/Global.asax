@@ -1,0 +1,1 @@
+<%@ Application Inherits="Marshal.Integrator.Global" Language="C#" %>
