@@ -1,7 +1,5 @@
 using Marshal.Model;
-using System;
 using System.Collections.Generic;
-using System.Web;
 
 namespace Marshal.Code
 {

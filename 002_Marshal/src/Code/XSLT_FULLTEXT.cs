@@ -1,7 +1,4 @@
 using Marshal.Model;
-using System;
-using System.Linq;
-using System.Xml;
 
 namespace Marshal.Code
 {
@@ -191,7 +188,7 @@ namespace Marshal.Code
                     // Skips both a missing node and an empty one so no blank paragraphs reach the
                     // index.
                     Push("<xsl:if test=\"" + XPath(nsMngr, se) + " and " + XPath(nsMngr, se) + " != ''\">");
-                    if ((se as Leaf).DataType == LeafDataType.Attribute && string.Compare((se as Leaf).XmlElement, "href") == 0 && string.Compare((se as Leaf).Namespace.Prefix, "xlink") == 0)
+                    if ((se as Leaf).XmlType == LeafXmlType.Attribute && string.Compare((se as Leaf).XmlElement, "href") == 0 && string.Compare((se as Leaf).Namespace.Prefix, "xlink") == 0)
                     {
                         WriteLine("<p><xsl:value-of select=\"substring-after(@xlink:href, './')\"/></p>");
                     }

@@ -199,7 +199,7 @@ namespace Marshal.Code
 
             if (ns != null)
             {
-                if (se is ContainerElement || (se is Leaf && (se as Leaf).XmlType != EXmlType.attribute))
+                if (se is ContainerElement || (se is Leaf && (se as Leaf).XmlType != LeafXmlType.Attribute))
                 {
                     return ns.Prefix + ":" + se.XmlElement;
                 }
@@ -361,7 +361,7 @@ namespace Marshal.Code
                         XPath(nsMngr, se),
                         XPath(nsMngr, se),
                         IsLastChild(se) ? "" : ", ",
-                        (se as Leaf).XmlType == EXmlType.attribute ? "" : "[not(xsi:nil='true')]"
+                        (se as Leaf).XmlType == LeafXmlType.Attribute ? "" : "[not(xsi:nil='true')]"
                     ));
                 }
             }

@@ -121,9 +121,10 @@ namespace Marshal.Exporting
 
             if (_dataReader.Data != null)
             {
-                // Extra reader data is stored under the harvester reader's type name; Add throws
+                // Extra reader data is stored under the harvester reader's type name, readers derived
+                // from the xml reader under its name, where XmlHarvester looks for it; Add throws
                 // if a leaf DataID already has that key.
-                values.Add(_dataReader.HarvesterReader.GetType().ToString(), new QryData(_dataReader.Data));
+                values.Add((_dataReader.HarvesterReader is Harvesting.XmlWS.XmlReader ? typeof(Harvesting.XmlWS.XmlReader) : _dataReader.HarvesterReader.GetType()).ToString(), new QryData(_dataReader.Data));
             }
 
             if (_rowSw != null)

@@ -1,7 +1,6 @@
 using Marshal.Exporting.Harvesting;
 using Marshal.Exporting.Statistics;
 using Marshal.Model;
-using R2B;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -47,7 +46,7 @@ namespace Marshal.Exporting
 
                 // A GUID in the file name keeps concurrent exports of the same element from
                 // sharing a spool file.
-                _tmpTable = new TmpTable(Path.Combine(_exportDir, string.Format("{0}_{1}.csv", _el.XmlElement.SafeName(null, NamingMode.Directory, true), Guid.NewGuid().ToString())), _harvesterReader, _stats);
+                _tmpTable = new TmpTable(Path.Combine(_exportDir, string.Format("{0}_{1}.csv", NamingBase.SafeName(_el.XmlElement, null, NamingMode.Directory, true), Guid.NewGuid().ToString())), _harvesterReader, _stats);
                 _harvesterReader.Dispose();
                 _harvesterReader = null;
             }

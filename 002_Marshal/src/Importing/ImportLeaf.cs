@@ -1,14 +1,10 @@
 using System;
 using System.Xml;
 using Marshal.Model;
-using System.Data;
 using System.Globalization;
 using System.IO;
 using Marshal.Parsing;
-using Globals;
-using System.Data.Odbc;
 using System.Text;
-using System.Security.Cryptography;
 
 namespace Marshal.Importing
 {

@@ -169,7 +169,7 @@ namespace Marshal.Importing
                     {
                         throw new Exception(string.Format("The expression {0} in the import statement for \"{1}\" resulted in {2} nodes. It must not result in more than one node.", ibe.Element, toSearch._element.ModelPath("/"), xnl.Count));
                     }
-                    QryData data = new QryData(xnl[0].Value);
+                    QryData data = new QryData(xnl.Count == 0 ? null : xnl[0].InnerText, typeof(string));
                     com.Parameters.Add("p" + paramn.ToString(), data.GetOdbcType());
                     if (data.GetOdbcType() == OdbcType.DateTime) com.Parameters["p" + paramn.ToString()].Scale = 3; //avoids SQL conversion error from datetime to char.
                     com.Parameters["p" + paramn.ToString()].Value = data.DBValue;

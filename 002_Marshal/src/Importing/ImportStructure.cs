@@ -111,7 +111,7 @@ namespace Marshal.Importing
             GlobalVariables.Add(eGlobalVariables.CustomBinary.ToString(), new GlobalByteArray(new byte[] { }));
             GlobalVariables.Add(eGlobalVariables.ExecutionDateTime.ToString(), new GlobalDateTime());
             GlobalVariables.Add(eGlobalVariables.FileGuid.ToString(), new GlobalString(null));
-            GlobalVariables.Add(eGlobalVariables.FileMD5.ToString(), new GlobalString(CurrentFilePath == null ? null : Globals.Globals.CalculateMD5Hash(File.ReadAllBytes(CurrentFilePath))));
+            GlobalVariables.Add(eGlobalVariables.FileMD5.ToString(), new GlobalString(CurrentFilePath == null ? null : Globals.CalculateMD5Hash(File.ReadAllBytes(CurrentFilePath))));
             GlobalVariables.Add(eGlobalVariables.FilePath.ToString(), new GlobalString(CurrentFilePath));
             GlobalVariables.Add(eGlobalVariables.FileURI.ToString(), new GlobalString(CurrentFilePath == null ? null : new Uri(CurrentFilePath).AbsoluteUri));
             GlobalVariables.Add(eGlobalVariables.FulltextText.ToString(), new GlobalString(null));

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Web;
 using System.Text.RegularExpressions;
 using System.IO;

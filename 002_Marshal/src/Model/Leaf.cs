@@ -3,17 +3,8 @@ namespace Marshal.Model
 	using System;
 	using System.Xml;
 	using System.Windows.Forms;
-	using System.IO;
-	using System.Data.Odbc;
-	using System.Data.SqlClient;
-	using System.Xml.XPath;
-	using System.Security.Cryptography;
 	
-	using Marshal;
-	using Marshal.Exporting;
-	using Marshal.Executing;
 	using Marshal.Parsing;
-	using Marshal.Transforming;
 	
 	/// <summary>
 	/// Represents one output value of a query: which column it reads, its data type, size, key and
@@ -614,13 +605,13 @@ namespace Marshal.Model
 
 		public override void UpdateImportStatements(string oldVal, string newVal)
 		{
-			// Only import bindings whose source is Incoming and whose element name equals oldVal
+			// Only import bindings whose source is This and whose element name equals oldVal
 			// exactly (case-sensitive) are renamed, after which the parent continues the update.
 			if (Parent is QueryElement)
 			{
 				foreach (ImportStatement statement in (Parent as QueryElement).ImportRules.Statements)
 					foreach (ImportBoundElement impElem in statement.BoundElements)
-						if (impElem.Source == ImportBoundElementSource.Incoming && string.Compare(impElem.Element, oldVal) == 0)
+						if (impElem.Source == eSource.This && string.Compare(impElem.Element, oldVal) == 0)
 							impElem.Element = newVal;
 				Parent.UpdateImportStatements(oldVal, newVal);
 			}

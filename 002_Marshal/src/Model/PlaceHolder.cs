@@ -1,9 +1,7 @@
 namespace Marshal.Model
 {
 	using System;
-	using System.Windows.Forms;
 	using System.Xml;
-	using Marshal;
 	
 	/// <summary>
 	/// A grouping node that holds nested queries and placeholders. Renames of the parent query's

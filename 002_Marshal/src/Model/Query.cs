@@ -1,22 +1,16 @@
-using System;
-using R2B;
 using System.Xml;
-using Marshal.Parsing;
 using Marshal.Exporting.Harvesting;
 using Marshal.Exporting.Harvesting.HttpFile;
 using Marshal.Exporting.Harvesting.JsonWS;
 using Marshal.Exporting.Harvesting.JsonTcp;
 using Marshal.Exporting.Harvesting.LanFile;
-using R2B.Windows;
 using Marshal.Exporting.Harvesting.OdbcDb;
 using Marshal.Exporting.Harvesting.Parent;
 using Marshal.Exporting.Harvesting.Text;
 using Marshal.Exporting.Harvesting.MarshalModel;
 using Marshal.Exporting.Harvesting.XmlWS;
-using System.Xml.XPath;
 using System.Text.RegularExpressions;   // Regex
 using Marshal.Exporting.Harvesting.Void;
-using System.Windows.Forms;
 using Marshal.Exporting.Harvesting.Container;
 using Marshal.Exporting.Harvesting.Directory;
 using Marshal.Exporting.Harvesting.RegEx;

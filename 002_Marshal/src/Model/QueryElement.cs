@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Xml;
-using System.Xml.XPath;
 
 namespace Marshal.Model
 {

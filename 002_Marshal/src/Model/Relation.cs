@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using Marshal.Exporting.Harvesting;
 using System.Windows.Forms;
 
 namespace Marshal.Model

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Runtime.Caching;
 using System.Text.RegularExpressions;
 using System.IO;
@@ -232,9 +231,13 @@ namespace Marshal.Parsing
 
 						if (cache.Get(key) == null)
 						{
-							using (MemoryStream stream = new MemoryStream(data[sourceColumn].Value as byte[]))
+							// Mono's libgdiplus reads the Exif tags of an image loaded from a file
+							// only, not from a stream, so the bytes go through a temporary file.
+							string tempFile = Path.GetTempFileName();
+							try
 							{
-								using (System.Drawing.Image img = System.Drawing.Image.FromStream(stream, true, false))
+								File.WriteAllBytes(tempFile, sourceValue);
+								using (System.Drawing.Image img = System.Drawing.Image.FromFile(tempFile))
 								{
 									// The parsed collection is cached so that several Exif steps
 									// reading the same image in one pass parse it only once. The
@@ -247,6 +250,10 @@ namespace Marshal.Parsing
 											return;
 									    }}, null);
 								}
+							}
+							finally
+							{
+								File.Delete(tempFile);
 							}
 						}
 						// A tag that is missing from the image, a null ExifTag, or an expired

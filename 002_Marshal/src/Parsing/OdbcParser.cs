@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Data;
 using System.Data.Odbc;
-using System.Linq;
 using System.Xml;
 using System.ComponentModel;
-using System.Windows.Forms;
 
 using Marshal.Exporting.Harvesting.OdbcDb;
 
@@ -325,7 +322,7 @@ namespace Marshal.Parsing
                     return OdbcType.BigInt;
                 else if (t == typeof(byte[]))
                     return OdbcType.Image;
-                else if (t == typeof(DateTime) || t == typeof(DateTime))
+                else if (t == typeof(DateTime) || t == typeof(Nullable<DateTime>))
                     return OdbcType.DateTime;
                 else if (t == typeof(Decimal) || t == typeof(decimal) || t == typeof(Nullable<Decimal>) || t == typeof(Nullable<decimal>))
                     return OdbcType.Decimal;
@@ -460,9 +457,9 @@ namespace Marshal.Parsing
                             if (reader.Read())
                             {
                                 // The value is read as bytes when the driver reports a binary
-                                // column or the leaf is declared as an image, even if the column
+                                // column or the leaf is declared as a Blob, even if the column
                                 // itself is not binary.
-                                if (reader.GetFieldType(0) == typeof(byte[]) || _leaf.DataType == Model.TemplateElement.EDataType.Image)
+                                if (reader.GetFieldType(0) == typeof(byte[]) || _leaf.DataType == Model.LeafDataType.Blob)
                                     result = new QryData(this.GetBytes(reader, 0));
                                 else
                                     result = new QryData(reader.GetValue(0));

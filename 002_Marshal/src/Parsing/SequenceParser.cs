@@ -1,6 +1,4 @@
 using Marshal.Model;
-using SYVAZO.License;
-using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Xml;
@@ -222,6 +220,22 @@ namespace Marshal.Parsing
                 else if (string.Compare("BinaryToTextParser", k.LocalName, true) == 0)
                 {
                     _parsers.Add(new BinaryToTextParser(_leaf, k));
+                }
+                else if (string.Compare("FindFileParser", k.LocalName, true) == 0)
+                {
+                    _parsers.Add(new FindFileParser(_leaf, k));
+                }
+                else if (string.Compare("TransformParser", k.LocalName, true) == 0)
+                {
+                    _parsers.Add(new TransformParser(_leaf, k));
+                }
+                else if (string.Compare("Base64EncodeParser", k.LocalName, true) == 0)
+                {
+                    _parsers.Add(new Base64EncodeParser(_leaf, k));
+                }
+                else if (string.Compare("BinHexEncodeParser", k.LocalName, true) == 0)
+                {
+                    _parsers.Add(new BinHexEncodeParser(_leaf, k));
                 }
             }
         }

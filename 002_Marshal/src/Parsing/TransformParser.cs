@@ -1,10 +1,8 @@
 using Marshal.Model;
 using Marshal.Utilities;
-using SYVAZO.License;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Data;
 using System.Net;
 using System.Net.Cache;
 using System.Text;

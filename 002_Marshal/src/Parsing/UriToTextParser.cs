@@ -125,6 +125,9 @@ namespace Marshal.Parsing {
     /// Copy constructor
     /// </summary>
     public UriToTextParser(UriToTextParser copy) : this(copy._leaf, copy.SourceColumn) {
+      _userID = copy.UserID;
+      _password = copy.Password;
+      _errorHandling = copy.ErrorHandling;
     }
 
     /// <summary>

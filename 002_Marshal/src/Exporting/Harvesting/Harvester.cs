@@ -173,8 +173,8 @@ namespace Marshal.Exporting.Harvesting
             else if (template is LanFileHarvester) harvester = new LanFileHarvester(queryElement);
             else if (template is OdbcDbHarvester) harvester = new OdbcDbHarvester(queryElement);
             else if (template is ParentHarvester) harvester = new ParentHarvester(queryElement);
-            else if (template is XmlHarvester) harvester = new XmlHarvester(queryElement);
             else if (template is MarshalHarvester) harvester = new MarshalHarvester(queryElement);
+            else if (template is XmlHarvester) harvester = new XmlHarvester(queryElement);
             else if (template is TextRestHarvester) harvester = new TextRestHarvester(queryElement);
             else if (template is VoidHarvester) harvester = new VoidHarvester(queryElement);
             else if (template is ContainerHarvester) harvester = new ContainerHarvester(queryElement);

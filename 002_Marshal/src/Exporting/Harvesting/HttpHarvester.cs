@@ -1,6 +1,4 @@
-using Marshal.Harmony;
 using Marshal.Model;
-using Marshal.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
-using Marshal.Utility;
-using Marshal.Control;
 using Marshal.Model;
 using System.Windows.Forms;
 

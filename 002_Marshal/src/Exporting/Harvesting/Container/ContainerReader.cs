@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Marshal.Control;
 using System.Linq;
 using System.Windows.Forms;
-using Marshal.Utility;
 using Marshal.Model;
 
 namespace Marshal.Exporting.Harvesting.Container
@@ -28,7 +26,7 @@ namespace Marshal.Exporting.Harvesting.Container
                 {
                     _rows.Add(child as ContainerElement);
                 }
-                else if (child is Leaf && (child as Leaf).Creation == Leaf.CreationType.Auto && _columns.Contains((child as Leaf).ColumnName))
+                else if (child is Leaf && (child as Leaf).Creation == eCreation.Auto && _columns.Contains((child as Leaf).ColumnName))
                 {
                     // Keys are assigned in child order, so field index i maps to the i-th matching
                     // leaf; other leaves get no field.

@@ -19,7 +19,11 @@ namespace Marshal.Exporting.Harvesting.EvtLog
         protected string _domain;
         protected string _user;
         protected string _password;
-        protected SessionAuthentication _logOnType;
+        /// <summary>
+        /// Held as the int value of SessionAuthentication: Mono has no such type, and a field of it
+        /// would keep the class from loading there.
+        /// </summary>
+        protected int _logOnType;
         /// <summary>
         /// Used as the query unless a Structure element supplies a non-blank filter.
         /// </summary>
@@ -83,10 +87,10 @@ namespace Marshal.Exporting.Harvesting.EvtLog
         [Description("The type of connection to use for the connection to the remote computer.")]
         public SessionAuthentication LogOnType
         {
-            get { return this._logOnType; }
+            get { return (SessionAuthentication)this._logOnType; }
             set
             {
-                this._logOnType = value;
+                this._logOnType = (int)value;
                 this.QueryElement.OnUpdateForm("EvtLogHarvester.LogOnType.Set", this.QueryElement);
             }
         }

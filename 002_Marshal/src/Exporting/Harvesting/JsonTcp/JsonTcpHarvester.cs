@@ -1,6 +1,5 @@
 using Marshal.Exporting.Harvesting.OdbcDb;
 using Marshal.Model;
-using R2B;
 using R2B.JSON;
 using System;
 using System.Collections;

@@ -356,9 +356,9 @@ namespace Marshal.Exporting.Harvesting.LanFile
                     }
                 }
             }
-            else if (Directory.Exists(path) && !String.IsNullOrEmpty(s))
+            else if (System.IO.Directory.Exists(path) && !String.IsNullOrEmpty(s))
             {
-                files = Directory.GetFiles(path, s, IncludeSubdir ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+                files = System.IO.Directory.GetFiles(path, s, IncludeSubdir ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             }
 
             return new LanFileReader(element, files);

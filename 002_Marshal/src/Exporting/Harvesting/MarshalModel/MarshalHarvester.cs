@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using static Marshal.Exporting.Harvesting.XmlWS.XmlHarvester;
+using Marshal.Exporting.Harvesting.XmlWS;
 
 namespace Marshal.Exporting.Harvesting.MarshalModel
 {
@@ -137,9 +137,9 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
             // Dots in FilterTag are escaped so the tag is matched literally as a pattern, not as
             // "any character". The filter is substituted first and parent patterns second. A null
             // setting becomes "", so the result is never null.
-            var exportDir = HttpHarvester.ApplyParentPatterns(HttpHarvester.ApplyPattern(this.ExportDirectory ?? "", this.FilterTag.Replace(".", "\\."), filter), parentData);
-            var exportName = HttpHarvester.ApplyParentPatterns(HttpHarvester.ApplyPattern(this.ExportName ?? "", this.FilterTag.Replace(".", "\\."), filter), parentData);
-            var exportFilter = HttpHarvester.ApplyParentPatterns(HttpHarvester.ApplyPattern(this.ExportFilter ?? "", this.FilterTag.Replace(".", "\\."), filter), parentData);
+            var exportDir = HttpHarvester.ApplyParentPatterns(HttpHarvester.ApplyPattern(this.ExportDirectory ?? "", FilterTag.Replace(".", "\\."), filter), parentData);
+            var exportName = HttpHarvester.ApplyParentPatterns(HttpHarvester.ApplyPattern(this.ExportName ?? "", FilterTag.Replace(".", "\\."), filter), parentData);
+            var exportFilter = HttpHarvester.ApplyParentPatterns(HttpHarvester.ApplyPattern(this.ExportFilter ?? "", FilterTag.Replace(".", "\\."), filter), parentData);
 
             // The in-memory message leaves out directory and name because the reader ignores them
             // when nothing goes to disk.
@@ -153,12 +153,12 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
             }
 
             // This is the base for a relative ExportDirectory. CurrentPath is used when that key
-            // exists and the ExportPath value is non-blank; otherwise ExportPath is used.
+            // exists and its value is non-blank; otherwise ExportPath is used.
             return new MarshalReader(
                 this,
                 element,
                 this.Model,
-                parentData.ContainsKey("Marshal.Exporting.Export.CurrentPath".ToLower()) && !String.IsNullOrWhiteSpace(parentData["Marshal.Exporting.Export.ExportPath".ToLower()].ValueAsString(false)) ? new DirectoryInfo(parentData["Marshal.Exporting.Export.CurrentPath".ToLower()].ValueAsString(false)) : new DirectoryInfo(parentData["Marshal.Exporting.Export.ExportPath".ToLower()].ValueAsString(false)),
+                parentData.ContainsKey("Marshal.Exporting.Export.CurrentPath".ToLower()) && !String.IsNullOrWhiteSpace(parentData["Marshal.Exporting.Export.CurrentPath".ToLower()].ValueAsString(false)) ? new DirectoryInfo(parentData["Marshal.Exporting.Export.CurrentPath".ToLower()].ValueAsString(false)) : new DirectoryInfo(parentData["Marshal.Exporting.Export.ExportPath".ToLower()].ValueAsString(false)),
                 exportDir,
                 exportName,
                 exportFilter,
@@ -364,7 +364,7 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
                 this.Uri = t.Uri;
                 // FilterTag is removed from the copied query string so the template's filter
                 // placeholder does not carry over.
-                this.QueryString = t.QueryString.Replace(this.FilterTag, "");
+                this.QueryString = t.QueryString.Replace(FilterTag, "");
                 this.Method = t.Method;
                 this.ContentType = t.ContentType;
                 this.Accept = t.Accept;
@@ -383,7 +383,7 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
                 this.UserID = t.UserID;
                 this.Password = t.Password;
                 this.Uri = t.Uri;
-                this.QueryString = t.QueryString.Replace(this.FilterTag, "");
+                this.QueryString = t.QueryString.Replace(FilterTag, "");
                 this.Method = t.Method;
                 this.ContentType = t.ContentType;
                 this.Accept = t.Accept;

@@ -44,8 +44,8 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
 
             // The directory is created only for disk runs; an in-memory run never touches the file
             // system.
-            if (!runInMemory && !Directory.Exists(dir.FullName))
-                Directory.CreateDirectory(dir.FullName);
+            if (!runInMemory && !System.IO.Directory.Exists(dir.FullName))
+                System.IO.Directory.CreateDirectory(dir.FullName);
 
             // The progress handler relays engine messages. It rethrows any reported exception to
             // abort the run, so a failure ends construction with that exception.
@@ -175,7 +175,7 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
             // Only temporary exports are deleted; named or placed exports stay on disk.
             if (_deleteExport)
             {
-                if (_tmpDir != null && Directory.Exists(_tmpDir.FullName))
+                if (_tmpDir != null && System.IO.Directory.Exists(_tmpDir.FullName))
                     BFS.InsistOnDeletingDirectory(_tmpDir.FullName, true);
                 _tmpDir = null;
             }

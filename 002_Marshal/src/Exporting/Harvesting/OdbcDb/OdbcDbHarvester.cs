@@ -630,7 +630,7 @@ namespace Marshal.Exporting.Harvesting.OdbcDb
 		{
 			// A column is read as bytes either when the driver reports byte[] or when its leaf is
 			// declared Blob, whatever type the driver reports.
-			if (this._reader.GetFieldType(i) == typeof(byte[]) || this._columnIdentifier[i].DataType == Leaf.DataTypeEnum.Blob)
+			if (this._reader.GetFieldType(i) == typeof(byte[]) || this._columnIdentifier[i].DataType == LeafDataType.Blob)
 			{
 				return this.GetBytes(_reader, i, 2048);
 			}

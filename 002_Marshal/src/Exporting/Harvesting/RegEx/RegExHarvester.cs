@@ -5,13 +5,6 @@ using System.Xml;
 using System.Linq;
 using System.ComponentModel;
 using System.Text.RegularExpressions;
-using Marshal.Control;
-using Marshal.Debugging;
-using Marshal.Forensics;
-using Marshal.SYVAZO;
-using Marshal.Utility;
-using Marshal.Xml;
-using Marshal.Xml.Extensions;
 using Marshal.Model;
 
 namespace Marshal.Exporting.Harvesting.RegEx

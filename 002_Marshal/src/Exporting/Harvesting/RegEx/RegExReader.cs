@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Marshal.Model;
-using Marshal.Utility;
 
 namespace Marshal.Exporting.Harvesting.RegEx
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using System.ComponentModel;
-using SYVAZO;
 using Marshal.Model;
 
 namespace Marshal.Exporting.Harvesting.Text

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Text;
 using System.Xml;
 using System.Web;
-using System.Runtime.Caching;
+using Marshal.Utilities;
 using Marshal.Model;
 
 namespace Marshal.Exporting.Harvesting.XmlWS
