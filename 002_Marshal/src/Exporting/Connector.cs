@@ -5,7 +5,6 @@ using Marshal.Model;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
 
 namespace Marshal.Exporting
 {

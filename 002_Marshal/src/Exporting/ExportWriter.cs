@@ -1,5 +1,4 @@
 using System.Xml;
-using System.Text;
 using System.IO;
 
 namespace Marshal.Exporting

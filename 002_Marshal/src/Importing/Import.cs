@@ -55,16 +55,16 @@ namespace Marshal.Importing
             Structure structure = EmbeddedStructure(doc);
             if (Path.GetFileName(exportFile).EndsWith("_index.xml", StringComparison.OrdinalIgnoreCase))
             {
-                // The records are the other XML files of the export folder.
-                foreach (string file in Directory.GetFiles(Path.GetDirectoryName(exportFile), "*.xml", SearchOption.AllDirectories))
+                // Each index entry refers by xlink:href to the document of one structure row, relative to the export folder.
+                foreach (XmlNode node in doc.DocumentElement.ChildNodes)
                 {
-                    if (string.Compare(Path.GetFullPath(file), Path.GetFullPath(exportFile), true) == 0)
+                    if (IsTop(node, structure))
                     {
-                        continue;
+                        string file = Path.Combine(Path.GetDirectoryName(exportFile), node.Attributes["href", "http://www.w3.org/1999/xlink"].Value);
+                        XmlDocument recordDoc = new XmlDocument();
+                        recordDoc.Load(file);
+                        Save(structure, recordDoc, file);
                     }
-                    XmlDocument recordDoc = new XmlDocument();
-                    recordDoc.Load(file);
-                    Save(structure, recordDoc, file);
                 }
             }
             else

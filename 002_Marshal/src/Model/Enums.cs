@@ -57,8 +57,7 @@ namespace Marshal.Model
 	public enum eCreation
 	{
 		Auto,
-		Manual,
-		Generate
+		Manual
 	}
 
 	/// <summary>

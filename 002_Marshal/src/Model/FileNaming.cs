@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Web;
-using System.Text.RegularExpressions;
-using System.IO;
 using System.Xml;
 
 namespace Marshal.Model

@@ -213,6 +213,9 @@ namespace Marshal.Model
 				else if (string.Compare("BinHexEncodeParser", node.LocalName, true) == 0)
 					Parser = new Marshal.Parsing.BinHexEncodeParser(this, node);
 
+				else if (string.Compare("ExternalParser", node.LocalName, true) == 0)
+					Parser = new Marshal.Parsing.ExternalParser(this, node);
+
 				else if (string.Compare("Namespace", node.LocalName, true) == 0)
 					Namespace = new Namespace(node);
 

@@ -9,7 +9,6 @@ using Marshal.Exporting.Harvesting.Parent;
 using Marshal.Exporting.Harvesting.Text;
 using Marshal.Exporting.Harvesting.MarshalModel;
 using Marshal.Exporting.Harvesting.XmlWS;
-using System.Text.RegularExpressions;   // Regex
 using Marshal.Exporting.Harvesting.Void;
 using Marshal.Exporting.Harvesting.Container;
 using Marshal.Exporting.Harvesting.Directory;
@@ -324,7 +323,7 @@ namespace Marshal.Model
         {
             if (!Globals.IsValidXmlElementName(this.XmlElement))
                 return "The element name is not valid";
-            else if(this.Creation == eCreation.Generate
+            else if(this.Creation == eCreation.Auto
                 && !string.IsNullOrEmpty(this.Harvester.Status()))
                 return this.Harvester.Status();
             return "";
@@ -337,7 +336,7 @@ namespace Marshal.Model
             if(XmlExport == false) return eNodeStatus.Red;
             if(!string.IsNullOrEmpty(NodeStatusToolTip()))
                 return eNodeStatus.Yellow;
-            else if(this.Creation != eCreation.Generate)
+            else if(this.Creation != eCreation.Auto)
                 return eNodeStatus.Blue;
             return eNodeStatus.Green;
         }
@@ -351,7 +350,7 @@ namespace Marshal.Model
                     return "query2_yellow_error.png";
                 else        
                     return "query2_yellow.png";
-            else if(this.Creation != eCreation.Generate)
+            else if(this.Creation != eCreation.Auto)
                 if(XmlExport == false)
                     return "query2_blue_error.png";
                 else        

@@ -130,7 +130,7 @@ namespace Marshal.Model
         {
             var result = new List<Leaf>();
             foreach (var child in this.Leaves)
-                if (child.Creation == eCreation.Generate)
+                if (child.Creation == eCreation.Auto)
                     result.Add(child);
             return result;
         }

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
-using System.Xml.XPath;
 using Marshal.Exporting.Harvesting.Container;
 using Marshal.Exporting.Harvesting.Directory;
 using Marshal.Exporting.Harvesting.EvtLog;

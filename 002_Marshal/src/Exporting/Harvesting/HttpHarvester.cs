@@ -1,7 +1,5 @@
 using Marshal.Model;
-using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
 #if NETFULL
@@ -14,7 +12,6 @@ using System.Net.Cache;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web;
-using System.Xml.XPath;
 
 namespace Marshal.Exporting.Harvesting
 {

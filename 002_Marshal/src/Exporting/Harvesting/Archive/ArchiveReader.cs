@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
 using Marshal.Model;
-using System.Windows.Forms;
 
 namespace Marshal.Exporting.Harvesting.Archive
 {

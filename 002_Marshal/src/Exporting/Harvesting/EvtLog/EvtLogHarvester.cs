@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics.Eventing.Reader;
-using System.Linq;
 using System.Xml;
 using Marshal.Model;
 
@@ -20,10 +19,10 @@ namespace Marshal.Exporting.Harvesting.EvtLog
         protected string _user;
         protected string _password;
         /// <summary>
-        /// Held as the int value of SessionAuthentication: Mono has no such type, and a field of it
-        /// would keep the class from loading there.
+        /// Held as the name of a SessionAuthentication value: Mono has no such type, and a field or
+        /// method naming it would keep the class, or the model loading it, from loading there.
         /// </summary>
-        protected int _logOnType;
+        protected string _logOnType = "Default";
         /// <summary>
         /// Used as the query unless a Structure element supplies a non-blank filter.
         /// </summary>
@@ -87,10 +86,10 @@ namespace Marshal.Exporting.Harvesting.EvtLog
         [Description("The type of connection to use for the connection to the remote computer.")]
         public SessionAuthentication LogOnType
         {
-            get { return (SessionAuthentication)this._logOnType; }
+            get { return (SessionAuthentication)Enum.Parse(typeof(SessionAuthentication), this._logOnType); }
             set
             {
-                this._logOnType = (int)value;
+                this._logOnType = value.ToString();
                 this.QueryElement.OnUpdateForm("EvtLogHarvester.LogOnType.Set", this.QueryElement);
             }
         }
@@ -189,9 +188,8 @@ namespace Marshal.Exporting.Harvesting.EvtLog
                 }
                 else if (String.Compare("LogOnType", node.LocalName, true) == 0)
                 {
-                    // Parsing is case-sensitive and throws on an unknown name; WriteXml writes the
-                    // enum name as it is.
-                    this.LogOnType = (SessionAuthentication)Enum.Parse(typeof(SessionAuthentication), node.InnerText);
+                    // The enum name as WriteXml writes it; LogOnType parses it, case-sensitively.
+                    this._logOnType = node.InnerText;
                 }
                 else if (String.Compare("Query", node.LocalName, true) == 0)
                 {
@@ -211,7 +209,7 @@ namespace Marshal.Exporting.Harvesting.EvtLog
             writer.WriteElementString("Marshal", "Domain", MarshalNamespaceUri, this.Domain);
             writer.WriteElementString("Marshal", "User", MarshalNamespaceUri, this.User);
             writer.WriteElementString("Marshal", "Password", MarshalNamespaceUri, this.Encode(this.Password));
-            writer.WriteElementString("Marshal", "LogOnType", MarshalNamespaceUri, this.LogOnType.ToString());
+            writer.WriteElementString("Marshal", "LogOnType", MarshalNamespaceUri, this._logOnType);
             writer.WriteElementString("Marshal", "Query", MarshalNamespaceUri, this.Query);
 
             writer.WriteEndElement();
@@ -240,7 +238,7 @@ namespace Marshal.Exporting.Harvesting.EvtLog
                 this.Domain = t.Domain;
                 this.User = t.User;
                 this.Password = t.Password;
-                this.LogOnType = t.LogOnType;
+                this._logOnType = t._logOnType;
             }
         }
 

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Net;
-using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 

@@ -1,9 +1,7 @@
 using Marshal.Model;
 using System;
-using System.Data;
 using System.Net;
 using System.Collections.Generic;
-using System.Security.Principal;
 using System.IO;
 
 namespace Marshal.Exporting.Harvesting.HttpFile

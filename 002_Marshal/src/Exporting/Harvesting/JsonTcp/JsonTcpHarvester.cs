@@ -4,11 +4,9 @@ using R2B.JSON;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Data;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
-using System.Windows.Forms;
 using System.Xml;
 
 

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using System.Xml;
-using System.Linq;
 using System.ComponentModel;
 using System.Text.RegularExpressions;
 using Marshal.Model;

@@ -1,4 +1,3 @@
-using System;
 using Marshal.Model;
 
 namespace Marshal.Exporting.Harvesting.Void

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Xml;
 using System.IO;
 using Marshal.Model;
-using System.Xml.XPath;
 using Marshal.Utilities;
 
 namespace Marshal.Exporting.Harvesting.XmlWS
