@@ -63,6 +63,8 @@ namespace Marshal.Archiver
 				string repositoryLocation = new Archiver.Database.Engine().Configuration.RepositoryLocation;
 				using (MemoryStream ms = Marshal.Repository.Loader.LoadModel(modelName, "Marshal.Archiver", string.IsNullOrEmpty(repositoryLocation) || string.Compare(repositoryLocation, "LocalRepository") == 0 ? null : repositoryLocation))
 				{
+					// A model the repository refuses (null) is not cached; the caller logs it.
+					if (ms == null) return null;
 					MemoryCache.Default.Set(modelName, Marshal.Exporting.Engine.LoadStructure(ms), new CacheItemPolicy { AbsoluteExpiration = DateTime.Now.AddDays(1) });
 				}
 			}
