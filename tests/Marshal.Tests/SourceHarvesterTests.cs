@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Text;
 using System.Xml;
 using Marshal.Exporting;
 using Marshal.Exporting.Harvesting;
+using Marshal.Exporting.Harvesting.Archive;
 using Marshal.Exporting.Harvesting.Container;
 using Marshal.Exporting.Harvesting.EvtLog;
 using Marshal.Exporting.Harvesting.HttpFile;
@@ -292,6 +294,32 @@ namespace Marshal.Tests
 			Directory.Delete(dir, true);
 		}
 
+		[Fact]
+		public void TheFilesOfAZipInTheParentRowAreRowsAndTheArchiveLeafSurvivesSaveAndLoad()
+		{
+			MemoryStream zip = new MemoryStream();
+			using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+			{
+				archive.CreateEntry("docs/");
+				using (StreamWriter w = new StreamWriter(archive.CreateEntry("readme.txt").Open())) w.Write("hello");
+				using (StreamWriter w = new StreamWriter(archive.CreateEntry("docs/data.csv").Open())) w.Write("a;b;c");
+			}
+			Query q = Q("entry", h => new ArchiveHarvester(h) { ArchiveLeaf = "File.Content" }, L("name", ArchiveHarvester.ColumnName),
+				L("path", ArchiveHarvester.ColumnPath), L("data", ArchiveHarvester.ColumnBlob, LeafDataType.Blob), L("size", ArchiveHarvester.ColumnSize, LeafDataType.Int), L("ext", ArchiveHarvester.ColumnExt));
+
+			List<Dictionary<string, QryData>> rows = Rows(q, new Dictionary<string, QryData> { { "file.content", new QryData(zip.ToArray()) } });
+
+			Assert.Equal(new object[] { "readme.txt", "data.csv" }, Col(rows, "name"));
+			Assert.Equal(new object[] { "readme.txt", "docs/data.csv" }, Col(rows, "relativepath"));
+			Assert.Equal(new object[] { 5L, 5L }, Col(rows, "size"));
+			Assert.Equal(new object[] { ".txt", ".csv" }, Col(rows, "extension"));
+			Assert.Equal("a;b;c", Encoding.UTF8.GetString((byte[])rows[1]["blob"].Value));
+			XmlDocument doc = new XmlDocument();
+			XmlElement query = doc.CreateElement("Marshal", "Query", "http://www.sylebex.com/Marshal");
+			query.AppendChild(doc.ImportNode(Saved(q.Harvester).DocumentElement, true));
+			Assert.Equal("File.Content", Assert.IsType<ArchiveHarvester>(new Query(null, query).Harvester).ArchiveLeaf);
+		}
+
 		[Theory]
 		[InlineData(EHarvestErrorHandling.Error)]
 		[InlineData(EHarvestErrorHandling.Continue)]
@@ -326,6 +354,7 @@ namespace Marshal.Tests
 		[InlineData("XmlWS", EExecutionMode.Static, "missing.xml")]
 		[InlineData("TextReST", EExecutionMode.Flush, "Connection refused")]
 		[InlineData("RegEx", EExecutionMode.Static, "The parent query element of entry does not contain a leaf with the column name Body.")]
+		[InlineData("Archive", EExecutionMode.Flush, "The parent query element of entry does not contain a leaf with the column name Body.")]
 		[InlineData("MarshalModel", EExecutionMode.Flush, "MarshalHarvester.ExecuteReader -> Cannot resolve export path.")]
 		public void AMistakeInTheSourceIsThrownUnderErrorAndReportedUnderContinue(string kind, EExecutionMode mode, string message)
 		{
@@ -339,6 +368,7 @@ namespace Marshal.Tests
 				case "XmlWS": q = Q("entry", h => new XmlHarvester(h) { Uri = missingFile, DataElement = "/a" }, L("id", "@id")); break;
 				case "TextReST": q = Q("entry", h => new TextRestHarvester(h) { Uri = unreachable, DataElement = "(.*)" }, L("id", "1")); break;
 				case "RegEx": q = Q("entry", h => new RegExHarvester(h) { SourceColumn = "Body", Pattern = "(.*)" }, L("id", "1")); break;
+				case "Archive": q = Q("entry", h => new ArchiveHarvester(h) { ArchiveLeaf = "Body" }, L("name", ArchiveHarvester.ColumnName)); break;
 				default: q = Q("nested", h => new MarshalHarvester(h), L("id", "@id")); break;
 			}
 			q.ExecutionMode = mode;

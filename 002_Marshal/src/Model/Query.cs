@@ -14,6 +14,7 @@ using Marshal.Exporting.Harvesting.Container;
 using Marshal.Exporting.Harvesting.Directory;
 using Marshal.Exporting.Harvesting.RegEx;
 using Marshal.Exporting.Harvesting.EvtLog;
+using Marshal.Exporting.Harvesting.Archive;
 
 namespace Marshal.Model
 {
@@ -177,6 +178,8 @@ namespace Marshal.Model
                     this.Harvester = new RegExHarvester((QueryElement)this, node);
                 else if (string.Compare("EvtLogHarvester", node.LocalName, true) == 0)
                     this.Harvester = new EvtLogHarvester((QueryElement)this, node);
+                else if (string.Compare("ArchiveHarvester", node.LocalName, true) == 0)
+                    this.Harvester = new ArchiveHarvester((QueryElement)this, node);
                 else if(string.Compare("Namespace", node.LocalName, true) == 0)
                     this.Namespace = new Namespace(node);            
                 else if(string.Compare("Namespaces", node.LocalName, true) == 0)

@@ -371,6 +371,10 @@ namespace Marshal.Model
 				{
 					Harvester = new Marshal.Exporting.Harvesting.EvtLog.EvtLogHarvester(this,node);
 				}
+				else if (string.Compare("ArchiveHarvester",node.LocalName,true)==0)
+				{
+					Harvester = new Marshal.Exporting.Harvesting.Archive.ArchiveHarvester(this,node);
+				}
 				else if (string.Compare("XmlDocType",node.LocalName,true)==0)
 				{
 					_xmlDocType = new XmlDocType(this,node);

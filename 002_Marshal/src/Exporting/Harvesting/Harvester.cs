@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Xml;
+using Marshal.Exporting.Harvesting.Archive;
 using Marshal.Exporting.Harvesting.Container;
 using Marshal.Exporting.Harvesting.Directory;
 using Marshal.Exporting.Harvesting.EvtLog;
@@ -179,6 +180,7 @@ namespace Marshal.Exporting.Harvesting
             else if (template is DirectoryHarvester) harvester = new DirectoryHarvester(queryElement);
             else if (template is RegExHarvester) harvester = new RegExHarvester(queryElement);
             else if (template is EvtLogHarvester) harvester = new EvtLogHarvester(queryElement);
+            else if (template is ArchiveHarvester) harvester = new ArchiveHarvester(queryElement);
             if (harvester == null)
                 harvester = new OdbcDbHarvester(queryElement);
             // Runs even when the template is null, so every CopyProperties override must accept a

@@ -7,7 +7,8 @@ using System.Xml;
 namespace Marshal.Exporting.Harvesting.Archive
 {
     /// <summary>
-    /// Declares five fixed file columns for the form, but its reader never yields a row.
+    /// Declares five fixed file columns; its reader yields one row per file in the zip archive
+    /// held by the parent leaf ArchiveLeaf.
     /// </summary>
     public class ArchiveHarvester : HarvesterWithColumns
     {
@@ -57,22 +58,26 @@ namespace Marshal.Exporting.Harvesting.Archive
             if (progressCallback != null)
                 progressCallback(0, Name);
 
-            // The archive leaf is handed to the reader, which does not store it.
+            // The reader opens the archive held in the parent row under the archive leaf.
             return new ArchiveReader(element, parentData, filter, Columns, ArchiveLeaf);
         }
 
         /// <summary>
-        /// Nothing is read from the node, so ArchiveLeaf is not restored when loading.
+        /// Unknown child elements are ignored.
         /// </summary>
         protected override void LoadXml(XmlNode xmlNode)
         {
+            foreach (XmlNode xmlNodeSub in xmlNode.ChildNodes)
+            {
+                if (string.Compare("ArchiveLeaf", xmlNodeSub.LocalName, true) == 0)
+                    ArchiveLeaf = xmlNodeSub.InnerText;
+            }
         }
 
         public override void WriteXml(System.Xml.XmlTextWriter writer)
         {
-            // Only an empty element is written; ArchiveLeaf is not saved and the round trip drops
-            // it.
             writer.WriteStartElement("Marshal", "ArchiveHarvester", "http://schemas.vendor.example/Marshal");
+            writer.WriteElementString("Marshal", "ArchiveLeaf", "http://schemas.vendor.example/Marshal", ArchiveLeaf);
             writer.WriteEndElement();
         }
 
