@@ -77,12 +77,12 @@ namespace Marshal.Code
             {
                 //Name
                 nv.Add(_a_name, c.LocalName);
-                //Container limits
-                if (c != _root && c.Container is Model.Query)
+                //Container limits (the top query's rows are those of the Structure, a QueryElement)
+                if (c != _root && c.Container is Model.QueryElement)
                 {
-                    if ((c.Container as Model.Query).MinOccurrences != EMinOccurrences.One)
+                    if ((c.Container as Model.QueryElement).MinOccurrences != EMinOccurrences.One)
                         nv.Add(_a_min, _c_zero);
-                    if ((c.Container as Model.Query).MaxOccurrences != EMaxOccurrences.One)
+                    if ((c.Container as Model.QueryElement).MaxOccurrences != EMaxOccurrences.One)
                         nv.Add(_a_max, _c_unbounded);
                 }
                 // An inner-text class with no attributes becomes a simple element typed by its
@@ -100,13 +100,14 @@ namespace Marshal.Code
                         {
                             // The embedded header and structure slots are reserved only on the
                             // root and only when _index is null; each is an xs:any with
-                            // processContents skip, so the embedded content is not validated.
+                            // processContents skip, in the namespace the export writes it in, so
+                            // the embedded content is not validated.
                             if (_index == null && c == _root)
                             {
                                 if (_structure.ExportEmbedHeader)
-                                    Element(_xs_any, (nv) => { nv.Add(_a_namespace, "http://www.vendor.example/Marshal/Export/Header"); nv.Add(_a_min, _c_zero); nv.Add(_a_max, _c_one); nv.Add(_a_process, _c_skip); });
+                                    Element(_xs_any, (nv) => { nv.Add(_a_namespace, Exporting.Export.HeaderNamespace); nv.Add(_a_min, _c_zero); nv.Add(_a_max, _c_one); nv.Add(_a_process, _c_skip); });
                                 if (_structure.ExportEmbedStructure)
-                                    Element(_xs_any, (nv) => { nv.Add(_a_namespace, "http://www.vendor.example/Marshal"); nv.Add(_a_min, _c_zero); nv.Add(_a_max, _c_one); nv.Add(_a_process, _c_skip); });
+                                    Element(_xs_any, (nv) => { nv.Add(_a_namespace, "http://schemas.example/Marshal"); nv.Add(_a_min, _c_zero); nv.Add(_a_max, _c_one); nv.Add(_a_process, _c_skip); });
                             }
 
 
@@ -115,8 +116,9 @@ namespace Marshal.Code
                             {
                                 // Ordered mode walks the container's children so the schema keeps
                                 // the original element order; a child with no matching member or
-                                // class is skipped, and Find stops at the first match.
-                                foreach (var se in c.Container.Children)
+                                // class is skipped, and Find stops at the first match. The root that
+                                // wraps the Structure itself (folder naming off) walks only it.
+                                foreach (var se in c.Classes.Exists((ce) => ce.Container == c.Container) ? new ListEx<StructureElement> { c.Container } : c.Container.Children)
                                 {
                                     if (se is Leaf)
                                         memberEl.Find((ve) => { if (ve.Leaf == se) { WriteElement(ve); return true; } return false; });

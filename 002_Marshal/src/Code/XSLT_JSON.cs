@@ -353,7 +353,7 @@ namespace Marshal.Code
                 else if (se is Leaf)
                 {
                     // A leaf becomes "name": "escaped text", or null when the node is missing. For
-                    // elements, xsi:nil='true' also gives null. Attributes cannot carry xsi:nil,
+                    // elements, an xsi:nil='true' attribute also gives null. Attributes cannot carry xsi:nil,
                     // so no filter is added for them. An empty existing element gives "".
                     WriteLine(string.Format(
                         "{0}: <xsl:choose><xsl:when test=\"{1}{4}\">\"<xsl:call-template name=\"escape-quot\"><xsl:with-param name=\"source-string\" select=\"{2}\" /></xsl:call-template>\"</xsl:when><xsl:otherwise>null</xsl:otherwise></xsl:choose>{3}",
@@ -361,7 +361,7 @@ namespace Marshal.Code
                         XPath(nsMngr, se),
                         XPath(nsMngr, se),
                         IsLastChild(se) ? "" : ", ",
-                        (se as Leaf).XmlType == LeafXmlType.Attribute ? "" : "[not(xsi:nil='true')]"
+                        (se as Leaf).XmlType == LeafXmlType.Attribute ? "" : "[not(@xsi:nil='true')]"
                     ));
                 }
             }
