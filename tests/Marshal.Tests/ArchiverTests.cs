@@ -91,6 +91,7 @@ namespace Marshal.Tests
 				return Directory.GetFiles(folder, "*.log")
 					.OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f)))
 					.Select(f => File.ReadAllText(f))
+					.Where(t => t.EndsWith("\0"))  // an entry still being written is read on the next call
 					.Select(t => t.Substring(t.IndexOf('\n', t.IndexOf("ReplacementStrings:")) + 1).TrimEnd('\0'))
 					.ToList();
 			}
