@@ -114,6 +114,11 @@ namespace Marshal
 			return Hash(MD5.Create(), data);
 		}
 
+		public static string CalculateSHA1Hash(byte[] data)
+		{
+			return Hash(SHA1.Create(), data);
+		}
+
 		public static string CalculateSHA256Hash(byte[] data)
 		{
 			return Hash(SHA256.Create(), data);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using System.Security.Cryptography;
 using System.Xml;
 
 namespace Marshal.Parsing
@@ -87,9 +86,7 @@ namespace Marshal.Parsing
 			// its string form, and an empty string hashes the empty input.
 			byte[] DataBuffer = (data[SourceKey].DataType == typeof(byte[]) ? (byte[])data[SourceKey].Value : string.IsNullOrEmpty(data[SourceKey].ValueAsString(false)) ? new byte[] { } : Encoding.UTF8.GetBytes(data[SourceKey].ValueAsString(false)));
 
-			string Hash;
-			using (SHA1 sha1 = SHA1.Create())
-				Hash = Globals.ToBinHexString(sha1.ComputeHash(DataBuffer));
+			string Hash = Globals.CalculateSHA1Hash(DataBuffer);
 
 			// Re-running overwrites the result under this leaf's data ID instead of failing on a
 			// duplicate key.

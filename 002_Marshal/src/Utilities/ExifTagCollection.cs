@@ -176,7 +176,7 @@ namespace Marshal.Utilities.Exif
 						v = v.Skip(8).ToArray();
 					if (v.All(b => b == 0 || (b >= 0x20 && b < 0x7F)))
 						return Encoding.ASCII.GetString(v).TrimEnd('\0').Trim();
-					return BitConverter.ToString(v).Replace("-", "");
+					return Globals.ToBinHexString(v);
 			}
 			return string.Join(", ", values.ToArray());
 		}
