@@ -11,7 +11,6 @@ using Marshal.Exporting.Harvesting;
 using Marshal.Exporting.Harvesting.Directory;
 using Marshal.Exporting.Harvesting.JsonTcp;
 using Marshal.Exporting.Harvesting.OdbcDb;
-using Marshal.Exporting.Statistics;
 using Marshal.Model;
 using Xunit;
 
@@ -102,20 +101,7 @@ namespace Marshal.Tests
 		/// </summary>
 		List<Dictionary<string, QryData>> Rows(QueryElement el, Dictionary<string, QryData> parentData, string filter = null)
 		{
-			// Messages only; the per-row statistics reports are left out.
-			ReportProgress progress = (percent, state) => { if (!(state is Progress)) _messages.Add(Convert.ToString(state)); };
-			List<Dictionary<string, QryData>> rows = new List<Dictionary<string, QryData>>();
-			using (Connector connector = el.ExecutionMode == EExecutionMode.Static
-				? new Connector(progress, el, parentData, filter, new Stats())
-				: new FlushConnector(progress, el, parentData, filter, new Stats(), _spool))
-			{
-				connector.ExecuteReader();
-				while (connector.Read())
-				{
-					rows.Add(connector.GetValues());
-				}
-			}
-			return rows;
+			return SourceHarvesterTests.Rows(el, parentData, _messages, filter, _spool);
 		}
 
 		static object[] Values(Dictionary<string, QryData> row, params string[] keys)

@@ -50,15 +50,15 @@ namespace Marshal.Tests
 
 		/// <summary>
 		/// The rows of a query for one parent row, through the connector its execution mode calls
-		/// for (as Export.ReadRows); progress texts go to messages.
+		/// for (as Export.ReadRows); progress messages, not the per-row statistics, go to messages.
 		/// </summary>
-		static List<Dictionary<string, QryData>> Rows(QueryElement q, Dictionary<string, QryData> parent, List<string> messages = null)
+		internal static List<Dictionary<string, QryData>> Rows(QueryElement q, Dictionary<string, QryData> parent, List<string> messages = null, string filter = null, string spool = null)
 		{
-			ReportProgress progress = (p, state) => { if (messages != null && state is string) messages.Add((string)state); };
+			ReportProgress progress = (p, state) => { if (messages != null && !(state is Progress)) messages.Add(Convert.ToString(state)); };
 			List<Dictionary<string, QryData>> rows = new List<Dictionary<string, QryData>>();
 			using (Connector c = q.ExecutionMode == EExecutionMode.Static
-				? new Connector(progress, q, parent, null, new Stats())
-				: new FlushConnector(progress, q, parent, null, new Stats(), Path.GetTempPath()))
+				? new Connector(progress, q, parent, filter, new Stats())
+				: new FlushConnector(progress, q, parent, filter, new Stats(), spool ?? Path.GetTempPath()))
 			{
 				c.ExecuteReader();
 				while (c.Read())
