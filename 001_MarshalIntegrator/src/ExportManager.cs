@@ -22,7 +22,7 @@ namespace Marshal.Integrator
             {
                 throw new Exception("Export Root not found");
             }
-            if (string.IsNullOrEmpty(session) || !Directory.Exists(exportRootDirectory + @"\" + session))
+            if (string.IsNullOrEmpty(session) || !Guid.TryParse(session, out Guid guid) || !Directory.Exists(exportRootDirectory + @"\" + session))
             {
                 throw new Exception("Invalid session");
             }
@@ -44,7 +44,7 @@ namespace Marshal.Integrator
             {
                 throw new Exception("Export Root not found");
             }
-            if (string.IsNullOrEmpty(session) || !Directory.Exists(exportRootDirectory + @"\" + session))
+            if (string.IsNullOrEmpty(session) || !Guid.TryParse(session, out Guid guid) || !Directory.Exists(exportRootDirectory + @"\" + session))
             {
                 throw new Exception("Invalid session");
             }

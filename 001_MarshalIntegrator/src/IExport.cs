@@ -76,6 +76,8 @@ namespace Marshal.Integrator
                     }
                     exportBegin.RootDir = rootDirs[0].Replace(exportDirectory, "").TrimStart(new char[] { '\\' }).TrimStart(new char[] { '/' });
                 }
+                ExportManager em = new ExportManager(exportRootDirectory, exportBegin.Session, bufferLength);
+                exportBegin.NumberOfChunks = em.ChunksRemaining;
             }
             catch (Exception exc)
             {
@@ -83,8 +85,6 @@ namespace Marshal.Integrator
                 Directory.Delete(exportDirectory, true);
                 throw exc;
             }
-            ExportManager em = new ExportManager(exportRootDirectory, exportBegin.Session, bufferLength);
-            exportBegin.NumberOfChunks = em.ChunksRemaining;
             return exportBegin;
         }
 
@@ -99,7 +99,7 @@ namespace Marshal.Integrator
         [WebMethod]
         public void End(string session)
         {
-            if (string.IsNullOrEmpty(session))
+            if (string.IsNullOrEmpty(session) || !Guid.TryParse(session, out Guid guid))
             {
                 throw new Exception("Invalid session");
             }

@@ -14,11 +14,13 @@ namespace Marshal.Integrator
             {
                 return new Repository.Engine().GetMarshalStructureAsMemoryStream(jobID, marshalService);
             }
-            WS_IRepository.Repository repoProxy = new WS_IRepository.Repository();
-            repoProxy.UseDefaultCredentials = true;
-            repoProxy.Url = repositoryLocation;
-            string structInnerXml = repoProxy.GetMarshalStructure(jobID, marshalService);
-            repoProxy.Dispose();
+            string structInnerXml;
+            using (WS_IRepository.Repository repoProxy = new WS_IRepository.Repository())
+            {
+                repoProxy.UseDefaultCredentials = true;
+                repoProxy.Url = repositoryLocation;
+                structInnerXml = repoProxy.GetMarshalStructure(jobID, marshalService);
+            }
             return string.IsNullOrEmpty(structInnerXml) ? null : new MemoryStream(System.Text.Encoding.UTF8.GetBytes(structInnerXml));
         }
     }

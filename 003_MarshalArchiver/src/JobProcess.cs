@@ -137,9 +137,9 @@ namespace Marshal.Archiver
 					string current = data;
 					data = re.Replace(current, delegate(Match m)
 					{
-						// An even number of pieces after splitting on '"' means an odd count of
-						// quotes before the match, so the match sits inside a quoted span.
-						bool insideQuotes = current.Substring(0, m.Index).Split('"').Length % 2 == 0;
+						// An odd count of unescaped quotes (those after an even run of
+						// backslashes) before the match means it sits inside a quoted span.
+						bool insideQuotes = Regex.Matches(current.Substring(0, m.Index), @"(?<!\\)(\\\\)*""").Count % 2 == 1;
 						int next = m.Index + m.Length;
 						// Trailing backslashes need doubling only when a quote follows the value:
 						// either the closing quote added by QuoteArgument or an existing quote
@@ -307,6 +307,7 @@ namespace Marshal.Archiver
 									{
 										preProcessor.ErrorDataReceived += delegate(object sender, DataReceivedEventArgs e)
 											{
+												lock (progressCallback)
 												if (msgIndex >= 0)
 												{
 													msgIndex = SendMessage(progressCallback, msgIndex, e.Data, State.PreProcess, MessageType.Error);
@@ -315,6 +316,7 @@ namespace Marshal.Archiver
 											};
 										preProcessor.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e)
 											{
+												lock (progressCallback)
 												if (msgIndex >= 0)
 												{
 													msgIndex = SendMessage(progressCallback, msgIndex, e.Data, State.PreProcess, MessageType.Information);														
@@ -528,6 +530,7 @@ namespace Marshal.Archiver
 								{
 									postProcessor.ErrorDataReceived += delegate(object sender, DataReceivedEventArgs e)
 										{
+											lock (progressCallback)
 											if (msgIndex >= 0)
 											{
 												msgIndex = SendMessage(progressCallback, msgIndex, e.Data, State.PostProcess, MessageType.Error);
@@ -536,6 +539,7 @@ namespace Marshal.Archiver
 										};
 									postProcessor.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e)
 										{
+											lock (progressCallback)
 											if (msgIndex >= 0)
 											{
 												msgIndex = SendMessage(progressCallback, msgIndex, e.Data, State.PostProcess, MessageType.Information);

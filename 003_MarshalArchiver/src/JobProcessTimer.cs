@@ -51,8 +51,9 @@ namespace Marshal.Archiver
 		}
 
 		/// <summary>
-		/// Runs on the job thread started by the service; the job's RunningOnTimer flag is set
-		/// during the run.
+		/// Runs the job with the timer's current schedule parameters; the job's RunningOnTimer
+		/// flag is set during the run. The service's job thread calls ExecuteOnTimer itself with
+		/// the parameters of the schedule that fired.
 		/// </summary>
 		public void Execute()
 		{			

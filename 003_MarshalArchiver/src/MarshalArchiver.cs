@@ -202,7 +202,9 @@ namespace Marshal.Archiver
 						{
 							EventLogger.Log("Starting job: " + timer.JobProcess.Job.Name, EventLogEntryType.Information);
 						}
-						timer.JobProcess.JobThread = new Thread(new ThreadStart(timer.Execute));
+						// The parameters of the firing schedule are taken now, before the timer is re-armed below.
+						Dictionary<string, string> scheduleParameters = timer.JobScheduleParameters;
+						timer.JobProcess.JobThread = new Thread(delegate () { timer.JobProcess.ExecuteOnTimer(scheduleParameters); });
 						timer.JobProcess.JobThread.Start();
 					}
 

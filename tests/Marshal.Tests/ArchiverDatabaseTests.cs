@@ -65,6 +65,9 @@ namespace Marshal.Tests
 			Assert.Equal(step.CustomHeaders, s.CustomHeaders);
 			Assert.Equal("post.exe", s.PostProcessor.Executable);
 			Assert.Equal(new[] { "<job name>", "my arg" }, s.PostProcessor.Arguments);
+			Step copy = new Step();
+			copy.Copy(s);
+			Assert.True(copy.CreateZipArchive);
 			Schedule sc = Assert.Single(j.Schedules);
 			Assert.Equal(new DateTime(2030, 1, 2, 3, 4, 5), sc.StartDate);
 			Assert.Equal(new[] { 0, 1, 2, 3, 4, 5 },
@@ -112,6 +115,8 @@ namespace Marshal.Tests
 			DateTime start = DateTime.Now.AddYears(-1).AddMonths(-1).AddMinutes(-5);
 
 			Assert.Equal(start.AddYears(1).AddMonths(1).AddYears(1).AddMonths(1), new Repeater(1, 1, 0, 0, 0, 0).NextDate(start));
+			// From 29 Jan on, one month less 30 days stands still after clamping to 28 Feb.
+			Assert.Null(new Repeater(0, 1, 0, -30, 0, 0).NextDate(new DateTime(2025, 1, 1)));
 		}
 
 		[Fact]

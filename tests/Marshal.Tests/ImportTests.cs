@@ -151,6 +151,13 @@ namespace Marshal.Tests
 				Load(order, xml, null).Save();
 				Assert.Equal("ACME|null", Rows("SELECT customer, city FROM imp_xpath"));
 
+				// A file named relative to the working folder is imported as well.
+				string relative = "imp-" + Guid.NewGuid().ToString("N") + ".xml";
+				File.WriteAllText(relative, xml);
+				try { Load(order, xml, relative).Save(); }
+				finally { File.Delete(relative); }
+				Assert.Equal("ACME|null;ACME|null", Rows("SELECT customer, city FROM imp_xpath"));
+
 				statement.BoundElements[1].Element = "p:Line";
 				Exception ex = Assert.ThrowsAny<Exception>(() => Load(order, xml, null).Save());
 				Assert.Contains("p:Line", ex.Message);

@@ -50,7 +50,7 @@ namespace Marshal.Tests
 			order.NamespaceManager.Add("urn:orders", "o");
 			order.NamespaceManager.Add("urn:lines", "l");
 			order.Add(new Leaf { XmlElement = "Id", ColumnName = "OrderId", DataType = LeafDataType.Int, PrimaryKey = true, XmlType = LeafXmlType.Attribute, Nullable = false });
-			order.Add(new Leaf { XmlElement = "Customer", ColumnName = "Customer", DefaultValue = "n/a", Description = "who ordered", XmlExport = false });
+			order.Add(new Leaf { XmlElement = "Customer", ColumnName = "Customer", DefaultValue = "n/a", Description = "who ordered", XmlExport = false, BlobNameNode = "Id" });
 
 			Query line = new Query { XmlElement = "Line", MinOccurrences = EMinOccurrences.One, MaxOccurrences = EMaxOccurrences.One, HarvestErrorHandling = EHarvestErrorHandling.Continue, SleepTimeMs = 5, Creation = eCreation.Manual };
 			line.Add(new Leaf { XmlElement = "Qty", ColumnName = "Qty", DataType = LeafDataType.Decimal, ColumnSize = "10,2", ExcludeIfEmpty = true });
@@ -92,6 +92,7 @@ namespace Marshal.Tests
 			Assert.False(customer.XmlExport);
 			Assert.Equal("n/a", customer.DefaultValue);
 			Assert.Equal("who ordered", customer.Description);
+			Assert.Equal("Id", customer.BlobNameNode);
 
 			Query line = (Query)loaded.FindChildQueryElementByName("Line");
 			Assert.Same(loaded, line.Parent);
@@ -112,6 +113,11 @@ namespace Marshal.Tests
 			Assert.Same(loaded, note.FindParentQueryElement());
 			Assert.Equal(ConditionOperator.IsNotNullOrWhiteSpace, note.Condition.Nodes[0].Operator);
 			Assert.Equal("", note.Condition.Nodes[0].Constant);
+
+			// A leaf whose prefix is bound higher up to another uri keeps its uri, under a free prefix.
+			Leaf reference = new Leaf { XmlElement = "Ref", Namespace = new Namespace("urn:refs", "l") };
+			note.Add(reference);
+			Assert.Equal(new[] { "urn:refs", "p" }, new[] { reference.Namespace.Uri, reference.Namespace.Prefix });
 		}
 
 		[Fact]
@@ -196,7 +202,7 @@ namespace Marshal.Tests
 			Assert.Equal("Tom & Jerry!.txt", NamingBase.SafeName("Tom &amp; Jerry%21.txt"));
 			Assert.Equal("Tom &amp; Jerry.txt", NamingBase.SafeName("Tom &amp; Jerry.txt", null, NamingMode.File, true));
 			// Reserved device names, in any case.
-			Assert.Equal("CON_.txt.txt", NamingBase.SafeName("CON.txt"));
+			Assert.Equal("CON_.txt", NamingBase.SafeName("CON.txt"));
 			Assert.Equal("nul_", NamingBase.SafeName("nul", null, NamingMode.Directory, true));
 			// Directory mode removes separators rather than splitting, and trims dots and spaces.
 			Assert.Equal("202005", NamingBase.SafeName("2020/05", null, NamingMode.Directory, true));

@@ -183,6 +183,7 @@ namespace Marshal.Tests
 
 				Assert.Equal(Encoding.UTF8.GetBytes("invoice 42"), Run(parser, Row("id", 42, "year", "2021")));
 				Assert.Throws<Exception>(() => Run(parser, Row("id", 43, "year", "2021")));
+				Assert.Throws<Exception>(() => Run(parser.Clone(), Row("id", 43, "year", "2021")));
 				parser.IncludeSubdir = true;
 				Assert.Throws<Exception>(() => Run(parser, Row("id", 42, "year", "2021")));
 				parser.ErrorHandling = EParserErrorHandling.Continue;
@@ -249,7 +250,7 @@ namespace Marshal.Tests
 				if (!request.Url.AbsolutePath.StartsWith("/orders/"))
 					return null;
 				string body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
-				return Tuple.Create("text/plain", Encoding.UTF8.GetBytes(string.Join(" ", request.HttpMethod, request.Url.AbsolutePath, request.Headers["X-Token"], body.ToUpper())));
+				return Tuple.Create("text/plain", Encoding.UTF8.GetBytes(string.Join(" ", request.HttpMethod, request.RawUrl, request.Headers["X-Token"], body.ToUpper())));
 			}))
 			{
 				AddLeaf("Body");
@@ -257,6 +258,8 @@ namespace Marshal.Tests
 				TransformParser parser = new TransformParser(AddLeaf("Result"), "Body") { ServiceUrl = server.Url + "orders/{0}", SourceColumn0 = "OrderId" };
 				parser.RequestHeaders.Add("X-Token", "t1");
 				Assert.Equal(Encoding.UTF8.GetBytes("POST /orders/42 t1 HELLO"), Run(parser, Row("body", "hello", "orderid", 42)));
+				// A text value stays one path segment, whatever separators it holds.
+				Assert.Equal(Encoding.UTF8.GetBytes("POST /orders/A%2F7%3Fx t1 HELLO"), Run(parser, Row("body", "hello", "orderid", "A/7?x")));
 
 				parser.ServiceUrl = server.Url + "nowhere/{0}";
 				Assert.Equal(DBNull.Value, Run(parser, Row("body", "hello", "orderid", 42)));

@@ -166,6 +166,10 @@ namespace Marshal.Tests
 				Assert.Empty(Rows(lines, rows[2]));
 				Dictionary<string, QryData> echo = Assert.Single(Rows(posted, rows[1]));
 				Assert.Equal(new object[] { "Bob", 2L }, new object[] { echo["who"].Value, echo["orderid"].Value });
+				// A next page that fails is thrown under Error, not taken for the end.
+				Query broken = Q("broken", q => new JSONHarvester(q) { Uri = server.Url + "echo.json", Method = HttpMethods.POST, QueryString = "\"next\": \"nowhere.json\"", Next = "next" },
+					L("next", "next"));
+				Assert.ThrowsAny<WebException>(() => Rows(broken));
 			}
 		}
 
@@ -175,6 +179,7 @@ namespace Marshal.Tests
 			using (TestHttpServer server = new TestHttpServer(Serve))
 			{
 				Query line = Q("line", q => new XmlHarvester(q) { DataElement = "o:line" }, L("sku", "@sku"));
+				Query same = Q("same", q => new XmlHarvester(q), L("name", "o:name"));
 				Query transformed = Q("pos", q => new XmlHarvester(q)
 				{
 					Uri = server.Url + "lines.xml",
@@ -190,7 +195,7 @@ namespace Marshal.Tests
 					DataElement = "/o:orders/o:order",
 					LeafDataSet = XmlHarvester.NodeDataSet.InnerText,
 					NamespaceManager = new NamespaceManager("urn:orders", "o")
-				}, L("id", "@id"), L("name", "o:name"), line, transformed);
+				}, L("id", "@id"), L("name", "o:name"), line, transformed, same);
 
 				List<Dictionary<string, QryData>> rows = Rows(orders);
 
@@ -199,6 +204,8 @@ namespace Marshal.Tests
 				// The child's XPath uses the prefix its parent's harvester declares.
 				Assert.Equal(new object[] { "A1", "A2" }, Col(Rows(line, rows[0]), "@sku"));
 				Assert.Equal(new object[] { "B1" }, Col(Rows(line, rows[1]), "@sku"));
+				// Without a data element the parent's node is the one row.
+				Assert.Equal(new object[] { "Bob" }, Col(Rows(same, rows[1]), "o:name"));
 				List<Dictionary<string, QryData>> pos = Rows(transformed, rows[1]);
 				Assert.Equal(new object[] { "1", "2" }, Col(pos, "@n"));
 				Assert.Equal(new object[] { "2-a", "2-b" }, Col(pos, "@sku"));
@@ -253,6 +260,17 @@ namespace Marshal.Tests
 				Assert.Equal(new object[] { 1L, 2L }, Col(itemRows, "id"));
 				Assert.Equal("POST /echo order=2", Encoding.UTF8.GetString((byte[])echoRow["http.content"].Value));
 				Assert.Equal("text/plain", echoRow["http.header.content-type"].Value);
+				using (HarvesterReader reader = page.Harvester.ExecuteReader(null, page, new Dictionary<string, QryData>(), null))
+				{
+					Assert.True(reader.Read());
+					Assert.Equal(reader.GetValue(0), reader.GetValue(0));
+				}
+
+				// Copied over a harvester that already holds its headers, the template's replace them.
+				HttpFileHarvester template = new HttpFileHarvester(new Query()) { Commands = { { "X-Token", "t2" } } };
+				Harvester copy = Harvester.Instantiate(new Query(), template);
+				copy.CopyProperties(template);
+				Assert.Equal("t2", copy.Commands["X-Token"]);
 			}
 		}
 

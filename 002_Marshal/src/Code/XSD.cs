@@ -200,8 +200,9 @@ namespace Marshal.Code
                     else
                         nv.Add(_a_ref, mv.FullName);
 
-                    // Nullable members become nillable, including ones written by ref.
-                    if (mv.Nullable)
+                    // Nullable members become nillable; one written by ref takes nillable from
+                    // its own declaration, as a ref may not carry it.
+                    if (mv.Nullable && !OtherNamespace(mv))
                         nv.Add(_a_nil, _c_true);
                 });
             }

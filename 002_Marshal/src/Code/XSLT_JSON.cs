@@ -78,24 +78,38 @@ namespace Marshal.Code
 
             // escape-quot
             Push("<xsl:template name=\"escape-quot\">");
-            // Recursive template that puts a backslash in front of each double quote. For example,
-            // a"b"c comes out as a\"b\"c. Backslashes and control characters pass through
-            // unchanged.
+            // Recursive template that escapes each quote, backslash, line feed, carriage return
+            // and tab for a JSON string. For example, a"b\c comes out as a\"b\\c. Each call
+            // deals with one of these characters, the first of search-chars: the text before it
+            // goes on to the others, the text after it to this one again.
             WriteLine("<xsl:param name=\"source-string\" />");
-            WriteLine("<xsl:variable name=\"search-string\">\"</xsl:variable>");
-            WriteLine("<xsl:variable name=\"replacement-string\">\\\"</xsl:variable>");
+            WriteLine("<xsl:param name=\"search-chars\" select=\"'&quot;\\&#10;&#13;&#9;'\" />");
+            WriteLine("<xsl:param name=\"replacements\" select=\"'\\&quot;\\\\\\n\\r\\t'\" />");
+            WriteLine("<xsl:variable name=\"search-string\" select=\"substring($search-chars, 1, 1)\" />");
+            WriteLine("<xsl:variable name=\"replacement-string\" select=\"substring($replacements, 1, 2)\" />");
             Push("<xsl:choose>");
-            // The "$source-string and" part ends the recursion on an empty remainder. Each call
-            // deals with one quote and passes on the text after it.
-            Push("<xsl:when test=\"$source-string and contains($source-string, $search-string)\">");
-            WriteLine("<xsl:value-of select=\"substring-before($source-string, $search-string)\" />");
+            Push("<xsl:when test=\"not($search-string)\">");
+            WriteLine("<xsl:value-of select=\"$source-string\" />");
+            Pop("</xsl:when>");
+            Push("<xsl:when test=\"contains($source-string, $search-string)\">");
+            Push("<xsl:call-template name=\"escape-quot\">");
+            WriteLine("<xsl:with-param name=\"source-string\" select=\"substring-before($source-string, $search-string)\" />");
+            WriteLine("<xsl:with-param name=\"search-chars\" select=\"substring($search-chars, 2)\" />");
+            WriteLine("<xsl:with-param name=\"replacements\" select=\"substring($replacements, 3)\" />");
+            Pop("</xsl:call-template>");
             WriteLine("<xsl:value-of select=\"$replacement-string\" />");
             Push("<xsl:call-template name=\"escape-quot\">");
             WriteLine("<xsl:with-param name=\"source-string\" select=\"substring-after($source-string, $search-string)\" />");
+            WriteLine("<xsl:with-param name=\"search-chars\" select=\"$search-chars\" />");
+            WriteLine("<xsl:with-param name=\"replacements\" select=\"$replacements\" />");
             Pop("</xsl:call-template>");
             Pop("</xsl:when>");
             Push("<xsl:otherwise>");
-            WriteLine("<xsl:value-of select=\"$source-string\" />");
+            Push("<xsl:call-template name=\"escape-quot\">");
+            WriteLine("<xsl:with-param name=\"source-string\" select=\"$source-string\" />");
+            WriteLine("<xsl:with-param name=\"search-chars\" select=\"substring($search-chars, 2)\" />");
+            WriteLine("<xsl:with-param name=\"replacements\" select=\"substring($replacements, 3)\" />");
+            Pop("</xsl:call-template>");
             Pop("</xsl:otherwise>");
             Pop("</xsl:choose>");
             Pop("</xsl:template>");

@@ -174,7 +174,7 @@ namespace Marshal.Importing
             if ((_element as Leaf).Parser is FileParser)
             {
                 //Check for full file path
-                string filename = (_structure.CurrentDirectory() + "\\" + (val ?? "").TrimStart('.', '/', '\\')).Replace('/', '\\');
+                string filename = ReadBlob.FilePath(_structure, (val ?? "").TrimStart('.', '/', '\\'));
                 if (File.Exists(filename))
                 {
                     return File.ReadAllText(filename, new UTF8EncodingWithoutPreamble());
@@ -207,8 +207,7 @@ namespace Marshal.Importing
                             try
                             {
 
-                                string path = structure.CurrentDirectory() + "\\" + (AttributeStringValue(structure.GetAttribute(node, leaf)) ?? "").TrimStart('/', '\\');
-                                path = path.Replace('/', '\\');
+                                string path = FilePath(structure, AttributeStringValue(structure.GetAttribute(node, leaf)));
                                 if (File.Exists(path))
                                 {
                                     result = File.ReadAllBytes(path);
@@ -223,7 +222,7 @@ namespace Marshal.Importing
                         case LeafXmlType.Element:
                             try
                             {
-                                string path = (structure.CurrentDirectory() + "\\" + node.InnerText.TrimStart('/', '\\')).Replace('/', '\\');
+                                string path = FilePath(structure, node.InnerText);
                                 if (File.Exists(path))
                                 {
                                     result = File.ReadAllBytes(path);
@@ -237,7 +236,7 @@ namespace Marshal.Importing
                         case LeafXmlType.ParentInnerText:
                             try
                             {
-                                string path = (structure.CurrentDirectory() + "\\" + node.InnerText.TrimStart('/', '\\')).Replace('/', '\\');
+                                string path = FilePath(structure, node.InnerText);
                                 if (File.Exists(path))
                                 {
                                     result = File.ReadAllBytes(path);
@@ -273,7 +272,7 @@ namespace Marshal.Importing
                     {
                         case LeafXmlType.Attribute:
                             {
-                                if (File.Exists((structure.CurrentDirectory() + "\\" + (AttributeStringValue(structure.GetAttribute(node, leaf)) ?? "").TrimStart('/', '\\')).Replace('/', '\\')))
+                                if (File.Exists(FilePath(structure, AttributeStringValue(structure.GetAttribute(node, leaf)))))
                                 {
                                     return true;
                                 }
@@ -281,7 +280,7 @@ namespace Marshal.Importing
                             }
                         case LeafXmlType.Element:
                             {
-                                if (File.Exists((structure.CurrentDirectory() + "\\" + node.InnerText.TrimStart('/', '\\')).Replace('/', '\\')))
+                                if (File.Exists(FilePath(structure, node.InnerText)))
                                 {
                                     return true;
                                 }
@@ -289,7 +288,7 @@ namespace Marshal.Importing
                             }
                         case LeafXmlType.ParentInnerText:
                             {
-                                if (File.Exists((structure.CurrentDirectory() + "\\" + node.InnerText.TrimStart('/', '\\')).Replace('/', '\\')))
+                                if (File.Exists(FilePath(structure, node.InnerText)))
                                 {
                                     return true;
                                 }
@@ -318,6 +317,16 @@ namespace Marshal.Importing
                 return false;
             }
 
+            /// <summary>
+            /// The file a value names inside the import's directory; null when a parent-directory
+            /// segment would lead out of it.
+            /// </summary>
+            public static string FilePath(ImportStructure structure, string value)
+            {
+                string relative = (value ?? "").TrimStart('/', '\\');
+                return Array.IndexOf(relative.Split('/', '\\'), "..") >= 0 ? null : (structure.CurrentDirectory() + "\\" + relative).Replace('/', '\\');
+            }
+
             public static string AttributeStringValue(XmlAttribute a)
             {
                 if (a == null) return null;
@@ -325,7 +334,7 @@ namespace Marshal.Importing
             }
 
             public byte[] Data { get { return _data; } }
-            public string DataAsText { get { return _data == null ? null : Encoding.UTF8.GetString(_data); } }
+            public string DataAsText { get { return _data == null ? null : Encoding.UTF8.GetString(_data).TrimStart('\uFEFF'); } }
             public bool DataAsBool { get { return Convert.ToBoolean(this.DataAsText); } }
             public Int32 DataAsInt32 { get { return Convert.ToInt32(this.DataAsText); } }
             public Int64 DataAsInt64 { get { return Convert.ToInt64(this.DataAsText); } }

@@ -113,7 +113,7 @@ namespace Marshal.Importing
             GlobalVariables.Add(eGlobalVariables.FileGuid.ToString(), new GlobalString(null));
             GlobalVariables.Add(eGlobalVariables.FileMD5.ToString(), new GlobalString(CurrentFilePath == null ? null : Globals.CalculateMD5Hash(File.ReadAllBytes(CurrentFilePath))));
             GlobalVariables.Add(eGlobalVariables.FilePath.ToString(), new GlobalString(CurrentFilePath));
-            GlobalVariables.Add(eGlobalVariables.FileURI.ToString(), new GlobalString(CurrentFilePath == null ? null : new Uri(CurrentFilePath).AbsoluteUri));
+            GlobalVariables.Add(eGlobalVariables.FileURI.ToString(), new GlobalString(CurrentFilePath == null ? null : new Uri(Path.GetFullPath(CurrentFilePath)).AbsoluteUri));
             GlobalVariables.Add(eGlobalVariables.FulltextText.ToString(), new GlobalString(null));
             GlobalVariables.Add(eGlobalVariables.FulltextBinary.ToString(), new GlobalByteArray(new byte[] { }));
             GlobalVariables.Add(eGlobalVariables.FulltextType.ToString(), new GlobalString(null));

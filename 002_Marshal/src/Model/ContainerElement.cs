@@ -256,16 +256,18 @@ namespace Marshal.Model
                 }
                 else if (el.Parent != null)
                 {
+                    // Only an element without a uri takes the one its prefix is bound to higher up.
                     Namespace byPrefix = aggregated.GetNamespaceByPrefix(el.Namespace.Prefix);
-                    if (byPrefix != null)
+                    if (byPrefix != null && string.IsNullOrEmpty(el.Namespace.Uri))
                     {
                         el.Namespace = byPrefix.Clone();
                     }
                     else
                     {
                         // Assumes Parent is a ContainerElement; any other parent type makes this
-                        // cast null and the call throws.
-                        el.Namespace = (el.Parent as ContainerElement).NamespaceManager.Add(el.Namespace.Uri, el.Namespace.Prefix).Clone();
+                        // cast null and the call throws. A prefix bound higher up to another uri
+                        // gives way to a free one.
+                        el.Namespace = (el.Parent as ContainerElement).NamespaceManager.Add(el.Namespace.Uri, aggregated.SuggestPrefix(el.Namespace.Uri, el.Namespace.Prefix)).Clone();
                     }
                 }
             }

@@ -439,8 +439,7 @@ namespace Marshal.Model
 		}
 		
 		/// <summary>
-		/// Element order and the lower-case booleans match what LoadXml reads back. BlobNameNode is
-		/// not written here.
+		/// Element order and the lower-case booleans match what LoadXml reads back.
 		/// </summary>
 		public override void WriteXml(XmlTextWriter writer)
 		{
@@ -459,6 +458,7 @@ namespace Marshal.Model
 			writer.WriteElementString("Marshal", "XmlType", "http://www.sylebex.com/Marshal", XmlType.ToString());
 			writer.WriteElementString("Marshal", "Description", "http://www.sylebex.com/Marshal", Description);
 			writer.WriteElementString("Marshal", "ExcludeIfEmpty", "http://www.sylebex.com/Marshal", ExcludeIfEmpty.ToString().ToLower());
+			writer.WriteElementString("Marshal", "BlobNameNode", "http://www.sylebex.com/Marshal", BlobNameNode);
 			
 			Namespace.WriteXml(writer);
 			Parser.WriteXml(writer);

@@ -264,11 +264,10 @@ namespace Marshal.Model
 
         public Namespace Add(string uri, string prefix)
         {
-            Namespace nsByUri = this.GetNamespaceByUri(uri ?? "");
+            Namespace nsByUri = this.GetNamespaceByUriAndPrefix(uri, prefix);
             Namespace nsByPrefix = this.GetNamespaceByPrefix(prefix ?? "");
             // An entry already holding this exact uri and prefix is returned as is, so repeated
-            // adds are idempotent. The comparison is by reference: both lookups return the first
-            // match, so a uri held under another prefix fails this test.
+            // adds are idempotent, also when the uri is held under another prefix as well.
             if ((nsByUri != null) && (nsByPrefix == nsByUri))
             {
                 return nsByUri;
@@ -306,7 +305,7 @@ namespace Marshal.Model
         /// </summary>
         public Namespace InsertFirst(string uri, string prefix)
         {
-            Namespace nsByUri = this.GetNamespaceByUri(uri ?? "");
+            Namespace nsByUri = this.GetNamespaceByUriAndPrefix(uri, prefix);
             Namespace nsByPrefix = this.GetNamespaceByPrefix(prefix ?? "");
             if ((nsByUri != null) && (nsByPrefix == nsByUri))
             {

@@ -307,10 +307,10 @@ namespace Marshal.Model
 				name = RemoveInvalidFileNameChars(name);
 				ext = RemoveInvalidFileNameChars(ext);
 
-				// A reserved name gets "_" and the extension added, e.g. "con.txt" becomes
-				// "con_.txt.txt"; that way the base differs from the device name.
+				// A reserved name gets "_" added, e.g. "con.txt" becomes "con_.txt"; that way the
+				// base differs from the device name.
 				if (InvalidNames.Contains(name.ToLower()))
-					name = String.Format("{0}_{1}", name, ext);
+					name = String.Format("{0}_", name);
 			}
 			// A name left empty, or only dots, falls back to fallbackName and then to a new GUID.
 			// Otherwise surrounding dots and spaces are trimmed, because Windows drops trailing

@@ -773,6 +773,7 @@ namespace Marshal.Model
 			writer.WriteElementString("Marshal","XmlExport","http://schemas.example/Marshal",XmlExport.ToString().ToLower());
 			writer.WriteElementString("Marshal","ExportEmbedStructure","http://schemas.example/Marshal",ExportEmbedStructure.ToString().ToLower());
 			writer.WriteElementString("Marshal","ExportEmbedHeader","http://schemas.example/Marshal",ExportEmbedHeader.ToString().ToLower());
+			writer.WriteElementString("Marshal","ExportEmbedBinaries","http://schemas.example/Marshal",ExportEmbedBinaries.ToString().ToLower());
 			writer.WriteElementString("Marshal","UseXMLSchemaInstance","http://schemas.example/Marshal",UseXMLSchemaInstance.ToString().ToLower());
 			writer.WriteElementString("Marshal","Ordered","http://schemas.example/Marshal",Ordered.ToString().ToLower());
 			writer.WriteElementString("Marshal","Description","http://schemas.example/Marshal",Description);

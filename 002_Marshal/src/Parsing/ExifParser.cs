@@ -222,10 +222,10 @@ namespace Marshal.Parsing
 						.Match(data[ConditionColumn.ToLower()].ValueAsString(false)).Success
 						)
 					{
-						// The key comes from the array's hash code, not from its contents. So only
-						// this same array instance finds an earlier cache entry, and entries in
-						// MemoryCache.Default are shared across all steps in the process.
-						string key = sourceValue.GetHashCode().ToString();
+						// The key comes from the array's contents, so only the same image finds an
+						// earlier cache entry, and entries in MemoryCache.Default are shared across
+						// all steps in the process.
+						string key = "ExifParser." + Globals.CalculateMD5Hash(sourceValue);
 
 						MemoryCache cache = MemoryCache.Default;
 
@@ -293,9 +293,9 @@ namespace Marshal.Parsing
 			desc.Add(Name);
 			if (!string.IsNullOrEmpty(SourceColumn))
 				desc.Add(SourceColumn);
-			// This throws if ExifTag is null, for example when it was loaded from XML that had no
-			// ExifTag element.
-			desc.Add(ExifTag.ToString());
+			// ExifTag is null, for example, when it was loaded from XML that had no ExifTag element.
+			if (ExifTag != null)
+				desc.Add(ExifTag.ToString());
 			return String.Join(", ", desc.ToArray());
 		}
 

@@ -218,9 +218,6 @@ namespace Marshal.Parsing
 			LoadXml(xmlNode);
 		}
 
-		/// <summary>
-		/// ErrorHandling is not copied, so a copy falls back to Continue.
-		/// </summary>
 		public FindFileParser(FindFileParser copy)
 			: this(copy._leaf, copy.SearchPattern)
 		{
@@ -236,6 +233,7 @@ namespace Marshal.Parsing
 			this._searchPattern = copy.SearchPattern;
 			this._rootDirectory = copy.Root;
 			this._includeSubdir = copy.IncludeSubdir;
+			this._errorHandling = copy.ErrorHandling;
 		}
 
 		/// <summary>

@@ -2,6 +2,7 @@ using Marshal.Model;
 using Marshal.Utilities;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel;
 using System.Net;
 using System.Net.Cache;
@@ -144,7 +145,7 @@ namespace Marshal.Parsing
         public string ServiceUrl
         {
             get { return _serviceUrl; }
-            set { _serviceUrl = value; _leaf.OnUpdateForm("TransformParser" + ".SourceColumn" + ".Set", _leaf); }
+            set { _serviceUrl = value; _leaf.OnUpdateForm("TransformParser" + ".ServiceUrl" + ".Set", _leaf); }
         }
 
         [DisplayName("Source column 0")]
@@ -229,15 +230,14 @@ namespace Marshal.Parsing
         }
 
         /// <summary>
-        /// Resolves SourceColumn through the parent query element. FindParentQueryElement is not
-        /// checked for null here, unlike in ColumnNameToLeafName.
+        /// Resolves SourceColumn through the parent query element; null when there is none.
         /// </summary>
         [Browsable(false)]
         public Leaf SourceLeaf
         {
             get
             {
-                return _leaf.FindParentQueryElement().FindLeafByColumnName(SourceColumn);
+                return _leaf.FindParentQueryElement()?.FindLeafByColumnName(SourceColumn);
             }
         }
 
@@ -452,6 +452,7 @@ namespace Marshal.Parsing
             {
                 // Each placeholder column is lowercased for lookup. An unset or absent column
                 // yields null, which string.Format turns into an empty string at that placeholder.
+                // Text values are escaped for the url, so their separators stay data.
                 object sc0 = !string.IsNullOrEmpty(SourceColumn0) && data.ContainsKey(SourceColumn0.ToLower()) ? data[SourceColumn0.ToLower()].Value : null;
                 object sc1 = !string.IsNullOrEmpty(SourceColumn1) && data.ContainsKey(SourceColumn1.ToLower()) ? data[SourceColumn1.ToLower()].Value : null;
                 object sc2 = !string.IsNullOrEmpty(SourceColumn2) && data.ContainsKey(SourceColumn2.ToLower()) ? data[SourceColumn2.ToLower()].Value : null;
@@ -486,7 +487,7 @@ namespace Marshal.Parsing
                     {
                         client.Credentials = new NetworkCredential(UserID, Password);
                     }
-                    result = new QryData(client.UploadData(string.Format(ServiceUrl, sc0, sc1, sc2, sc3, sc4, sc5, sc6, sc7, sc8), "POST", data[sourceColumn].Value is byte[] ? data[sourceColumn].Value as byte[] : Encoding.UTF8.GetBytes(data[sourceColumn].ValueAsString(false) ?? "")));
+                    result = new QryData(client.UploadData(string.Format(ServiceUrl, new object[] { sc0, sc1, sc2, sc3, sc4, sc5, sc6, sc7, sc8 }.Select(sc => sc is string ? Uri.EscapeDataString((string)sc) : sc).ToArray()), "POST", data[sourceColumn].Value is byte[] ? data[sourceColumn].Value as byte[] : Encoding.UTF8.GetBytes(data[sourceColumn].ValueAsString(false) ?? "")));
                 }
             }
             catch (Exception e)

@@ -189,8 +189,9 @@ namespace Marshal.Archiver.Database.Config
                     .AddHours(this.Hours)
                     .AddMinutes(this.Minutes);
 
-                // Negative parts can make a step go backwards or stand still. Without this check
-                // the loop below would never end.
+                // Negative parts can make a step go backwards or stand still, at once or after
+                // month-end clamping. Without this check and the one in the loop below, the loop
+                // would never end.
                 if (nextDt.CompareTo(dt) <= 0)
                     return null;
 
@@ -207,6 +208,8 @@ namespace Marshal.Archiver.Database.Config
                         .AddDays(this.Days)
                         .AddHours(this.Hours)
                         .AddMinutes(this.Minutes);
+                    if (nextDt.CompareTo(temp) <= 0)
+                        return null;
                     
                     temp = nextDt;
                 }

@@ -168,7 +168,7 @@ namespace Marshal.Archiver.Database.Config
 
         /// <summary>
         /// Shares the source's header dictionary, PostProcessor and Folder rather than copying
-        /// them. Later edits through either step affect both. CreateZipArchive is not copied.
+        /// them. Later edits through either step affect both.
         /// </summary>
         public void Copy(Step step)
         {
@@ -180,6 +180,7 @@ namespace Marshal.Archiver.Database.Config
             this.Folder = step.Folder;
             this.PreProcessor = step.PreProcessor;
             this.ExecuteImportStatements = step.ExecuteImportStatements;
+            this.CreateZipArchive = step.CreateZipArchive;
         }
 
         public bool AddCustomHeader(string name, string value)

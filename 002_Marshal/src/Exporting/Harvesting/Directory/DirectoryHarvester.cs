@@ -174,9 +174,9 @@ namespace Marshal.Exporting.Harvesting.Directory
       {
         // The global catalog's RootDSE supplies the default naming context. Any failure, such as
         // no reachable domain, yields an empty path rather than an exception.
-        DirectoryEntry root = new DirectoryEntry("GC://RootDSE");
-        // The naming context comes from the global catalog but is returned as an LDAP path.
-        return "LDAP://" + (string)root.Properties["defaultNamingContext"][0];
+        using (DirectoryEntry root = new DirectoryEntry("GC://RootDSE"))
+          // The naming context comes from the global catalog but is returned as an LDAP path.
+          return "LDAP://" + (string)root.Properties["defaultNamingContext"][0];
       }
       catch (Exception)
       {
@@ -314,8 +314,7 @@ namespace Marshal.Exporting.Harvesting.Directory
 
       if (string.IsNullOrEmpty(DirectoryPath()) == false) clauses.Add("FROM " + DirectoryPath());
       if (string.IsNullOrEmpty(filter) == false) clauses.Add("WHERE " + filter);
-      // No space is inserted between ORDER BY and the sort attribute in the summary text.
-      if (string.IsNullOrEmpty(Sort) == false) clauses.Add("ORDER BY" + Sort);
+      if (string.IsNullOrEmpty(Sort) == false) clauses.Add("ORDER BY " + Sort);
 
       return string.Join(" ", clauses.ToArray());
     }

@@ -133,11 +133,17 @@ namespace Marshal.Exporting.Harvesting.Directory
     /// Releases the directory searcher and entry
     public override void Dispose()
     {
+      // Dispose search result
+      if (_src != null)
+      {
+        _src.Dispose();
+        _src = null;
+      }
+
       // Dispose searcher
       if (_ds != null)
       {
-        // The searcher is disposed before the entry it searches. The SearchResultCollection held
-        // in _src is not disposed here.
+        // The searcher is disposed before the entry it searches.
         _ds.Dispose();
         _ds = null;
       }

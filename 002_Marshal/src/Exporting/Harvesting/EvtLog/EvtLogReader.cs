@@ -14,6 +14,7 @@ namespace Marshal.Exporting.Harvesting.EvtLog
         private QueryElement _element;
         private string _queryString = null;
         private EventLogReader _logReader = null;
+        private EventLogSession _session = null;
         private EventRecord _eventInstance = null;
         private Dictionary<string, QryData> _parentData = new Dictionary<string, QryData>();
         private Dictionary<int, Leaf> _columnIdentifier = new Dictionary<int, Leaf>();
@@ -55,7 +56,7 @@ namespace Marshal.Exporting.Harvesting.EvtLog
             // The log name is fixed to Application, so the query string can only filter within
             // that log.
             EventLogQuery eventsQuery = new EventLogQuery("Application", PathType.LogName, queryString);
-            eventsQuery.Session = session;
+            eventsQuery.Session = _session = session;
             _logReader = new EventLogReader(eventsQuery);
         }
 
@@ -209,6 +210,11 @@ namespace Marshal.Exporting.Harvesting.EvtLog
             {
                 _logReader.Dispose();
                 _logReader = null;
+            }
+            if (_session != null)
+            {
+                _session.Dispose();
+                _session = null;
             }
         }
     }

@@ -115,11 +115,10 @@ namespace Marshal.Exporting.Harvesting.HttpFile
         httpWebRequest.ContentLength = contentLengthBuffer.Length;
 
         // Send request stream
-        var httpRequestStream = httpWebRequest.GetRequestStream();
-        httpRequestStream.Write(contentLengthBuffer, 0, contentLengthBuffer.Length);
         // The request stream is closed before GetResponse because the request is not sent until
         // the declared body length has been written and the stream closed.
-        httpRequestStream.Close();
+        using (var httpRequestStream = httpWebRequest.GetRequestStream())
+          httpRequestStream.Write(contentLengthBuffer, 0, contentLengthBuffer.Length);
       }
 
       //--// Init
@@ -193,9 +192,8 @@ namespace Marshal.Exporting.Harvesting.HttpFile
                 }
               }
 
-              // A command is kept if either the key or the value is non-empty. An entry with an
-              // empty key and a value still gets added.
-              if (string.IsNullOrEmpty(strKey) == false || string.IsNullOrEmpty(strValue) == false)
+              // A command is kept if its key is non-empty, as it becomes a request header.
+              if (string.IsNullOrEmpty(strKey) == false)
               {
                 // The first occurrence of a duplicate key wins, and later ones are ignored.
                 // Entries already present in Commands are also kept.
@@ -273,10 +271,10 @@ namespace Marshal.Exporting.Harvesting.HttpFile
       ContentType = httpHarvester.ContentType;
       Accept = httpHarvester.Accept;
       AcceptCharset = httpHarvester.AcceptCharset;
-      // Add throws if a key from the template already exists in Commands. Existing entries are not
+      // A key from the template replaces the same key in Commands. Existing entries are not
       // cleared first, so this is a merge, not a replacement.
       foreach (KeyValuePair<string, string> entry in httpHarvester.Commands)
-        Commands.Add(entry.Key, entry.Value);
+        Commands[entry.Key] = entry.Value;
     }
 
     /// Summary of the harvester settings

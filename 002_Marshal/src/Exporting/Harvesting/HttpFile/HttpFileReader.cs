@@ -27,6 +27,9 @@ namespace Marshal.Exporting.Harvesting.HttpFile
     /// The http response
     private HttpWebResponse _response;
 
+    /// The response body, read on the first content column
+    private byte[] _content;
+
     /// Leaves by column index
     private Dictionary<int, Leaf> _columnIdentifier = new Dictionary<int, Leaf>();
 
@@ -97,27 +100,25 @@ namespace Marshal.Exporting.Harvesting.HttpFile
       // Return http response stream as bytes or string
       if (string.Compare(_columnIdentifier[i].ColumnName, ColumnContent, true) == 0)
       {
-        // Get response stream
-        using (Stream responseStream = _response.GetResponseStream())
+        // The response stream is read once, so every content column of the row gets the body.
+        if (_content == null)
+          using (Stream responseStream = _response.GetResponseStream())
+            _content = ReadStream(responseStream);
+
+        // Column is byte[]
+        if (_columnIdentifier[i].SystemDataType() == typeof(byte[]))
         {
-          // Column is byte[]
-          if (_columnIdentifier[i].SystemDataType() == typeof(byte[]))
+          value = _content;
+        }
+        // Column is string, as text
+        else
+        {
+          // Read response stream
+          using (StreamReader t = new StreamReader(new MemoryStream(_content), Marshal.Parsing.UriToTextParser.GetEncoding(_response.Headers, System.Text.Encoding.UTF8)))
           {
-            // The response stream is read and disposed here. If the same row asks for a second
-            // content column, that column gets another GetResponseStream call on a stream that has
-            // already been consumed.
-            value = ReadStream(responseStream);
-          }
-          // Column is string, as text
-          else
-          {
-            // Read response stream
-            using (StreamReader t = new StreamReader(responseStream))
-            {
-              // StreamReader defaults to UTF-8 with byte order mark detection. The response
-              // charset header is not consulted.
-              value = t.ReadToEnd();
-            }
+            // The response charset header decides the decoding, UTF-8 when it names none; a
+            // byte order mark wins over both.
+            value = t.ReadToEnd();
           }
         }
       }
@@ -155,14 +156,14 @@ namespace Marshal.Exporting.Harvesting.HttpFile
     /// Populates an array of objects with the column values of the current row.
     public override int GetValues(object[] values)
     {
-      // The loop is driven by the caller's array length. An array longer than the leaf count
-      // throws a KeyNotFoundException from the column lookup.
-      for (int i = 0; i < values.Length; i++)
+      // Only as many values as both the array and the row hold are copied.
+      int count = Math.Min(values.Length, FieldCount);
+      for (int i = 0; i < count; i++)
       {
         values[i] = GetValue(i);
       }
 
-      return values.Length;
+      return count;
     }
 
     /// Closes the http response

@@ -650,7 +650,7 @@ namespace Marshal.Exporting.Harvesting.JsonTcp
         public override object GetValue(int i)
         {
             JSONObject resultJson = _curJson != null && _curJson.Contains("result") ? _curJson["result"] as JSONObject : null;
-            if (resultJson[(i+1).ToString()] == null)
+            if (resultJson == null || resultJson[(i+1).ToString()] == null)
             {
                 return DBNull.Value;
             }

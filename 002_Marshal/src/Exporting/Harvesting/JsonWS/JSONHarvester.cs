@@ -340,9 +340,9 @@ namespace Marshal.Exporting.Harvesting.JsonWS
         ContentType = from.ContentType;
         Accept = from.Accept;
         AcceptCharset = from.AcceptCharset;
-        // Commands.Add throws if a key copied from the template is already present.
+        // A key copied from the template replaces the same key already present.
         foreach(KeyValuePair<string, string> command in from.Commands)
-          Commands.Add(command.Key, command.Value);
+          Commands[command.Key] = command.Value;
       }
       else
         if(template is Marshal.Exporting.Harvesting.XmlWS.XmlHarvester)
@@ -357,7 +357,7 @@ namespace Marshal.Exporting.Harvesting.JsonWS
           Accept = from.Accept;
           AcceptCharset = from.AcceptCharset;
           foreach(KeyValuePair<string, string> command in from.Commands)
-            Commands.Add(command.Key, command.Value);
+            Commands[command.Key] = command.Value;
         }
     }
 

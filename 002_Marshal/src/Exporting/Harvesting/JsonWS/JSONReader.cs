@@ -46,8 +46,10 @@ namespace Marshal.Exporting.Harvesting.JsonWS
     {
       _json = string.IsNullOrWhiteSpace(jsonString) ? null : JSONParser.JsonDecode(JSONParser.CleanJs(jsonString));
 
+      // A page that decodes to nothing leaves no data, not the previous page's.
+      _data = null;
       if (_json != null)
-        _data = string.IsNullOrWhiteSpace(dataElement) ? _json : (_json is JSONObject) ? (_json as JSONObject).Opt(dataElement.Split('/')) : (_json as JSONArray).Opt(dataElement.Split('/'));
+        _data = string.IsNullOrWhiteSpace(dataElement) ? _json : (_json is JSONObject) ? (_json as JSONObject).Opt(dataElement.Split('/')) : (_json is JSONArray) ? (_json as JSONArray).Opt(dataElement.Split('/')) : null;
 
       // A scalar at the data path counts as zero rows, like a missing one.
       _rowCount = (_data == null) ? 0 : ((_data is JSONObject) ? 1 : ((_data is JSONArray) ? (_data as JSONArray).Count : 0));
@@ -60,8 +62,8 @@ namespace Marshal.Exporting.Harvesting.JsonWS
         string next = (_json is JSONObject ? (_json as JSONObject).OptString(_harvester.Next.Split('/')) : (_json as JSONArray).OptString(_harvester.Next.Split('/')));
         if (!string.IsNullOrWhiteSpace(next))
         {
-          // Any failure while fetching the next page is swallowed and ends the paging, even when
-          // the element's error handling is not Continue.
+          // A failure while fetching the next page ends the paging under Continue handling, and
+          // is thrown otherwise, as in Extend.
           try
           {
             string nextUri = JSONHarvester.AbsoluteUri(_uri, string.Format("{0}{1}",_harvester.NextBaseUri, next));
@@ -74,7 +76,10 @@ namespace Marshal.Exporting.Harvesting.JsonWS
             }
           }
           catch (Exception)
-          {}
+          {
+            if (_element.HarvestErrorHandling != EHarvestErrorHandling.Continue)
+              throw;
+          }
         }
       }
       

@@ -104,11 +104,13 @@ namespace Marshal.Exporting.Harvesting.LanFile
 
         public override int GetValues(object[] values)
         {
-            for (int x = 0; x < values.Length; x++)
+            // Only as many values as both the array and the row hold are copied.
+            int count = Math.Min(values.Length, FieldCount);
+            for (int x = 0; x < count; x++)
             {
                 values[x] = GetValue(x);
             }
-            return values.Length;
+            return count;
         }
 
         public override void Dispose()

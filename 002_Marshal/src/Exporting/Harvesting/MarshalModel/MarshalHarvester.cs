@@ -371,9 +371,8 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
                 this.LeafDataSet = t.LeafDataSet;
                 foreach (KeyValuePair<string, string> pair in t.Commands)
                 {
-                    // Add throws if this harvester already holds one of the template's command
-                    // keys.
-                    this.Commands.Add(pair.Key, pair.Value);
+                    // A template's command key replaces the same key of this harvester.
+                    this.Commands[pair.Key] = pair.Value;
                 }
             }
             else if (template is Marshal.Exporting.Harvesting.JsonWS.JSONHarvester)
@@ -389,7 +388,7 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
                 this.AcceptCharset = t.AcceptCharset;
                 foreach (KeyValuePair<string, string> pair in t.Commands)
                 {
-                    this.Commands.Add(pair.Key, pair.Value);
+                    this.Commands[pair.Key] = pair.Value;
                 }
             }
         }

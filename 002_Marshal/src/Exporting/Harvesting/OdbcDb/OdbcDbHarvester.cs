@@ -567,10 +567,18 @@ namespace Marshal.Exporting.Harvesting.OdbcDb
 			// Zero here means wait without limit.
 			this._cmd.CommandTimeout = harvester.QueryTimeout;
 
-			harvester.BindParameters(element, parentData, this._cmd, filterParams);
-
-			// The query runs in the constructor, so SQL errors surface when the reader is created.
-			this._reader = this._cmd.ExecuteReader();
+			// The query runs in the constructor, so SQL errors surface when the reader is created;
+			// the connection is released before they do, as no reader reaches the caller.
+			try
+			{
+				harvester.BindParameters(element, parentData, this._cmd, filterParams);
+				this._reader = this._cmd.ExecuteReader();
+			}
+			catch (Exception)
+			{
+				Dispose();
+				throw;
+			}
 		}
 
 		public override int FieldCount

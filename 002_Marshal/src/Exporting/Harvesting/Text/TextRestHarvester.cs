@@ -246,11 +246,11 @@ namespace Marshal.Exporting.Harvesting.Text
                 ContentType = t.ContentType;
                 Accept = t.Accept;
                 AcceptCharset = t.AcceptCharset;
-                // Commands.Add throws if a header key from the template already exists here.
+                // A header key from the template replaces the same key here.
                 foreach (KeyValuePair<string, string> h in t.Commands)
                 {
                     // DataElement, DataColumn and SkipFirstNMatches are not copied.
-                    Commands.Add(h.Key, h.Value);
+                    Commands[h.Key] = h.Value;
                 }
             }
         }

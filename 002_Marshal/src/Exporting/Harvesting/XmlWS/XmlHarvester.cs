@@ -322,7 +322,7 @@ namespace Marshal.Exporting.Harvesting.XmlWS
 
                 foreach (KeyValuePair<string, string> kvp in htemplate.Commands)
                 {
-                    Commands.Add(kvp.Key, kvp.Value);
+                    Commands[kvp.Key] = kvp.Value;
                 }
             }
             else if (template is Marshal.Exporting.Harvesting.JsonWS.JSONHarvester)
@@ -340,7 +340,7 @@ namespace Marshal.Exporting.Harvesting.XmlWS
 
                 foreach (KeyValuePair<string, string> kvp in htemplate.Commands)
                 {
-                    Commands.Add(kvp.Key, kvp.Value);
+                    Commands[kvp.Key] = kvp.Value;
                 }
             }
 

@@ -72,9 +72,10 @@ namespace Marshal.Exporting.Harvesting.XmlWS
             // Namespaces come from the owning document plus all namespaces aggregated from the
             // harvester chain.
             _nsMngr = new Importing.NSLoader(xml is XmlDocument ? xml as XmlDocument : xml.OwnerDocument, _harvester.AggregateNamespaces(), true).NsMngr;
+            // Without an xpath a document is one row, and so is any other node, as a list of itself.
             if (!string.IsNullOrEmpty(xpath))
                 _data = _nsMngr != null ? xml.SelectNodes(xpath, _nsMngr) : xml.SelectNodes(xpath);
-            else _data = xml;
+            else _data = xml is XmlDocument ? xml : (object)xml.SelectNodes(".");
         }
 
         #endregion
@@ -169,13 +170,13 @@ namespace Marshal.Exporting.Harvesting.XmlWS
         /// </summary>
         public override int GetValues(object[] values)
         {
-            // Fills as many slots as the array has, so an array longer than FieldCount makes
-            // GetValue fail on a missing ordinal.
-            for (int i = 0; i < values.Length; ++i)
+            // Only as many values as both the array and the row hold are copied.
+            int count = Math.Min(values.Length, FieldCount);
+            for (int i = 0; i < count; ++i)
             {
                 values[i] = GetValue(i);
             }
-            return values.Length;
+            return count;
         }
 
         public override void Dispose()
