@@ -51,15 +51,14 @@ namespace Marshal.Archiver
 		}
 
 		/// <summary>
-		/// Runs the job with the timer's current schedule parameters; the job's RunningOnTimer
-		/// flag is set during the run. The service's job thread calls ExecuteOnTimer itself with
-		/// the parameters of the schedule that fired.
+		/// Runs on the job thread started by the service, with the parameters of the schedule that
+		/// fired; the job's RunningOnTimer flag is set during the run.
 		/// </summary>
-		public void Execute()
+		public void Execute(object scheduleParameters)
 		{			
 			if (this.JobProcess != null)
 			{
-				this.JobProcess.ExecuteOnTimer(JobScheduleParameters);
+				this.JobProcess.ExecuteOnTimer(scheduleParameters as Dictionary<string, string>);
 			}
 		}
 	}

@@ -202,10 +202,9 @@ namespace Marshal.Archiver
 						{
 							EventLogger.Log("Starting job: " + timer.JobProcess.Job.Name, EventLogEntryType.Information);
 						}
-						// The parameters of the firing schedule are taken now, before the timer is re-armed below.
-						Dictionary<string, string> scheduleParameters = timer.JobScheduleParameters;
-						timer.JobProcess.JobThread = new Thread(delegate () { timer.JobProcess.ExecuteOnTimer(scheduleParameters); });
-						timer.JobProcess.JobThread.Start();
+						// The parameters of the firing schedule are handed over now, before the timer is re-armed below.
+						timer.JobProcess.JobThread = new Thread(new ParameterizedThreadStart(timer.Execute));
+						timer.JobProcess.JobThread.Start(timer.JobScheduleParameters);
 					}
 
 					//

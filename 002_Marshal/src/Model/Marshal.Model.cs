@@ -264,13 +264,13 @@ namespace Marshal.Model
 
         public Namespace Add(string uri, string prefix)
         {
-            Namespace nsByUri = this.GetNamespaceByUriAndPrefix(uri, prefix);
+            Namespace nsByPair = this.GetNamespaceByUriAndPrefix(uri, prefix);
             Namespace nsByPrefix = this.GetNamespaceByPrefix(prefix ?? "");
             // An entry already holding this exact uri and prefix is returned as is, so repeated
             // adds are idempotent, also when the uri is held under another prefix as well.
-            if ((nsByUri != null) && (nsByPrefix == nsByUri))
+            if ((nsByPair != null) && (nsByPrefix == nsByPair))
             {
-                return nsByUri;
+                return nsByPair;
             }
             // A taken prefix throws, but a uri already bound to another prefix is added again, so
             // one uri can appear under several prefixes while prefixes stay unique.
@@ -305,11 +305,11 @@ namespace Marshal.Model
         /// </summary>
         public Namespace InsertFirst(string uri, string prefix)
         {
-            Namespace nsByUri = this.GetNamespaceByUriAndPrefix(uri, prefix);
+            Namespace nsByPair = this.GetNamespaceByUriAndPrefix(uri, prefix);
             Namespace nsByPrefix = this.GetNamespaceByPrefix(prefix ?? "");
-            if ((nsByUri != null) && (nsByPrefix == nsByUri))
+            if ((nsByPair != null) && (nsByPrefix == nsByPair))
             {
-                return nsByUri;
+                return nsByPair;
             }
             if (nsByPrefix != null)
             {
