@@ -14,14 +14,14 @@ namespace Marshal.Archiver.Database
         /// Computed once per instance, and computing it creates the vendor and product folders
         /// under shared application data as a side effect.
         /// </summary>
-        private string _configurationPath = ConfiguratoinFilePath();
+        private string _configurationPath = ConfigurationFilePath();
         public string ConfigurationPath { get { return _configurationPath; } }
         private Configuration _configuration;
         public Configuration Configuration { get { return _configuration; } }
 
         public Engine()
         {
-            // The path is never empty as built by ConfiguratoinFilePath, so the throw below only
+            // The path is never empty as built by ConfigurationFilePath, so the throw below only
             // guards a changed path source.
             if (!String.IsNullOrEmpty(_configurationPath))
             {
@@ -59,7 +59,7 @@ namespace Marshal.Archiver.Database
         /// Builds CommonApplicationData\VendorDirectory\ProductDirectory\MarshalArchiver.xml,
         /// creating each folder level on the way. TrimEnd keeps a trailing backslash from doubling.
         /// </summary>
-        public static string ConfiguratoinFilePath()
+        public static string ConfigurationFilePath()
         {
             string path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).TrimEnd(new char[] { '\\' }) + @"\" + Globals.AppData.VendorDirectory;
             if (!Directory.Exists(path))
@@ -71,11 +71,11 @@ namespace Marshal.Archiver.Database
             {
                 Directory.CreateDirectory(path);
             }
-            return path + @"\MarshalArchiver.xml";
+            return path + @"\" + Globals.AppData.FileName;
         }
         public static Configuration LoadConfiguration()
         {
-            return LoadConfiguration(ConfiguratoinFilePath());
+            return LoadConfiguration(ConfigurationFilePath());
         }
         public static Configuration LoadConfiguration(string path)
         {

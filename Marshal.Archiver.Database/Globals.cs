@@ -10,10 +10,6 @@ namespace Marshal.Archiver.Database
         {
             public const string VendorDirectory  = "RISE to Galletia Software";
             public const string ProductDirectory = "Marshal.Archiver";
-            /// <summary>
-            /// Engine builds the file name from its own literal and does not read this constant, so
-            /// both must be changed together.
-            /// </summary>
             public const string FileName = "MarshalArchiver.xml";
         }
         public class XML

@@ -19,10 +19,7 @@ namespace Marshal.Archiver.Database.Config
         private const string VariableFormat = "{0}";
         private bool _dirty = true;
         private eVariable _variable;
-        /// <summary>
-        /// Same text as DateFormat.
-        /// </summary>
-        private string _format = "{0:yyyy-MM-dd HH;mm;ss}";
+        private string _format = DateFormat;
         #endregion
 
         #region Properties

@@ -30,7 +30,7 @@ namespace Marshal.Tests
 		sealed class ArchiverService : IDisposable
 		{
 			readonly string _dir = Path.Combine(Path.GetTempPath(), "marshal-archiver-" + Guid.NewGuid().ToString("N"));
-			readonly string _configPath = ArchiverEngine.ConfiguratoinFilePath();
+			readonly string _configPath = ArchiverEngine.ConfigurationFilePath();
 			readonly byte[] _savedConfig;
 			public string HttpAddress, TcpAddress, Lock;
 
@@ -171,7 +171,7 @@ namespace Marshal.Tests
 		{
 			using (ArchiverService service = new ArchiverService(null))
 			{
-				Configuration created = ArchiverEngine.LoadConfiguration(ArchiverEngine.ConfiguratoinFilePath());
+				Configuration created = ArchiverEngine.LoadConfiguration(ArchiverEngine.ConfigurationFilePath());
 				Assert.Equal("LocalRepository", created.RepositoryLocation);
 				Assert.Empty(created.Jobs);
 				Assert.Contains("Enabled jobs:\r\nNone", service.WaitForLog("Starting up jobs...", 1));
