@@ -251,39 +251,39 @@ namespace Marshal.Archiver
 				long msgIndex = 1; 
 				DateTime jobStartTime = DateTime.Now;
 
-				foreach (Step job in Job.Steps)
+				foreach (Step step in Job.Steps)
 				{
-					StepResult stepResult = new StepResult(job.MarshalStructure);
+					StepResult stepResult = new StepResult(step.MarshalStructure);
 					jobResult.StepResults.Add(stepResult);
 
 					//
 					// Get marshal model
 					//
-					Structure ms = ModelCache.Get(job.MarshalStructure);
+					Structure structure = ModelCache.Get(step.MarshalStructure);
 
 					// A missing model is only logged, and the step is still marked OK below.
-					if (ms == null)
+					if (structure == null)
 					{
 						// Let this fall thru if this happens when the model is specified by Job Parameters.
-						EventLogger.Log("Unable to load <" + job.MarshalStructure + "> from repository. The affected step(s) cannot execute in Job <" + JobName + ">.", EventLogEntryType.Error);
+						EventLogger.Log("Unable to load <" + step.MarshalStructure + "> from repository. The affected step(s) cannot execute in Job <" + JobName + ">.", EventLogEntryType.Error);
 					}
 
-					if (ms != null)
+					if (structure != null)
 					{
-						if (Globals.IsModelNewerThanEngine(ms))
+						if (Globals.IsModelNewerThanEngine(structure))
 						{
 							// Try to log this, but we really dont care if this one fails
-							EventLogger.Log("The model " + job.MarshalStructure + " is created using a Marshal engine newer than the current Marshal Archiver engine. This means that the model may possibly contain features unknown to the current version of the Archiver. We recommend that you upgrade your Marshal Archiver.", EventLogEntryType.Warning);
+							EventLogger.Log("The model " + step.MarshalStructure + " is created using a Marshal engine newer than the current Marshal Archiver engine. This means that the model may possibly contain features unknown to the current version of the Archiver. We recommend that you upgrade your Marshal Archiver.", EventLogEntryType.Warning);
 						}
 
 						//
 						// Execute pre processor if specified
 						//
-						if (!string.IsNullOrEmpty(job.PreProcessor))
+						if (!string.IsNullOrEmpty(step.PreProcessor))
 						{
-							if (!File.Exists(job.PreProcessor))
+							if (!File.Exists(step.PreProcessor))
 							{
-								throw new Exception("The specified pre processor <" + job.PreProcessor + "> for Job <" + JobName + "> does not exist. The Job is terminated.");
+								throw new Exception("The specified pre processor <" + step.PreProcessor + "> for Job <" + JobName + "> does not exist. The Job is terminated.");
 							}
 
 							// Create parameter file
@@ -291,7 +291,7 @@ namespace Marshal.Archiver
 
 							try
 							{
-								ProcessStartInfo psi = new ProcessStartInfo(job.PreProcessor, @"""" + preProcessorParameterFile + @"""");
+								ProcessStartInfo psi = new ProcessStartInfo(step.PreProcessor, @"""" + preProcessorParameterFile + @"""");
 								psi.UseShellExecute = false;
 								psi.RedirectStandardError = true;
 								// Output is read only when there is a callback to forward it to;
@@ -337,7 +337,7 @@ namespace Marshal.Archiver
 
 									if (preProcessor.ExitCode != 0)
 									{
-										throw new Exception("The preprocessor <" + job.PreProcessor + "> returned an exit code of <" + preProcessor.ExitCode + ">. The Job <" + JobName + "> is terminated." + (string.IsNullOrEmpty(preProcessError) ? "" : " Preprocessor error: " + preProcessError));
+										throw new Exception("The preprocessor <" + step.PreProcessor + "> returned an exit code of <" + preProcessor.ExitCode + ">. The Job <" + JobName + "> is terminated." + (string.IsNullOrEmpty(preProcessError) ? "" : " Preprocessor error: " + preProcessError));
 									}
 								}
 
@@ -366,7 +366,7 @@ namespace Marshal.Archiver
 						//
 						// Export!
 						//
-						string exportDirectory = job.Folder.GetName(jobStartTime, DateTime.Now, Job.Name, job.ToString());
+						string exportDirectory = step.Folder.GetName(jobStartTime, DateTime.Now, Job.Name, step.ToString());
 
 						Export export =
 							new Export(
@@ -400,10 +400,10 @@ namespace Marshal.Archiver
 								)
 							);
 
-						stepResult.MarshalFilter = export.Filter = ApplyParameters(parameters, job.ExportFilter);
+						stepResult.MarshalFilter = export.Filter = ApplyParameters(parameters, step.ExportFilter);
 						// Must be a non-null array even when the caller passed null.
-						export.FilterParams = boundParams ?? new object[] { };	// Must assign empty array even is null is passed in to not crash
-						export.ExportHeaderElements = ApplyParameters(parameters, job.CustomHeaders);
+						export.FilterParams = boundParams ?? new object[] { };
+						export.ExportHeaderElements = ApplyParameters(parameters, step.CustomHeaders);
 
 						string serverFile = null;
 
@@ -411,18 +411,18 @@ namespace Marshal.Archiver
 						{
 							if (inMemory)
 							{
-								using (MemoryStream ms1 = new MemoryStream())
+								using (MemoryStream memoryStream = new MemoryStream())
 								{
-									export.Run(ms, ms1);
+									export.Run(structure, memoryStream);
 
-									ms1.Seek(0, SeekOrigin.Begin);
-									stepResult.ServerFile = Encoding.UTF8.GetString(ms1.ToArray());
+									memoryStream.Seek(0, SeekOrigin.Begin);
+									stepResult.ServerFile = Encoding.UTF8.GetString(memoryStream.ToArray());
 								}
 							}
 							else
 							{
-								export.CreateZipPackage = job.CreateZipArchive;
-								stepResult.ServerFile = serverFile = export.Run(ms, job.ExportRootDirectory, exportDirectory);
+								export.CreateZipPackage = step.CreateZipArchive;
+								stepResult.ServerFile = serverFile = export.Run(structure, step.ExportRootDirectory, exportDirectory);
 							}
 
 							// Log stats
@@ -430,14 +430,14 @@ namespace Marshal.Archiver
 							{
 								if (export.Stats != null && Job.LogLevel == eJobLogLevel.Full)
 								{
-									EventLogger.Log("Execution statistics for step " + (Job.Steps.IndexOf(job) + 1) + " of job " + Job.Name + ".\r\n" + export.Stats.ToString(),
+									EventLogger.Log("Execution statistics for step " + (Job.Steps.IndexOf(step) + 1) + " of job " + Job.Name + ".\r\n" + export.Stats.ToString(),
 																				EventLogEntryType.Information);
 								}
 								// Runs even when Stats is null; the NullReferenceException is
 								// caught just below and the message is skipped.
 								if (msgIndex >= 0)
 								{
-									msgIndex = SendMessage(progressCallback, msgIndex, "Execution statistics for step " + (Job.Steps.IndexOf(job) + 1) + " of job " + Job.Name + ".\r\n" + export.Stats.ToString(), State.Export, MessageType.Information);
+									msgIndex = SendMessage(progressCallback, msgIndex, "Execution statistics for step " + (Job.Steps.IndexOf(step) + 1) + " of job " + Job.Name + ".\r\n" + export.Stats.ToString(), State.Export, MessageType.Information);
 								}
 							}
 							catch (Exception) { }
@@ -463,7 +463,7 @@ namespace Marshal.Archiver
 										}
 									}
 
-									if (job.CreateZipArchive && string.Compare(new FileInfo(eex.ExportFile).Extension, ".zip", true) == 0 && File.Exists(eex.ExportFile))
+									if (step.CreateZipArchive && string.Compare(new FileInfo(eex.ExportFile).Extension, ".zip", true) == 0 && File.Exists(eex.ExportFile))
 									{
 										File.Delete(eex.ExportFile);
 									}
@@ -477,7 +477,7 @@ namespace Marshal.Archiver
 						//
 						// Invoke Import during the export JOB?
 						//
-						if (job.ExecuteImportStatements && Marshal.Exporting.Engine.HasImportRules(ms))
+						if (step.ExecuteImportStatements && Marshal.Exporting.Engine.HasImportRules(structure))
 						{
 							Import import = new Import();
 
@@ -494,11 +494,11 @@ namespace Marshal.Archiver
 						//
 						// Execute post processor if defined
 						//
-						if (!string.IsNullOrEmpty(job.PostProcessor.Executable))
+						if (!string.IsNullOrEmpty(step.PostProcessor.Executable))
 						{
-							if (!File.Exists(job.PostProcessor.Executable))
+							if (!File.Exists(step.PostProcessor.Executable))
 							{
-								throw new Exception("The specified post processor <" + job.PostProcessor.Executable + "> for Job <" + JobName + "> does not exist. The Job is terminated.");
+								throw new Exception("The specified post processor <" + step.PostProcessor.Executable + "> for Job <" + JobName + "> does not exist. The Job is terminated.");
 							}
 
 							// In memory runs leave serverFile null, so the export placeholders
@@ -506,18 +506,18 @@ namespace Marshal.Archiver
 							string exportRootDirectory = Path.GetDirectoryName(serverFile);
 
 							// Executable argument string
-							string argString = job.PostProcessor.ArgumentString();
+							string argString = step.PostProcessor.ArgumentString();
 							argString = argString.Replace("<export root file>", serverFile);
 							argString = argString.Replace("<export directory>", exportRootDirectory);
 							argString = argString.Replace("<job name>", Job.Name);
-							argString = argString.Replace("<step name>", job.ToString());
-							argString = argString.Replace("<marshal structure>", job.MarshalStructure);
-							argString = argString.Replace("<marshal model>", job.MarshalStructure);
+							argString = argString.Replace("<step name>", step.ToString());
+							argString = argString.Replace("<marshal structure>", step.MarshalStructure);
+							argString = argString.Replace("<marshal model>", step.MarshalStructure);
 							// Parameters are applied after the fixed placeholders and are quoted
 							// for the command line; the fixed placeholder values are not quoted.
 							argString = ApplyArgumentParameters(parameters, argString);
 
-							ProcessStartInfo psi = new ProcessStartInfo(job.PostProcessor.Executable, argString);
+							ProcessStartInfo psi = new ProcessStartInfo(step.PostProcessor.Executable, argString);
 							psi.UseShellExecute = false;
 							psi.RedirectStandardError = true;
 							psi.RedirectStandardOutput = (progressCallback != null);
@@ -562,13 +562,13 @@ namespace Marshal.Archiver
 									// message is appended so the job still ends not OK.
 									try
 									{
-										string lgMsg = "The post processor <" + job.PostProcessor.Executable + "> for Job <" + JobName + "> exited with code=" + postProcessor.ExitCode + "." + (string.IsNullOrEmpty(postProcessError) ? "" : " Postprocessor error: " + postProcessError);
+										string logMessage = "The post processor <" + step.PostProcessor.Executable + "> for Job <" + JobName + "> exited with code=" + postProcessor.ExitCode + "." + (string.IsNullOrEmpty(postProcessError) ? "" : " Postprocessor error: " + postProcessError);
 
 										// Log it!
-										EventLogger.Log(lgMsg, EventLogEntryType.Error);
+										EventLogger.Log(logMessage, EventLogEntryType.Error);
 
 										// Append to posible fail message
-										jobResult.Message = string.IsNullOrEmpty(jobResult.Message) ? lgMsg : jobResult.Message + ", " + lgMsg;
+										jobResult.Message = string.IsNullOrEmpty(jobResult.Message) ? logMessage : jobResult.Message + ", " + logMessage;
 									}
 									catch (Exception) { }
 								}

@@ -18,11 +18,11 @@ namespace Marshal.Archiver
 	/// </summary>
 	public class MarshalArchiver : ServiceBase
 	{
+		private const int _threadJoinTimeout = 60000;
 		/// <summary>
 		/// Also the horizon for arming timers: only runs due within two update intervals (2
 		/// minutes) get armed; later ones are armed by the update timer.
 		/// </summary>
-		private const int _threadJoinTimeout = 60000;
 		private const double _updateTimerInterval = 60000;
 		private List<JobProcessTimer> _timers = new List<JobProcessTimer>();
 		private List<ServiceHost> _hosts = new List<ServiceHost>();
@@ -253,7 +253,7 @@ namespace Marshal.Archiver
 				//
 				try
 				{
-					List<string> hostdList = new List<string>();
+					List<string> hostList = new List<string>();
 
 					ServicesSection servicesSection = (ServicesSection)ConfigurationManager.GetSection(@"system.serviceModel/services");
 					foreach (ServiceElement se in servicesSection.Services)
@@ -263,10 +263,10 @@ namespace Marshal.Archiver
 						_hosts.Add(host);
 						// Reports the absolute endpoint address, or the relative one joined onto
 						// the first base address.
-						hostdList.Add(string.Format("{0,-50} {1}", se.Name, (se.Endpoints[0].Address.IsAbsoluteUri ? se.Endpoints[0].Address.ToString() : new Uri(new Uri(se.Host.BaseAddresses[0].BaseAddress), se.Endpoints[0].Address.ToString()).ToString())));
+						hostList.Add(string.Format("{0,-50} {1}", se.Name, (se.Endpoints[0].Address.IsAbsoluteUri ? se.Endpoints[0].Address.ToString() : new Uri(new Uri(se.Host.BaseAddresses[0].BaseAddress), se.Endpoints[0].Address.ToString()).ToString())));
 					}
 
-					EventLogger.Log("Service hosts:\r\n\r\n" + string.Join("\r\n", hostdList.ToArray()), EventLogEntryType.Information);
+					EventLogger.Log("Service hosts:\r\n\r\n" + string.Join("\r\n", hostList.ToArray()), EventLogEntryType.Information);
 				}
 				catch (CommunicationException ex)
 				{
