@@ -14,7 +14,7 @@ namespace Marshal.Tests
 	/// </summary>
 	public sealed class IntegratorHost : IDisposable
 	{
-		readonly WebHost _host = new WebHost("001_MarshalIntegrator", "/", 9092, 8092);
+		readonly WebHost _host = new WebHost("Marshal.Integrator", "/", 9092, 8092);
 		public void Dispose() { _host.Dispose(); }
 	}
 
@@ -22,7 +22,7 @@ namespace Marshal.Tests
 	public class IntegratorTests : IClassFixture<IntegratorHost>
 	{
 		static readonly XNamespace Soap = "http://schemas.xmlsoap.org/soap/envelope/";
-		static readonly string ExportsRoot = Path.Combine(WebHost.Root, "001_MarshalIntegrator", "Exports");
+		static readonly string ExportsRoot = Path.Combine(WebHost.Root, "Marshal.Integrator", "Exports");
 
 		/// <summary>Posts a SOAP envelope to service.asmx and returns the element in the answer's Body.</summary>
 		static XElement Call(string service, string method, int httpPort, params (string Name, object Value)[] args)
@@ -77,7 +77,7 @@ namespace Marshal.Tests
 		public void ServicesRefuseToExportWithoutExportRootDirectory()
 		{
 			string app = Path.Combine(Path.GetTempPath(), "marshal-integrator-" + Guid.NewGuid().ToString("N"));
-			string source = Path.Combine(WebHost.Root, "001_MarshalIntegrator");
+			string source = Path.Combine(WebHost.Root, "Marshal.Integrator");
 			Directory.CreateDirectory(Path.Combine(app, "bin"));
 			foreach (string file in Directory.GetFiles(source, "*.as?x").Concat(Directory.GetFiles(Path.Combine(source, "bin"))))
 			{
