@@ -150,8 +150,8 @@ namespace Marshal.Integrator
             {
                 if (!currentFile.ToLower().EndsWith(_exportManagerFile.ToLower()))
                 {
-                    FileInfo fleInfo = new FileInfo(currentFile);
-                    chunksRemaining += (int)(fleInfo.Length / _bufferLength) + (fleInfo.Length != 0 && fleInfo.Length % _bufferLength == 0 ? 0 : 1);
+                    FileInfo fileInfo = new FileInfo(currentFile);
+                    chunksRemaining += (int)(fileInfo.Length / _bufferLength) + (fileInfo.Length != 0 && fileInfo.Length % _bufferLength == 0 ? 0 : 1);
                 }
             }
             foreach (string currentDirectory in Directory.GetDirectories(exportDirectory))
@@ -165,14 +165,14 @@ namespace Marshal.Integrator
         {
             exportRead exportRead = new exportRead();
             exportRead.FileName = _currentFile.Replace(_exportDirectory, "").TrimStart(new char[] { '\\', '/' });
-            FileInfo fleInfo = new FileInfo(_currentFile);
-            FileStream fleStream = File.OpenRead(_currentFile);
-            byte[] buf = new byte[fleInfo.Length > (_cursor + _bufferLength) ? _bufferLength : (fleInfo.Length - _cursor)];
-            fleStream.Seek(_cursor, SeekOrigin.Begin);
-            int bytesRead = fleStream.Read(buf, 0, buf.Length);
-            fleStream.Close();
-            fleStream.Dispose();
-            if (_cursor + bytesRead >= fleInfo.Length)
+            FileInfo fileInfo = new FileInfo(_currentFile);
+            FileStream fileStream = File.OpenRead(_currentFile);
+            byte[] buf = new byte[fileInfo.Length > (_cursor + _bufferLength) ? _bufferLength : (fileInfo.Length - _cursor)];
+            fileStream.Seek(_cursor, SeekOrigin.Begin);
+            int bytesRead = fileStream.Read(buf, 0, buf.Length);
+            fileStream.Close();
+            fileStream.Dispose();
+            if (_cursor + bytesRead >= fileInfo.Length)
             {
                 File.Delete(_currentFile);
                 _currentFile = FindFile(_exportDirectory);
