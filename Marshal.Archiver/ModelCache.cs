@@ -22,7 +22,7 @@ namespace Marshal.Archiver
 				// An empty location or exactly "LocalRepository" (case-sensitive) is passed as
 				// null.
 				List<Marshal.Repository.MarshalStructureLicenses> marshalStructureLicenses = 
-					Repository.Loader.ListModels("Marshal.Archiver", string.IsNullOrEmpty(repositoryLocation) || string.Compare(repositoryLocation, "LocalRepository") == 0 ? null : repositoryLocation);
+					Repository.Loader.ListModels("Marshal.Archiver", string.IsNullOrEmpty(repositoryLocation) || string.Compare(repositoryLocation, Archiver.Database.Globals.XML.Config.Elements.StandardElementValues.LocalRepository) == 0 ? null : repositoryLocation);
 				foreach (Marshal.Repository.MarshalStructureLicenses msl in marshalStructureLicenses)
 				{
 					if (msl.ExpiryDate != null)
@@ -34,7 +34,7 @@ namespace Marshal.Archiver
 						{
 							try
 							{
-								using (MemoryStream ms = Marshal.Repository.Loader.LoadModel(msl.MarshalStructure, "Marshal.Archiver", string.IsNullOrEmpty(repositoryLocation) || string.Compare(repositoryLocation, "LocalRepository") == 0 ? null : repositoryLocation))
+								using (MemoryStream ms = Marshal.Repository.Loader.LoadModel(msl.MarshalStructure, "Marshal.Archiver", string.IsNullOrEmpty(repositoryLocation) || string.Compare(repositoryLocation, Archiver.Database.Globals.XML.Config.Elements.StandardElementValues.LocalRepository) == 0 ? null : repositoryLocation))
 								{
 									// Failures for one model are skipped so the others still load.
 									MemoryCache.Default.Set(msl.MarshalStructure, Marshal.Exporting.Engine.LoadStructure(ms), new CacheItemPolicy { AbsoluteExpiration = msl.ExpiryDate.Value });
@@ -61,7 +61,7 @@ namespace Marshal.Archiver
 			if (!MemoryCache.Default.Contains(modelName))
 			{
 				string repositoryLocation = new Archiver.Database.Engine().Configuration.RepositoryLocation;
-				using (MemoryStream ms = Marshal.Repository.Loader.LoadModel(modelName, "Marshal.Archiver", string.IsNullOrEmpty(repositoryLocation) || string.Compare(repositoryLocation, "LocalRepository") == 0 ? null : repositoryLocation))
+				using (MemoryStream ms = Marshal.Repository.Loader.LoadModel(modelName, "Marshal.Archiver", string.IsNullOrEmpty(repositoryLocation) || string.Compare(repositoryLocation, Archiver.Database.Globals.XML.Config.Elements.StandardElementValues.LocalRepository) == 0 ? null : repositoryLocation))
 				{
 					// A model the repository refuses (null) is not cached; the caller logs it.
 					if (ms == null) return null;
