@@ -159,8 +159,8 @@ namespace Marshal.Importing
             switch ((_element as Leaf).XmlType)
             {
                 case LeafXmlType.Attribute:
-                    XmlAttribute temp = _structure.GetAttribute(_xmlNode, _element as Leaf);
-                    val = temp == null ? null : temp.InnerText;
+                    XmlAttribute attribute = _structure.GetAttribute(_xmlNode, _element as Leaf);
+                    val = attribute == null ? null : attribute.InnerText;
                     break;
                 case LeafXmlType.Element:
                     val = _xmlNode.InnerText;

@@ -101,7 +101,7 @@ namespace Marshal.Importing
             }));
             return result;
         }
-        protected virtual void SaveStatment(ImportStatement iStmt)
+        protected virtual void SaveStatement(ImportStatement iStmt)
         {
             OdbcConnection conn = new OdbcConnection(iStmt.ConnectionString);
             conn.Open();
@@ -153,7 +153,7 @@ namespace Marshal.Importing
                 else if (ibe.Source == eSource.XPath)
                 {
                     XmlNamespaceManager nsm = new XmlNamespaceManager(toSearch._xmlNode.OwnerDocument.NameTable);
-                    NamespaceManager ns = ((toSearch._element as QueryElement)).AggregateNamespaces();
+                    NamespaceManager ns = toSearch._element.AggregateNamespaces();
                     if (ns.GetNamespaceByPrefix("p") == null)
                     {
                         nsm.AddNamespace("p", toSearch._element.FindRoot().Namespace.Uri);
@@ -214,7 +214,7 @@ namespace Marshal.Importing
             if (_importRules == null) return;
             foreach (ImportStatement iStmt in _importRules.Statements)
             {
-                SaveStatment(iStmt);
+                SaveStatement(iStmt);
             }
         }
     }

@@ -70,9 +70,9 @@ namespace Marshal.Importing
             FindNS(doc.DocumentElement);
 
             _nsMngr = new XmlNamespaceManager(doc.NameTable);
-            foreach (var var in _ns)
+            foreach (var pair in _ns)
             {
-                _nsMngr.AddNamespace(var.Value, var.Key);
+                _nsMngr.AddNamespace(pair.Value, pair.Key);
             }
         }
 
@@ -103,9 +103,9 @@ namespace Marshal.Importing
                 }
             }
 
-            foreach (var var in _ns)
+            foreach (var pair in _ns)
             {
-                _nsMngr.AddNamespace(var.Value, var.Key);
+                _nsMngr.AddNamespace(pair.Value, pair.Key);
             }
         }
 
@@ -131,9 +131,9 @@ namespace Marshal.Importing
                     FindNS(doc.DocumentElement);
                 }
             }
-            foreach (var var in _ns)
+            foreach (var pair in _ns)
             {
-                _nsMngr.AddNamespace(var.Value, var.Key);
+                _nsMngr.AddNamespace(pair.Value, pair.Key);
             }
         }
 
@@ -176,9 +176,9 @@ namespace Marshal.Importing
         {
             if (el.HasAttributes)
             {
-                foreach (XmlAttribute var in el.Attributes)
+                foreach (XmlAttribute attribute in el.Attributes)
                 {
-                    AddNS(var);
+                    AddNS(attribute);
                 }
             }
             foreach (XmlNode node in el.ChildNodes)
