@@ -400,8 +400,8 @@ namespace Marshal.Code
             public static string Safe(string unSafe)
             {
                 // The first character is checked against the stricter identifier-start set, so a
-                // leading digit becomes "_" ("1abc" gives "_bc" after "1" and keeps "abc" as
-                // "_abc"); null or empty input returns an empty string.
+                // leading digit becomes "_" ("1abc" gives "_abc"); null or empty input returns an
+                // empty string.
                 return Regex.Replace((unSafe != null && unSafe.Length > 0) ? unSafe.Substring(0, 1) : string.Empty, invalidFirst, "_") +
                     Regex.Replace((unSafe != null && unSafe.Length > 1) ? unSafe.Substring(1) : string.Empty, invalidRest, "_");
             }

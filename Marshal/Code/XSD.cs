@@ -15,7 +15,7 @@ namespace Marshal.Code
         protected static string _xs_import = "xs:import";
         protected static string _xs_seq = "xs:sequence";
         protected static string _xs_any = "xs:any";
-        protected static string _xs_restict = "xs:restriction";
+        protected static string _xs_restrict = "xs:restriction";
         protected static string _xs_maxlen = "xs:maxLength";
         protected static string _a_value = "value";
         protected static string _a_namespace = "namespace";
@@ -249,11 +249,11 @@ namespace Marshal.Code
             }, (() =>
             {
                 //Imports
-                foreach (var kvp in _structure.NamespaceManager.Namespaces)
-                    if (string.Compare(_structure.NamespaceUri, kvp.Uri) != 0)
+                foreach (var ns in _structure.NamespaceManager.Namespaces)
+                    if (string.Compare(_structure.NamespaceUri, ns.Uri) != 0)
                         Element(_xs_import, (nv) =>
                         {
-                            nv.Add(_a_namespace, kvp.Uri);
+                            nv.Add(_a_namespace, ns.Uri);
                         });
 
                 WriteClass(_root);
@@ -284,9 +284,9 @@ namespace Marshal.Code
                 attrCb(attr);
 
             string line = $"<{elem}";
-            foreach (KeyValuePair<string, string> i in attr)
-                if (i.Value != null)
-                    line += $" {i.Key}={Quote(i.Value)}";
+            foreach (KeyValuePair<string, string> pair in attr)
+                if (pair.Value != null)
+                    line += $" {pair.Key}={Quote(pair.Value)}";
 
             return line + (close ? "/>" : ">");
         }

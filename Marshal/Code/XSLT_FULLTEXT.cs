@@ -188,7 +188,7 @@ namespace Marshal.Code
                     // Skips both a missing node and an empty one so no blank paragraphs reach the
                     // index.
                     Push("<xsl:if test=\"" + XPath(nsMngr, se) + " and " + XPath(nsMngr, se) + " != ''\">");
-                    if ((se as Leaf).XmlType == LeafXmlType.Attribute && string.Compare((se as Leaf).XmlElement, "href") == 0 && string.Compare((se as Leaf).Namespace.Prefix, "xlink") == 0)
+                    if ((se as Leaf).XmlType == LeafXmlType.Attribute && string.Compare(se.XmlElement, "href") == 0 && string.Compare(se.Namespace.Prefix, "xlink") == 0)
                     {
                         WriteLine("<p><xsl:value-of select=\"substring-after(@xlink:href, './')\"/></p>");
                     }
