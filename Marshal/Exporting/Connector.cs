@@ -35,8 +35,7 @@ namespace Marshal.Exporting
                 // rebuilds the list on every access.
                 if (_dataIds.Count == 0)
                 {
-                    var atuoLeaves = _el.AutoLeaves();
-                    foreach (Leaf l in atuoLeaves)
+                    foreach (Leaf l in _el.AutoLeaves())
                     {
                         _dataIds.Add(l.DataID());
                     }

@@ -74,23 +74,23 @@ namespace Marshal.Exporting.Harvesting
 
         protected virtual void LoadXml(XmlNode xmlNode)
         {
-            foreach (XmlNode xxmlNode in xmlNode.ChildNodes)
+            foreach (XmlNode node in xmlNode.ChildNodes)
             {
                 // Element names are compared case-insensitively and without their namespace
                 // prefix, so this reads what WriteXml writes even if the casing differs.
-                if (String.Compare(@"Commands", xxmlNode.LocalName, true) == 0)
+                if (String.Compare(@"Commands", node.LocalName, true) == 0)
                 {
-                    foreach (XmlNode xxmlNode2 in xxmlNode.ChildNodes)
+                    foreach (XmlNode commandNode in node.ChildNodes)
                     {
                         string key = "";
                         string val = "";
-                        if (String.Compare(@"Command", xxmlNode2.LocalName, true) == 0)
-                            foreach (XmlNode xxmlNode3 in xxmlNode2.ChildNodes)
+                        if (String.Compare(@"Command", commandNode.LocalName, true) == 0)
+                            foreach (XmlNode fieldNode in commandNode.ChildNodes)
                             {
-                                if (String.Compare(@"Key", xxmlNode3.LocalName, true) == 0)
-                                    key = xxmlNode3.InnerText;
-                                else if (String.Compare(@"Value", xxmlNode3.LocalName, true) == 0)
-                                    val = xxmlNode3.InnerText;
+                                if (String.Compare(@"Key", fieldNode.LocalName, true) == 0)
+                                    key = fieldNode.InnerText;
+                                else if (String.Compare(@"Value", fieldNode.LocalName, true) == 0)
+                                    val = fieldNode.InnerText;
                             }
                         // Skips a command only when both key and value are empty. A command with
                         // an empty key and a value is still added. Duplicate keys keep the first
