@@ -51,11 +51,9 @@ namespace Marshal.Exporting.Harvesting.Directory
       Name = "Directory harvester";
       Description = "Harvest an AD or LDAP directory.";
 
-      // Optional folder query parameter where or filter substitution pattern
-      bool bStructureHarvester =  queryElement is Structure;
       // Only a Structure element defaults its filter to the filter tag, so the execution filter is
       // substituted at runtime.
-      if (bStructureHarvester == true) Filter = FilterTag;
+      if (queryElement is Structure) Filter = FilterTag;
 
       // Basic directory schema        
       _columns.Add(new HarvesterColumn("cn", "cn", "255", LeafDataType.String, LeafXmlType.Attribute, true, "", true, false, false));

@@ -98,7 +98,7 @@ namespace Marshal.Exporting.Harvesting.Directory
     public override object GetValue(int i)
     {
       // Must be blank if no value is returned from any source (happens in items with related items)
-      List<string> visibleColumnvalues = new List<string>(); 
+      List<string> attributeValues = new List<string>(); 
 
       // Has data been returned from query
       if (_src[_rowsRead -1].Properties.Contains(_columnIdentifier[i].ColumnName) == true && _src[_rowsRead - 1].Properties[_columnIdentifier[i].ColumnName].Count > 0)
@@ -108,15 +108,15 @@ namespace Marshal.Exporting.Harvesting.Directory
         {
           // Each value of a multi-valued attribute is converted with ToString and then joined with
           // the array delimiter.
-          visibleColumnvalues.Add(_src[_rowsRead - 1].Properties[_columnIdentifier[i].ColumnName][ii].ToString());
+          attributeValues.Add(_src[_rowsRead - 1].Properties[_columnIdentifier[i].ColumnName][ii].ToString());
         }
       }
 
       // Exiting data rows
-      if (visibleColumnvalues.Count <= 0) return null;
+      if (attributeValues.Count <= 0) return null;
 
       // Return string array as string, separated with "_directoryHarvester.ArrayDelimiter"
-      return string.Join(_directoryHarvester.ArrayDelimiter, visibleColumnvalues.ToArray());
+      return string.Join(_directoryHarvester.ArrayDelimiter, attributeValues.ToArray());
     }
 
     /// Populates an array of objects with the column values of the current row.

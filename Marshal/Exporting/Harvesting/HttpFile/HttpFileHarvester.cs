@@ -31,9 +31,6 @@ namespace Marshal.Exporting.Harvesting.HttpFile
         "Http.Headers - Will return all http headers separated with CRLF.\r\n" +
         "Http.Content - Will return a byte array if the leaf is of type Blob, otherwise as a string.";
 
-      // Optional folder query parameter where or filter substitution pattern
-      bool bStructureHarvester =  queryElement is Structure;
-
       // Defaults are POST with a URL-encoded content type and XML accept headers. Loading from XML
       // afterwards overrides any of them that are present.
       Method = HttpMethods.POST;
@@ -42,7 +39,7 @@ namespace Marshal.Exporting.Harvesting.HttpFile
       AcceptCharset = HeaderAcceptCharset;
       // Only a Structure element gets the filter tag as its query string. Other element kinds keep
       // whatever query string the base class sets.
-      if (bStructureHarvester == true) QueryString = FilterTag;
+      if (queryElement is Structure) QueryString = FilterTag;
     }
 
     /// Creates a http file harvester from its XML definition
@@ -109,16 +106,16 @@ namespace Marshal.Exporting.Harvesting.HttpFile
         if (string.IsNullOrEmpty(ContentType) == false) httpWebRequest.ContentType = ContentType;
 
         // Set request content length
-        byte[] contentLengthBuffer = RequestBody(element, parentData, filter);
+        byte[] requestBody = RequestBody(element, parentData, filter);
         // ContentLength must be set before GetRequestStream is called. The body bytes are built
         // first so that the length and the written bytes always match.
-        httpWebRequest.ContentLength = contentLengthBuffer.Length;
+        httpWebRequest.ContentLength = requestBody.Length;
 
         // Send request stream
         // The request stream is closed before GetResponse because the request is not sent until
         // the declared body length has been written and the stream closed.
         using (var httpRequestStream = httpWebRequest.GetRequestStream())
-          httpRequestStream.Write(contentLengthBuffer, 0, contentLengthBuffer.Length);
+          httpRequestStream.Write(requestBody, 0, requestBody.Length);
       }
 
       //--// Init

@@ -114,11 +114,11 @@ namespace Marshal.Exporting.Harvesting.HttpFile
         else
         {
           // Read response stream
-          using (StreamReader t = new StreamReader(new MemoryStream(_content), Marshal.Parsing.UriToTextParser.GetEncoding(_response.Headers, System.Text.Encoding.UTF8)))
+          using (StreamReader reader = new StreamReader(new MemoryStream(_content), Marshal.Parsing.UriToTextParser.GetEncoding(_response.Headers, System.Text.Encoding.UTF8)))
           {
             // The response charset header decides the decoding, UTF-8 when it names none; a
             // byte order mark wins over both.
-            value = t.ReadToEnd();
+            value = reader.ReadToEnd();
           }
         }
       }
