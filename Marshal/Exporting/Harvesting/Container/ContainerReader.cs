@@ -13,7 +13,7 @@ namespace Marshal.Exporting.Harvesting.Container
     {
         private ContainerElement _currentRow = null;
         public List<string> Columns { get { return _columns; } }
-        private List<string> _columns = new List<string>(new string[] { "NodeName", "NodeModelPath", "NodeDescription", "NodeNamespaceUri", "NodeNamespacePrefix"});
+        private List<string> _columns = new List<string>(new string[] { ContainerHarvester.ColumnNodeName, ContainerHarvester.ColumnModelPath, ContainerHarvester.ColumnDescription, ContainerHarvester.ColumnNamespaceUri, ContainerHarvester.ColumnNamespacePrefix});
         private Dictionary<int, Leaf> _columnIdentifier = new Dictionary<int, Leaf>();
         private List<ContainerElement> _rows = new List<ContainerElement>();
 
@@ -57,15 +57,15 @@ namespace Marshal.Exporting.Harvesting.Container
             // Called after Read returned false, _currentRow is null and every case throws.
             switch (_columnIdentifier[i].ColumnName)
             {
-                case "NodeName":
+                case ContainerHarvester.ColumnNodeName:
                     return _currentRow.XmlElement;
-                case "NodeModelPath":
+                case ContainerHarvester.ColumnModelPath:
                     return _currentRow.ModelPath("/");
-                case "NodeDescription":
+                case ContainerHarvester.ColumnDescription:
                     return _currentRow.Description;
-                case "NodeNamespaceUri":
+                case ContainerHarvester.ColumnNamespaceUri:
                     return _currentRow.Namespace.Uri;
-                case "NodeNamespacePrefix":
+                case ContainerHarvester.ColumnNamespacePrefix:
                     return _currentRow.Namespace.Prefix;
                 default:
                     throw new Exception("Container reader: invalid column index.");
