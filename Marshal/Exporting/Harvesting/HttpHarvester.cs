@@ -353,7 +353,7 @@ namespace Marshal.Exporting.Harvesting
                 }
                 if (!string.IsNullOrEmpty(this.AcceptCharset))
                 {
-                    request.Headers.Add("Accept-Charset:" + this.AcceptCharset);
+                    request.Headers.Add(AcceptCharsetKey + ":" + this.AcceptCharset);
                 }
                 foreach (KeyValuePair<string, string> command in Commands)
                 {

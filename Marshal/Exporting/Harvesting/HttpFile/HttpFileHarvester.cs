@@ -93,7 +93,7 @@ namespace Marshal.Exporting.Harvesting.HttpFile
 
       // Accept-charset
       if (string.IsNullOrEmpty(AcceptCharset) == false)
-        httpWebRequest.Headers.Add("Accept-Charset:" + AcceptCharset);
+        httpWebRequest.Headers.Add(AcceptCharsetKey + ":" + AcceptCharset);
 
       // Set additional request headers
       foreach (KeyValuePair<string, string> entry in Commands)
