@@ -87,7 +87,7 @@ namespace Marshal.Model
 		/// <summary>
 		/// The compiler's errors, one per line, or "" when it compiled or was not compiled.
 		/// </summary>
-		public string ComileErrors
+		public string CompileErrors
 		{
 			get { EnsureBuilt(); return _compileErrors; }
 		}
@@ -114,7 +114,7 @@ namespace Marshal.Model
 		/// <summary>
 		/// Verifies the signature and the machine, then compiles the code in memory. Throws when
 		/// either check fails or the code does not compile; compile errors are kept in
-		/// ComileErrors.
+		/// CompileErrors.
 		/// </summary>
 		public virtual void Build()
 		{

@@ -28,7 +28,7 @@ namespace Marshal.Model
 		public override string GetState()
 		{
 			if (String.IsNullOrWhiteSpace(this.Code)) return "";
-			if (!String.IsNullOrWhiteSpace(ComileErrors)) return string.Format("The model contains custom harvester code that does not compile.\r\n{0}", ComileErrors);
+			if (!String.IsNullOrWhiteSpace(CompileErrors)) return string.Format("The model contains custom harvester code that does not compile.\r\n{0}", CompileErrors);
 			if (!this.VerifySignature()) return "The model contains unsigned custom harvester code.";
 			if (!this.VerifyMachine()) return string.Format("The model contains custom harvester code that is not signed to be used on this computer. The code is signed for: {0}, but is executed on: {1}.", this._machine, CustomCode.GetMachine());
 			return "";

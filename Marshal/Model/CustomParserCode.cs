@@ -65,7 +65,7 @@ namespace Marshal.Model
 			if (String.IsNullOrWhiteSpace(this.Code)) return "";
 			// Checks run in order: compile errors first, then signature, then machine binding;
 			// only the first failing reason is reported.
-			if (!String.IsNullOrWhiteSpace(ComileErrors)) return string.Format("The model contains custom data processor code that does not compile.\r\n{0}", ComileErrors);
+			if (!String.IsNullOrWhiteSpace(CompileErrors)) return string.Format("The model contains custom data processor code that does not compile.\r\n{0}", CompileErrors);
 			if (!this.VerifySignature()) return "The model contains unsigned custom data processor code.";
 			// The message shows both the machine stored in the signature and the current one, so a
 			// mismatch can be seen directly.
