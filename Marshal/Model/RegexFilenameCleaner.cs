@@ -9,8 +9,8 @@ namespace Marshal.Model
     /// </summary>
     public class RegexFilenameCleaner
     {
-        public List<RegexReplace> Expressions { get { return _expresions; } }
-        protected List<RegexReplace> _expresions = new List<RegexReplace>();
+        public List<RegexReplace> Expressions { get { return _expressions; } }
+        protected List<RegexReplace> _expressions = new List<RegexReplace>();
 
         /// <summary>
         /// With addDefault false the list starts empty, so Replace returns the name unchanged.
@@ -106,10 +106,10 @@ namespace Marshal.Model
             {
             }
 
-            public RegexReplace(string invalidCharsRegex, string replaceement)
+            public RegexReplace(string invalidCharsRegex, string replacement)
             {
                 _invalidCharsRegex = invalidCharsRegex;
-                _replacement = replaceement;
+                _replacement = replacement;
             }
 
             public RegexReplace(XmlNode xmlNode)
@@ -153,8 +153,7 @@ namespace Marshal.Model
 
             public override string ToString()
             {
-                // The casts make both values bind to the object arguments of string.Format.
-                return string.Format(@"Regex.Replace(fileName, ""{0}"", ""{1}"")", (object)InvalidCharsRegex, (object)Replacement);
+                return string.Format(@"Regex.Replace(fileName, ""{0}"", ""{1}"")", InvalidCharsRegex, Replacement);
             }
         }
     }
