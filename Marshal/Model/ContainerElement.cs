@@ -32,10 +32,10 @@ namespace Marshal.Model
         /// Children.
         /// </summary>
         [Browsable(false)]
-        public List<Query> Queries { get { return new List<Query>(((System.Collections.IEnumerable)Children).OfType<Query>()); } }
+        public List<Query> Queries { get { return new List<Query>(Children.OfType<Query>()); } }
 
         [Browsable(false)]
-        public List<PlaceHolder> PlaceHolders { get { return new List<PlaceHolder>(((System.Collections.IEnumerable)Children).OfType<PlaceHolder>()); } }
+        public List<PlaceHolder> PlaceHolders { get { return new List<PlaceHolder>(Children.OfType<PlaceHolder>()); } }
 
         [Browsable(false)]
         public NamespaceManager NamespaceManager

@@ -32,7 +32,7 @@ namespace Marshal.Model
         public Query() : base()
         {
             this._relation = new Relation(this);
-            this._harvester = new OdbcDbHarvester((QueryElement)this);
+            this._harvester = new OdbcDbHarvester(this);
             RegisterListEventHandlers();
         }
         /// <summary>
@@ -151,35 +151,35 @@ namespace Marshal.Model
                 else if(string.Compare("Condition", node.LocalName, true) == 0)
                     this.Condition = new Condition(this, node);
                 else if(string.Compare("HttpFileHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new HttpFileHarvester((QueryElement)this, node);
+                    this.Harvester = new HttpFileHarvester(this, node);
                 else if (string.Compare("JSONHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new JSONHarvester((QueryElement)this, node);
+                    this.Harvester = new JSONHarvester(this, node);
                 else if(string.Compare("LanFileHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new LanFileHarvester((QueryElement)this, node);
+                    this.Harvester = new LanFileHarvester(this, node);
                 else if(string.Compare("OdbcDbHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new OdbcDbHarvester((QueryElement)this, node);
+                    this.Harvester = new OdbcDbHarvester(this, node);
                 else if(string.Compare("ParentHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new ParentHarvester((QueryElement)this, node);
+                    this.Harvester = new ParentHarvester(this, node);
                 else if(string.Compare("TextReSTHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new TextRestHarvester((QueryElement)this, node);
+                    this.Harvester = new TextRestHarvester(this, node);
                 else if(string.Compare("MarshalHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new MarshalHarvester((QueryElement)this, node);
+                    this.Harvester = new MarshalHarvester(this, node);
                 else if(string.Compare("XmlHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new XmlHarvester((QueryElement)this, node);
+                    this.Harvester = new XmlHarvester(this, node);
                 else if(string.Compare("JsonTcpHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new JsonTcpHarvester((QueryElement)this, node);
+                    this.Harvester = new JsonTcpHarvester(this, node);
                 else if(string.Compare("VoidHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new VoidHarvester((QueryElement)this, node);
+                    this.Harvester = new VoidHarvester(this, node);
                 else if (string.Compare("ContainerHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new ContainerHarvester((QueryElement)this, node);
+                    this.Harvester = new ContainerHarvester(this, node);
                 else if (string.Compare("DirectoryHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new DirectoryHarvester((QueryElement)this, node);
+                    this.Harvester = new DirectoryHarvester(this, node);
                 else if (string.Compare("RegExHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new RegExHarvester((QueryElement)this, node);
+                    this.Harvester = new RegExHarvester(this, node);
                 else if (string.Compare("EvtLogHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new EvtLogHarvester((QueryElement)this, node);
+                    this.Harvester = new EvtLogHarvester(this, node);
                 else if (string.Compare("ArchiveHarvester", node.LocalName, true) == 0)
-                    this.Harvester = new ArchiveHarvester((QueryElement)this, node);
+                    this.Harvester = new ArchiveHarvester(this, node);
                 else if(string.Compare("Namespace", node.LocalName, true) == 0)
                     this.Namespace = new Namespace(node);            
                 else if(string.Compare("Namespaces", node.LocalName, true) == 0)
