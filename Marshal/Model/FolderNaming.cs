@@ -102,10 +102,10 @@ namespace Marshal.Model
                 int maxLen = MaxNameLength > 0 ? MaxNameLength : 32;
 
                 // If we should map subfolders from the input
-                foreach (string curElements in MapFolders ? val.Split('\\', '/') : new string[] { CustomSafeName(val, !String.IsNullOrEmpty(DefaultColumnValue) ? DefaultColumnValue : "0_Unspecified", NamingMode.Directory) })
+                foreach (string curElement in MapFolders ? val.Split('\\', '/') : new string[] { CustomSafeName(val, !String.IsNullOrEmpty(DefaultColumnValue) ? DefaultColumnValue : "0_Unspecified", NamingMode.Directory) })
                 {
                     string name = CustomSafeName(
-                        string.Format(NameFormat, curElements, GetCounter(Path.Combine(path, Path.Combine(subPath.ToArray())), Regex.Match(NameFormat, @"\{1\}").Success), DateTime.Now, Guid.NewGuid().ToString()),
+                        string.Format(NameFormat, curElement, GetCounter(Path.Combine(path, Path.Combine(subPath.ToArray())), Regex.Match(NameFormat, @"\{1\}").Success), DateTime.Now, Guid.NewGuid().ToString()),
                         !String.IsNullOrEmpty(DefaultColumnValue) ? DefaultColumnValue : "0_Unspecified",
                         NamingMode.Directory);
 

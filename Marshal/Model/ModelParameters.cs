@@ -78,19 +78,19 @@ namespace Marshal.Model
         public bool AreAllNodesValid()
         {
             // True for an empty list.
-            return null == ModelParameterList.FirstOrDefault(rn => { return !rn.IsValid; });
+            return null == ModelParameterList.FirstOrDefault(parameter => { return !parameter.IsValid; });
         }
 
         public bool HasParameter(string key)
         {
             // Ordinal, case-sensitive comparison; a null key matches an entry whose Key is null.
-            return ModelParameterList.FirstOrDefault(rn => { return 0 == string.Compare(rn.Key, key); }) != null;
+            return ModelParameterList.FirstOrDefault(parameter => { return 0 == string.Compare(parameter.Key, key); }) != null;
         }
 
         public override string ToString()
         {
             List<string> nodes = new List<string>();
-            ModelParameterList.ForEach(rn => { nodes.Add(rn.ToString()); });
+            ModelParameterList.ForEach(parameter => { nodes.Add(parameter.ToString()); });
             return string.Join(", ", nodes.ToArray());
         }
     }

@@ -192,10 +192,10 @@ namespace Marshal.Model
 			// relationship and condition values as needed.
 			foreach (Query query in Queries)
 			{
-				foreach (RelationNode relenode in query.Relation.Nodes)
+				foreach (RelationNode relationNode in query.Relation.Nodes)
 				{
-					if (string.Compare(relenode.ParentColumnName, oldVal, true) == 0)
-						relenode.ParentColumnName = newVal;
+					if (string.Compare(relationNode.ParentColumnName, oldVal, true) == 0)
+						relationNode.ParentColumnName = newVal;
 				}
 			}
 
