@@ -52,7 +52,7 @@ namespace Marshal.Model
 	}
 
 	/// <summary>
-	/// How an element is created: from a source column (Auto), by hand (Manual) or generated.
+	/// How an element is created: from a source column (Auto) or by hand (Manual).
 	/// </summary>
 	public enum eCreation
 	{
