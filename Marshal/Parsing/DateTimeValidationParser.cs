@@ -15,7 +15,7 @@ namespace Marshal.Parsing
 	{
 		protected string _sourceColumn;
 		protected string _format;
-		protected bool _allowEmtyEntries;
+		protected bool _allowEmptyEntries;
 
 		[DisplayName("Source column")]
 		[Category("Settings")]
@@ -56,11 +56,11 @@ namespace Marshal.Parsing
 		{
 			get
 			{
-				return _allowEmtyEntries;
+				return _allowEmptyEntries;
 			}
 			set
 			{
-				_allowEmtyEntries = value;
+				_allowEmptyEntries = value;
 				Leaf.OnUpdateForm("DateTimeValidationParser.AllowEmptyEntries.Set", Leaf);
 			}
 		}

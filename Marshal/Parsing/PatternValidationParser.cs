@@ -28,12 +28,12 @@ namespace Marshal.Parsing
         [Description("The regular expression pattern the value of the source column must conform to, e.g. you can use the pattern ^[A-Z0-9._%+-]+@[A-Z0-9.-]+\\.[A-Z]{2,}$ to verify that the source column contains a well formed e-mail address.")]
         public string Pattern { get { return _pattern; } set { _pattern = value; Leaf.OnUpdateForm("PatternValidationParser.Pattern.Set", Leaf); } }
 
-        protected bool _allowEmtyEntries;
+        protected bool _allowEmptyEntries;
 
         [DisplayName("Allow empty entries")]
         [Category("Settings")]
         [Description("If true, empty entries of the source column will not generate exceptions even if the pattern is not matched.")]
-        public bool AllowEmptyEntries { get { return _allowEmtyEntries; } set { _allowEmtyEntries = value; Leaf.OnUpdateForm("PatternValidationParser.AllowEmptyEntries.Set", Leaf); } }
+        public bool AllowEmptyEntries { get { return _allowEmptyEntries; } set { _allowEmptyEntries = value; Leaf.OnUpdateForm("PatternValidationParser.AllowEmptyEntries.Set", Leaf); } }
 
         protected bool _ignoreCase;
 
