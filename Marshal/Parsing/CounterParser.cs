@@ -18,7 +18,7 @@ namespace Marshal.Parsing
 
 		protected long _start;
 
-		protected long _increment = 1L;
+		protected long _increment = DefaultIncrement;
 
 		protected long _counter;
 
@@ -115,7 +115,7 @@ namespace Marshal.Parsing
 					catch (Exception)
 					{
 						// Text that does not convert falls back to the default start value.
-						StartValue = 0L;
+						StartValue = DefaultStartValue;
 					}
 					// Loading a start value resets the running counter. Loading Increment or
 					// Threshold leaves it alone.
@@ -130,7 +130,7 @@ namespace Marshal.Parsing
 					}
 					catch (Exception)
 					{
-						Increment = 1L;
+						Increment = DefaultIncrement;
 					}
 					continue;
 				}
