@@ -95,18 +95,18 @@ namespace Marshal.Parsing
 		{
 			// With no source column set, the leaf encodes its own value in place. Otherwise the
 			// lookup key is the lower-cased column name, so data keys are expected in lower case.
-			string text = (string.IsNullOrEmpty(SourceColumn) ? _leaf.DataID() : SourceColumn.ToLower());
+			string sourceKey = (string.IsNullOrEmpty(SourceColumn) ? _leaf.DataID() : SourceColumn.ToLower());
 			// This check runs before BeforeExecute, so a missing column throws without the before
 			// hook having run.
-			if (!data.ContainsKey(text))
+			if (!data.ContainsKey(sourceKey))
 			{
-				throw new Exception("Base64EncodeParser: Source data missing for source column \"" + text + "\"");
+				throw new Exception("Base64EncodeParser: Source data missing for source column \"" + sourceKey + "\"");
 			}
 			BeforeExecute(data, parentData);
 			// A byte array is encoded as it stands. Any other value is encoded from its string
 			// form as UTF-8 bytes, and a null or empty string gives an empty byte array rather
 			// than an error.
-			string value = Convert.ToBase64String((data[text].DataType == typeof(byte[])) ? ((byte[])data[text].Value) : ((!string.IsNullOrEmpty(data[text].ValueAsString(false))) ? Encoding.UTF8.GetBytes(data[text].ValueAsString(false)) : new byte[0]));
+			string value = Convert.ToBase64String((data[sourceKey].DataType == typeof(byte[])) ? ((byte[])data[sourceKey].Value) : ((!string.IsNullOrEmpty(data[sourceKey].ValueAsString(false))) ? Encoding.UTF8.GetBytes(data[sourceKey].ValueAsString(false)) : new byte[0]));
 			// The result is added or overwritten, so running twice on the same row still leaves a
 			// single entry.
 			if (!data.ContainsKey(_leaf.DataID()))

@@ -144,10 +144,10 @@ namespace Marshal.Parsing
 		{
 			// Keys the data the same way as the other parsers: the leaf's own slot when no column
 			// is set, otherwise the lower-cased column name.
-			string text = (string.IsNullOrEmpty(SourceColumn) ? _leaf.DataID() : SourceColumn.ToLower());
-			if (!data.ContainsKey(text))
+			string sourceKey = (string.IsNullOrEmpty(SourceColumn) ? _leaf.DataID() : SourceColumn.ToLower());
+			if (!data.ContainsKey(sourceKey))
 			{
-				throw new Exception("DateTimeValidationParser: Source data missing for source column \"" + text + "\"");
+				throw new Exception("DateTimeValidationParser: Source data missing for source column \"" + sourceKey + "\"");
 			}
 			// Both checks run before BeforeExecute, so a bad configuration fails without the
 			// before hook having run.
@@ -160,7 +160,7 @@ namespace Marshal.Parsing
 			// The format is matched exactly under invariant culture. Separators and month names
 			// therefore follow the invariant conventions, not the user's culture, and missing
 			// leading zeros fail a two-digit pattern.
-			if (DateTime.TryParseExact(data[text].ValueAsString(false), Format, CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
+			if (DateTime.TryParseExact(data[sourceKey].ValueAsString(false), Format, CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
 			{
 				if (!data.ContainsKey(_leaf.DataID()))
 				{
@@ -172,7 +172,7 @@ namespace Marshal.Parsing
 					data[_leaf.DataID()].Value = result;
 				}
 			}
-			else if (AllowEmptyEntries && string.IsNullOrWhiteSpace(data[text].ValueAsString(false)))
+			else if (AllowEmptyEntries && string.IsNullOrWhiteSpace(data[sourceKey].ValueAsString(false)))
 			{
 				if (!data.ContainsKey(_leaf.DataID()))
 				{
@@ -186,7 +186,7 @@ namespace Marshal.Parsing
 			else
 			{
 				// The message quotes at most the first 50 characters of the value.
-				throw new Exception($"DateTimeValidationParser: The source column value <{(data[text]==null ? "":data[text].ValueAsString(false).Substring(0, Math.Min(50, data[text].ValueAsString(false).Length)))}> is not a valid date (and/or time) conforming to the specified format {Format}.");
+				throw new Exception($"DateTimeValidationParser: The source column value <{(data[sourceKey]==null ? "":data[sourceKey].ValueAsString(false).Substring(0, Math.Min(50, data[sourceKey].ValueAsString(false).Length)))}> is not a valid date (and/or time) conforming to the specified format {Format}.");
 			}
 			AfterExecute(data, parentData);
 		}
