@@ -79,163 +79,163 @@ namespace Marshal.Parsing
         /// </summary>
         protected override void LoadXml(XmlNode xmlNode)
         {
-            foreach (XmlNode k in xmlNode.ChildNodes)
+            foreach (XmlNode child in xmlNode.ChildNodes)
             {
-                if (string.Compare("ConstantParser", k.LocalName, true) == 0)
+                if (string.Compare("ConstantParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new ConstantParser(_leaf, k));
+                    _parsers.Add(new ConstantParser(_leaf, child));
                 }
-                else if (string.Compare("CounterParser", k.LocalName, true) == 0)
+                else if (string.Compare("CounterParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new CounterParser(_leaf, k));
+                    _parsers.Add(new CounterParser(_leaf, child));
                 }
-                else if (string.Compare("CustomParser", k.LocalName, true) == 0)
+                else if (string.Compare("CustomParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new CustomParser(_leaf, k));
+                    _parsers.Add(new CustomParser(_leaf, child));
                 }
-                else if (string.Compare("DateTimeParser", k.LocalName, true) == 0)
+                else if (string.Compare("DateTimeParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new DateTimeParser(_leaf, k));
+                    _parsers.Add(new DateTimeParser(_leaf, child));
                 }
-                else if (string.Compare("EmbedBase64Parser", k.LocalName, true) == 0)
+                else if (string.Compare("EmbedBase64Parser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new EmbedBase64Parser(_leaf, k));
+                    _parsers.Add(new EmbedBase64Parser(_leaf, child));
                 }
-                else if (string.Compare("LanFileParser", k.LocalName, true) == 0)
+                else if (string.Compare("LanFileParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new LanFileParser(_leaf, k));
+                    _parsers.Add(new LanFileParser(_leaf, child));
                 }
-                else if (string.Compare("MD5SumParser", k.LocalName, true) == 0)
+                else if (string.Compare("MD5SumParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new MD5SumParser(_leaf, k));
+                    _parsers.Add(new MD5SumParser(_leaf, child));
                 }
-                else if (string.Compare("RegExParser", k.LocalName, true) == 0)
+                else if (string.Compare("RegExParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new RegExParser(_leaf, k));
+                    _parsers.Add(new RegExParser(_leaf, child));
                 }
-                else if (string.Compare("SaveAsFileParser", k.LocalName, true) == 0)
+                else if (string.Compare("SaveAsFileParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new SaveAsFileParser(_leaf, k));
+                    _parsers.Add(new SaveAsFileParser(_leaf, child));
                 }
-                else if (string.Compare("SizeParser", k.LocalName, true) == 0)
+                else if (string.Compare("SizeParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new SizeParser(_leaf, k));
+                    _parsers.Add(new SizeParser(_leaf, child));
                 }
-                else if (string.Compare("XPathParser", k.LocalName, true) == 0)
+                else if (string.Compare("XPathParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new XPathParser(_leaf, k));
+                    _parsers.Add(new XPathParser(_leaf, child));
                 }
-                else if (string.Compare("ExternalParser", k.LocalName, true) == 0)
+                else if (string.Compare("ExternalParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new ExternalParser(_leaf, k));
+                    _parsers.Add(new ExternalParser(_leaf, child));
                 }
-                else if (string.Compare("SHA1SumParser", k.LocalName, true) == 0)
+                else if (string.Compare("SHA1SumParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new SHA1SumParser(_leaf, k));
+                    _parsers.Add(new SHA1SumParser(_leaf, child));
                 }
-                else if (string.Compare("SHA256SumParser", k.LocalName, true) == 0)
+                else if (string.Compare("SHA256SumParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new SHA256SumParser(_leaf, k));
+                    _parsers.Add(new SHA256SumParser(_leaf, child));
                 }
-                else if (string.Compare("SHA384SumParser", k.LocalName, true) == 0)
+                else if (string.Compare("SHA384SumParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new SHA384SumParser(_leaf, k));
+                    _parsers.Add(new SHA384SumParser(_leaf, child));
                 }
-                else if (string.Compare("SHA512SumParser", k.LocalName, true) == 0)
+                else if (string.Compare("SHA512SumParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new SHA512SumParser(_leaf, k));
+                    _parsers.Add(new SHA512SumParser(_leaf, child));
                 }
-                else if (string.Compare("GuidParser", k.LocalName, true) == 0)
+                else if (string.Compare("GuidParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new GuidParser(_leaf, k));
+                    _parsers.Add(new GuidParser(_leaf, child));
                 }
-                else if (string.Compare("ParentParser", k.LocalName, true) == 0)
+                else if (string.Compare("ParentParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new ParentParser(_leaf, k));
+                    _parsers.Add(new ParentParser(_leaf, child));
                 }
-                else if (string.Compare("FormatParser", k.LocalName, true) == 0)
+                else if (string.Compare("FormatParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new FormatParser(_leaf, k));
+                    _parsers.Add(new FormatParser(_leaf, child));
                 }
-                else if (string.Compare("RegExReplaceParser", k.LocalName, true) == 0)
+                else if (string.Compare("RegExReplaceParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new RegExReplaceParser(_leaf, k));
+                    _parsers.Add(new RegExReplaceParser(_leaf, child));
                 }
-                else if (string.Compare("EmbedXmlParser", k.LocalName, true) == 0)
+                else if (string.Compare("EmbedXmlParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new EmbedXmlParser(_leaf, k));
+                    _parsers.Add(new EmbedXmlParser(_leaf, child));
                 }
-                else if (string.Compare("VoidParser", k.LocalName, true) == 0)
+                else if (string.Compare("VoidParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new VoidParser(_leaf, k));
+                    _parsers.Add(new VoidParser(_leaf, child));
                 }
-                else if (string.Compare("MapXmlParser", k.LocalName, true) == 0)
+                else if (string.Compare("MapXmlParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new MapXmlParser(_leaf, k));
+                    _parsers.Add(new MapXmlParser(_leaf, child));
                 }
-                else if (string.Compare("MapListParser", k.LocalName, true) == 0)
+                else if (string.Compare("MapListParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new MapListParser(_leaf, k));
+                    _parsers.Add(new MapListParser(_leaf, child));
                 }
-                else if (string.Compare("TextToBinaryParser", k.LocalName, true) == 0)
+                else if (string.Compare("TextToBinaryParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new TextToBinaryParser(_leaf, k));
+                    _parsers.Add(new TextToBinaryParser(_leaf, child));
                 }
-                else if (string.Compare("ImageParser", k.LocalName, true) == 0)
+                else if (string.Compare("ImageParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new ImageParser(_leaf, k));
+                    _parsers.Add(new ImageParser(_leaf, child));
                 }
-                else if (string.Compare("ExifParser", k.LocalName, true) == 0)
+                else if (string.Compare("ExifParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new ExifParser(_leaf, k));
+                    _parsers.Add(new ExifParser(_leaf, child));
                 }
-                else if (string.Compare("DateTimeValidationParser", k.LocalName, true) == 0)
+                else if (string.Compare("DateTimeValidationParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new DateTimeValidationParser(_leaf, k));
+                    _parsers.Add(new DateTimeValidationParser(_leaf, child));
                 }
-                else if (string.Compare("PatternValidationParser", k.LocalName, true) == 0)
+                else if (string.Compare("PatternValidationParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new PatternValidationParser(_leaf, k));
+                    _parsers.Add(new PatternValidationParser(_leaf, child));
                 }
-                else if (string.Compare("BalancingParser", k.LocalName, true) == 0)
+                else if (string.Compare("BalancingParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new BalancingParser(_leaf, k));
+                    _parsers.Add(new BalancingParser(_leaf, child));
                 }
-                else if (string.Compare("OdbcParser", k.LocalName, true) == 0)
+                else if (string.Compare("OdbcParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new OdbcParser(_leaf, k));
+                    _parsers.Add(new OdbcParser(_leaf, child));
                 }
-                else if (string.Compare("UrlEncodingParser", k.LocalName, true) == 0)
+                else if (string.Compare("UrlEncodingParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new UrlEncodingParser(_leaf, k));
+                    _parsers.Add(new UrlEncodingParser(_leaf, child));
                 }
-                else if (string.Compare("SequenceParser", k.LocalName, true) == 0)
+                else if (string.Compare("SequenceParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new SequenceParser(_leaf, k));
+                    _parsers.Add(new SequenceParser(_leaf, child));
                 }
-                else if (string.Compare("UriToTextParser", k.LocalName, true) == 0)
+                else if (string.Compare("UriToTextParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new UriToTextParser(_leaf, k));
+                    _parsers.Add(new UriToTextParser(_leaf, child));
                 }
-                else if (string.Compare("BinaryToTextParser", k.LocalName, true) == 0)
+                else if (string.Compare("BinaryToTextParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new BinaryToTextParser(_leaf, k));
+                    _parsers.Add(new BinaryToTextParser(_leaf, child));
                 }
-                else if (string.Compare("FindFileParser", k.LocalName, true) == 0)
+                else if (string.Compare("FindFileParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new FindFileParser(_leaf, k));
+                    _parsers.Add(new FindFileParser(_leaf, child));
                 }
-                else if (string.Compare("TransformParser", k.LocalName, true) == 0)
+                else if (string.Compare("TransformParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new TransformParser(_leaf, k));
+                    _parsers.Add(new TransformParser(_leaf, child));
                 }
-                else if (string.Compare("Base64EncodeParser", k.LocalName, true) == 0)
+                else if (string.Compare("Base64EncodeParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new Base64EncodeParser(_leaf, k));
+                    _parsers.Add(new Base64EncodeParser(_leaf, child));
                 }
-                else if (string.Compare("BinHexEncodeParser", k.LocalName, true) == 0)
+                else if (string.Compare("BinHexEncodeParser", child.LocalName, true) == 0)
                 {
-                    _parsers.Add(new BinHexEncodeParser(_leaf, k));
+                    _parsers.Add(new BinHexEncodeParser(_leaf, child));
                 }
             }
         }

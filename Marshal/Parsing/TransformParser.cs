@@ -282,101 +282,101 @@ namespace Marshal.Parsing
 
         protected override void LoadXml(XmlNode xmlNode)
         {
-            foreach (XmlNode k in xmlNode.ChildNodes)
+            foreach (XmlNode child in xmlNode.ChildNodes)
             {
-                if (string.Compare("SourceColumn", k.LocalName, true) == 0)
+                if (string.Compare("SourceColumn", child.LocalName, true) == 0)
                 {
-                    SourceColumn = k.InnerText;
+                    SourceColumn = child.InnerText;
                 }
-                else if (string.Compare("UserID", k.LocalName, true) == 0)
+                else if (string.Compare("UserID", child.LocalName, true) == 0)
                 {
-                    UserID = k.InnerText;
+                    UserID = child.InnerText;
                 }
-                else if (string.Compare("Password", k.LocalName, true) == 0)
+                else if (string.Compare("Password", child.LocalName, true) == 0)
                 {
                     // The password is stored encoded in the XML and decoded here; WriteXml encodes
                     // it again, so the two must stay matched.
-                    Password = Decode(k.InnerText);
+                    Password = Decode(child.InnerText);
                 }
-                else if (string.Compare("ServiceUrl", k.LocalName, true) == 0)
+                else if (string.Compare("ServiceUrl", child.LocalName, true) == 0)
                 {
-                    ServiceUrl = k.InnerText;
+                    ServiceUrl = child.InnerText;
                 }
-                else if (string.Compare("SourceColumn0", k.LocalName, true) == 0)
+                else if (string.Compare("SourceColumn0", child.LocalName, true) == 0)
                 {
-                    SourceColumn0 = k.InnerText;
+                    SourceColumn0 = child.InnerText;
                 }
-                else if (string.Compare("SourceColumn1", k.LocalName, true) == 0)
+                else if (string.Compare("SourceColumn1", child.LocalName, true) == 0)
                 {
-                    SourceColumn1 = k.InnerText;
+                    SourceColumn1 = child.InnerText;
                 }
-                else if (string.Compare("SourceColumn2", k.LocalName, true) == 0)
+                else if (string.Compare("SourceColumn2", child.LocalName, true) == 0)
                 {
-                    SourceColumn2 = k.InnerText;
+                    SourceColumn2 = child.InnerText;
                 }
-                else if (string.Compare("SourceColumn3", k.LocalName, true) == 0)
+                else if (string.Compare("SourceColumn3", child.LocalName, true) == 0)
                 {
-                    SourceColumn3 = k.InnerText;
+                    SourceColumn3 = child.InnerText;
                 }
-                else if (string.Compare("SourceColumn4", k.LocalName, true) == 0)
+                else if (string.Compare("SourceColumn4", child.LocalName, true) == 0)
                 {
-                    SourceColumn4 = k.InnerText;
+                    SourceColumn4 = child.InnerText;
                 }
-                else if (string.Compare("SourceColumn5", k.LocalName, true) == 0)
+                else if (string.Compare("SourceColumn5", child.LocalName, true) == 0)
                 {
-                    SourceColumn5 = k.InnerText;
+                    SourceColumn5 = child.InnerText;
                 }
-                else if (string.Compare("SourceColumn6", k.LocalName, true) == 0)
+                else if (string.Compare("SourceColumn6", child.LocalName, true) == 0)
                 {
-                    SourceColumn6 = k.InnerText;
+                    SourceColumn6 = child.InnerText;
                 }
-                else if (string.Compare("SourceColumn7", k.LocalName, true) == 0)
+                else if (string.Compare("SourceColumn7", child.LocalName, true) == 0)
                 {
-                    SourceColumn7 = k.InnerText;
+                    SourceColumn7 = child.InnerText;
                 }
-                else if (string.Compare("SourceColumn8", k.LocalName, true) == 0)
+                else if (string.Compare("SourceColumn8", child.LocalName, true) == 0)
                 {
-                    SourceColumn8 = k.InnerText;
+                    SourceColumn8 = child.InnerText;
                 }
-                else if (string.Compare("Timeout", k.LocalName, true) == 0)
+                else if (string.Compare("Timeout", child.LocalName, true) == 0)
                 {
                     // A Timeout element that is not a whole number makes int.Parse throw, and
                     // loading fails.
-                    Timeout = int.Parse(k.InnerText);
+                    Timeout = int.Parse(child.InnerText);
                 }
-                else if (string.Compare("ErrorHandling", k.LocalName, true) == 0)
+                else if (string.Compare("ErrorHandling", child.LocalName, true) == 0)
                 {
                     // An unknown or misspelled ErrorHandling value falls back to Continue instead
                     // of failing the load.
                     try
                     {
-                        ErrorHandling = (EParserErrorHandling)Enum.Parse(typeof(EParserErrorHandling), k.InnerText);
+                        ErrorHandling = (EParserErrorHandling)Enum.Parse(typeof(EParserErrorHandling), child.InnerText);
                     }
                     catch (Exception)
                     {
                         ErrorHandling = EParserErrorHandling.Continue;
                     }
                 }
-                else if (string.Compare("RequestHeaders", k.LocalName, true) == 0)
+                else if (string.Compare("RequestHeaders", child.LocalName, true) == 0)
                 {
                     // Only RequestHeader children are read; a header with both key and value empty
                     // is skipped. A header with an empty key but a value is still added under the
                     // empty key.
-                    foreach (XmlNode n in k.ChildNodes)
+                    foreach (XmlNode header in child.ChildNodes)
                     {
                         string key = "";
                         string value = "";
-                        if (string.Compare("RequestHeader", n.LocalName, true) == 0)
+                        if (string.Compare("RequestHeader", header.LocalName, true) == 0)
                         {
-                            foreach (XmlNode o in n.ChildNodes)
+                            foreach (XmlNode headerField in header.ChildNodes)
                             {
-                                if (string.Compare("Key", o.LocalName, true) == 0)
+                                if (string.Compare("Key", headerField.LocalName, true) == 0)
                                 {
-                                    key = o.InnerText;
+                                    key = headerField.InnerText;
                                 }
-                                else if (string.Compare("Value", o.LocalName, true) == 0)
+                                else if (string.Compare("Value", headerField.LocalName, true) == 0)
                                 {
-                                    value = o.InnerText;
+                                    value = headerField.InnerText;
                                 }
                             }
                             if (!string.IsNullOrEmpty(key) || !string.IsNullOrEmpty(value))
@@ -522,10 +522,10 @@ namespace Marshal.Parsing
         /// </summary>
         public override string ToString()
         {
-            List<string> params1 = new List<string>();
-            params1.Add(Name);
-            if (!string.IsNullOrEmpty(SourceColumn)) { params1.Add(SourceColumn); }
-            return string.Join(", ", params1.ToArray());
+            List<string> values = new List<string>();
+            values.Add(Name);
+            if (!string.IsNullOrEmpty(SourceColumn)) { values.Add(SourceColumn); }
+            return string.Join(", ", values.ToArray());
         }
 
         /// <summary>
