@@ -176,12 +176,12 @@ namespace Marshal.Parsing {
         // Content-Type may contain "text/plain;charset=utf-8", with the parts separated by a semicolon,
         // which we'll split around in the loop.
         foreach (var parameter in responseHeaders["Content-Type"].Split(';')) {
-          var tmp = parameter.Trim().Split('=');
+          var keyValue = parameter.Trim().Split('=');
 
           // If we have a parameter that's in the key=value format and the key (left of the equals sign) is charset, process it.
-          if (tmp.Length == 2 && string.Compare(tmp[0].Trim(), "charset", true) == 0) {
+          if (keyValue.Length == 2 && string.Compare(keyValue[0].Trim(), "charset", true) == 0) {
             try {
-              return Encoding.GetEncoding(tmp[1].Trim());
+              return Encoding.GetEncoding(keyValue[1].Trim());
             } catch (ArgumentException) {
               // Not a known encoding; no problem, we'll bounce out the bottom of the loop and try the next one.
             }
@@ -243,12 +243,12 @@ namespace Marshal.Parsing {
     /// Parser name and source columns
     /// </summary>
     public override string ToString() {
-      var tmp = new List<string>();
-      tmp.Add(this.Name);
+      var values = new List<string>();
+      values.Add(this.Name);
       if (!string.IsNullOrEmpty(this.SourceColumn)) {
-        tmp.Add(this.SourceColumn);
+        values.Add(this.SourceColumn);
       }
-      return string.Join(", ", tmp.ToArray());
+      return string.Join(", ", values.ToArray());
     }
 
     /// <summary>
