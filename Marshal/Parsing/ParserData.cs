@@ -54,7 +54,7 @@ namespace Marshal.Parsing
             Dictionary<string, QryData> data, 
             Dictionary<string, QryData> parentData, 
             string format, 
-            params string[] scs)
+            params string[] sourceColumns)
         {
             Leaf = leaf;
 
@@ -68,7 +68,7 @@ namespace Marshal.Parsing
             // "", "c"), index 1 is "c".
             SourceColumns = new List<String>(
                 from s
-                in scs
+                in sourceColumns
                 where !string.IsNullOrEmpty(s)
                 select s).ToArray();
         }
@@ -125,8 +125,8 @@ namespace Marshal.Parsing
         {
             List<object> values = new List<object>();
 
-            foreach (string dc in SourceColumns)
-                values.Add(GetValue(dc));
+            foreach (string sourceColumn in SourceColumns)
+                values.Add(GetValue(sourceColumn));
 
             return values.ToArray();
         }
