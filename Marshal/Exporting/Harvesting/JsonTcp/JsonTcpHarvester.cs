@@ -459,13 +459,13 @@ namespace Marshal.Exporting.Harvesting.JsonTcp
             {
                 if (template is JsonTcpHarvester)
                 {
-                    JsonTcpHarvester json = template as JsonTcpHarvester;
-                    this.Port = json.Port;
-                    this.Host = json.Host;
-                    this.ForName = json.ForName;
-                    this.ConnectionString = json.ConnectionString;
-                    this.Password = json.Password;
-                    this.UserID = json.UserID;
+                    JsonTcpHarvester jsonTcp = template as JsonTcpHarvester;
+                    this.Port = jsonTcp.Port;
+                    this.Host = jsonTcp.Host;
+                    this.ForName = jsonTcp.ForName;
+                    this.ConnectionString = jsonTcp.ConnectionString;
+                    this.Password = jsonTcp.Password;
+                    this.UserID = jsonTcp.UserID;
                 }
                 else if (template is OdbcDbHarvester)
                 {
@@ -636,7 +636,7 @@ namespace Marshal.Exporting.Harvesting.JsonTcp
         /// zero-based index; any lookup or conversion failure yields SqlType.Undefined so the value
         /// is returned unconverted.
         /// </summary>
-        private int GetType(int i)
+        private int GetColumnType(int i)
         {
             try
             {
@@ -654,7 +654,7 @@ namespace Marshal.Exporting.Harvesting.JsonTcp
             {
                 return DBNull.Value;
             }
-            switch (GetType(i))
+            switch (GetColumnType(i))
             {
                 case (int)SqlType.Bit:
                 case (int)SqlType.Boolean:
