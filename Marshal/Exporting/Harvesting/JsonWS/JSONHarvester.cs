@@ -259,13 +259,13 @@ namespace Marshal.Exporting.Harvesting.JsonWS
 
                                         if(string.Compare("Command", cmdNode.LocalName, true) == 0)
                                         {
-                                          foreach(XmlNode cmdNode2 in cmdNode.ChildNodes)
+                                          foreach(XmlNode cmdChildNode in cmdNode.ChildNodes)
                                           {
-                                            if(string.Compare("Key", cmdNode2.LocalName, true) == 0)
-                                              key = cmdNode2.InnerText;
+                                            if(string.Compare("Key", cmdChildNode.LocalName, true) == 0)
+                                              key = cmdChildNode.InnerText;
                                             else
-                                              if(string.Compare("Value", cmdNode2.LocalName, true) == 0)
-                                                value = cmdNode2.InnerText;
+                                              if(string.Compare("Value", cmdChildNode.LocalName, true) == 0)
+                                                value = cmdChildNode.InnerText;
                                           }
 
                                           // A command is skipped only when both key and value are
@@ -363,32 +363,32 @@ namespace Marshal.Exporting.Harvesting.JsonWS
 
     public override string ToString()
     {
-      List<string> sb = new List<string>();
+      List<string> parts = new List<string>();
 
       if (!string.IsNullOrEmpty(Name))
-        sb.Add("Name: " + Name);
+        parts.Add("Name: " + Name);
 
-      sb.Add("Method: " + Method.ToString());
+      parts.Add("Method: " + Method.ToString());
 
       if (!string.IsNullOrEmpty(DataElement))
-        sb.Add("Data element: " + DataElement);
+        parts.Add("Data element: " + DataElement);
       
       if (!string.IsNullOrEmpty(Uri))
-        sb.Add("Uri: " + Uri);
+        parts.Add("Uri: " + Uri);
 
       if (!string.IsNullOrEmpty(ContentType))
-        sb.Add("Content-type: " + ContentType);
+        parts.Add("Content-type: " + ContentType);
 
       if (!string.IsNullOrEmpty(Accept))
-        sb.Add("Accept: " + Accept);
+        parts.Add("Accept: " + Accept);
 
       if (!string.IsNullOrEmpty(AcceptCharset))
-        sb.Add("Accept-Charset: " + AcceptCharset);
+        parts.Add("Accept-Charset: " + AcceptCharset);
 
       if (!string.IsNullOrEmpty(base.ToString()))
-        sb.Add(base.ToString());
+        parts.Add(base.ToString());
       
-      return string.Join(", ", sb.ToArray());
+      return string.Join(", ", parts.ToArray());
     }
     #endregion
   }

@@ -108,7 +108,7 @@ namespace Marshal.Exporting.Harvesting.JsonWS
         return false;
       
       if (_index.HasValue)
-        _index = _index == null ? (int?)null : (int?)(_index.GetValueOrDefault() + 1);
+        _index++;
       else
         _index = 0;
       
