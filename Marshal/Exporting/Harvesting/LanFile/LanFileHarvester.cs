@@ -15,11 +15,6 @@ namespace Marshal.Exporting.Harvesting.LanFile
     {
         private string _root = "";
         private string _searchPattern = "";
-        /// <summary>
-        /// The nine backing fields are numbered from 0 while the properties are numbered from 1, so
-        /// SourceColumnN reads and writes _sourceColumn(N-1).
-        /// </summary>
-        private string _sourceColumn0 = "";
         private string _sourceColumn1 = "";
         private string _sourceColumn2 = "";
         private string _sourceColumn3 = "";
@@ -28,6 +23,7 @@ namespace Marshal.Exporting.Harvesting.LanFile
         private string _sourceColumn6 = "";
         private string _sourceColumn7 = "";
         private string _sourceColumn8 = "";
+        private string _sourceColumn9 = "";
 
         private bool _includeSubdir = false;
 
@@ -87,10 +83,10 @@ namespace Marshal.Exporting.Harvesting.LanFile
         [Description("You may use parent column data to format the search pattern.")]
         public string SourceColumn1
         {
-            get { return _sourceColumn0; }
+            get { return _sourceColumn1; }
             set
             {
-                _sourceColumn0 = value;
+                _sourceColumn1 = value;
                 QueryElement.OnUpdateForm("LanFileHarvester.SourceColumn1.Set", QueryElement);
             }
         }
@@ -100,10 +96,10 @@ namespace Marshal.Exporting.Harvesting.LanFile
         [Description("You may use parent column data to format the search pattern.")]
         public string SourceColumn2
         {
-            get { return _sourceColumn1; }
+            get { return _sourceColumn2; }
             set
             {
-                _sourceColumn1 = value;
+                _sourceColumn2 = value;
                 QueryElement.OnUpdateForm("LanFileHarvester.SourceColumn2.Set", QueryElement);
             }
         }
@@ -113,10 +109,10 @@ namespace Marshal.Exporting.Harvesting.LanFile
         [Description("You may use parent column data to format the search pattern.")]
         public string SourceColumn3
         {
-            get { return _sourceColumn2; }
+            get { return _sourceColumn3; }
             set
             {
-                _sourceColumn2 = value;
+                _sourceColumn3 = value;
                 QueryElement.OnUpdateForm("LanFileHarvester.SourceColumn3.Set", QueryElement);
             }
         }
@@ -126,10 +122,10 @@ namespace Marshal.Exporting.Harvesting.LanFile
         [Description("You may use parent column data to format the search pattern.")]
         public string SourceColumn4
         {
-            get { return _sourceColumn3; }
+            get { return _sourceColumn4; }
             set
             {
-                _sourceColumn3 = value;
+                _sourceColumn4 = value;
                 QueryElement.OnUpdateForm("LanFileHarvester.SourceColumn4.Set", QueryElement);
             }
         }
@@ -139,10 +135,10 @@ namespace Marshal.Exporting.Harvesting.LanFile
         [Description("You may use parent column data to format the search pattern.")]
         public string SourceColumn5
         {
-            get { return _sourceColumn4; }
+            get { return _sourceColumn5; }
             set
             {
-                _sourceColumn4 = value;
+                _sourceColumn5 = value;
                 QueryElement.OnUpdateForm("LanFileHarvester.SourceColumn5.Set", QueryElement);
             }
         }
@@ -152,10 +148,10 @@ namespace Marshal.Exporting.Harvesting.LanFile
         [Description("You may use parent column data to format the search pattern.")]
         public string SourceColumn6
         {
-            get { return _sourceColumn5; }
+            get { return _sourceColumn6; }
             set
             {
-                _sourceColumn5 = value;
+                _sourceColumn6 = value;
                 QueryElement.OnUpdateForm("LanFileHarvester.SourceColumn6.Set", QueryElement);
             }
         }
@@ -165,10 +161,10 @@ namespace Marshal.Exporting.Harvesting.LanFile
         [Description("You may use parent column data to format the search pattern.")]
         public string SourceColumn7
         {
-            get { return _sourceColumn6; }
+            get { return _sourceColumn7; }
             set
             {
-                _sourceColumn6 = value;
+                _sourceColumn7 = value;
                 QueryElement.OnUpdateForm("LanFileHarvester.SourceColumn7.Set", QueryElement);
             }
         }
@@ -178,10 +174,10 @@ namespace Marshal.Exporting.Harvesting.LanFile
         [Description("You may use parent column data to format the search pattern.")]
         public string SourceColumn8
         {
-            get { return _sourceColumn7; }
+            get { return _sourceColumn8; }
             set
             {
-                _sourceColumn7 = value;
+                _sourceColumn8 = value;
                 QueryElement.OnUpdateForm("LanFileHarvester.SourceColumn8.Set", QueryElement);
             }
         }
@@ -191,10 +187,10 @@ namespace Marshal.Exporting.Harvesting.LanFile
         [Description("You may use parent column data to format the search pattern.")]
         public string SourceColumn9
         {
-            get { return _sourceColumn8; }
+            get { return _sourceColumn9; }
             set
             {
-                _sourceColumn8 = value;
+                _sourceColumn9 = value;
                 QueryElement.OnUpdateForm("LanFileHarvester.SourceColumn9.Set", QueryElement);
             }
         }
@@ -292,18 +288,18 @@ namespace Marshal.Exporting.Harvesting.LanFile
         {
             // The pattern is formatted before the path is built, so a bad format string throws
             // before the file system is touched.
-            string s = FormatPattern(parentData);
+            string pattern = FormatPattern(parentData);
 
-            List<string> searchPatterns = new List<string>();
+            List<string> pathSegments = new List<string>();
             // Root takes priority; filter is only used as the base path when Root is empty. If
             // both are empty, the path is built from relation values alone.
             if (!String.IsNullOrEmpty(Root))
             {
-                searchPatterns.Add(Root);
+                pathSegments.Add(Root);
             }
             else if (!String.IsNullOrEmpty(filter))
             {
-                searchPatterns.Add(filter);
+                pathSegments.Add(filter);
             }
             
             // The root directory path will get extended with the relation path
@@ -316,7 +312,7 @@ namespace Marshal.Exporting.Harvesting.LanFile
                 {
                     if (parentData.ContainsKey(rel.ParentColumnName.ToLower()) && !String.IsNullOrEmpty(parentData[rel.ParentColumnName.ToLower()].ValueAsString(false)) )
                     {
-                        searchPatterns.Add(parentData[rel.ParentColumnName.ToLower()].ValueAsString(false));
+                        pathSegments.Add(parentData[rel.ParentColumnName.ToLower()].ValueAsString(false));
                     }
                 }
             }
@@ -324,9 +320,9 @@ namespace Marshal.Exporting.Harvesting.LanFile
             // Path.Combine discards every earlier segment when a later one is rooted, so an
             // absolute parent value replaces the root. With no segments at all it returns an empty
             // string, which matches nothing below.
-            string path = Path.Combine(searchPatterns.ToArray());
+            string path = Path.Combine(pathSegments.ToArray());
 
-            progressCallback?.Invoke(0, path + (String.IsNullOrEmpty(s) ? "" : ", pattern: "+ s));
+            progressCallback?.Invoke(0, path + (String.IsNullOrEmpty(pattern) ? "" : ", pattern: "+ pattern));
 
             // Find the files based on the root and pattern
             string[] files = new string[0];
@@ -335,7 +331,7 @@ namespace Marshal.Exporting.Harvesting.LanFile
             // files.
             if (File.Exists(path))
             {
-                if (String.IsNullOrEmpty(s))
+                if (String.IsNullOrEmpty(pattern))
                 {
                     files = new string[] {path};
                 }
@@ -345,7 +341,7 @@ namespace Marshal.Exporting.Harvesting.LanFile
                     // With IncludeSubdir set this enumerates the whole subtree just to test one
                     // name. A match in a subfolder with the same name also counts, because only
                     // names are compared.
-                    foreach (FileInfo match in file.Directory.GetFiles(s, IncludeSubdir ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
+                    foreach (FileInfo match in file.Directory.GetFiles(pattern, IncludeSubdir ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
                     {
                         // The name comparison is ordinal and case-sensitive.
                         if (string.Compare(file.Name, match.Name) == 0)
@@ -356,9 +352,9 @@ namespace Marshal.Exporting.Harvesting.LanFile
                     }
                 }
             }
-            else if (System.IO.Directory.Exists(path) && !String.IsNullOrEmpty(s))
+            else if (System.IO.Directory.Exists(path) && !String.IsNullOrEmpty(pattern))
             {
-                files = System.IO.Directory.GetFiles(path, s, IncludeSubdir ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+                files = System.IO.Directory.GetFiles(path, pattern, IncludeSubdir ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
             }
 
             return new LanFileReader(element, files);

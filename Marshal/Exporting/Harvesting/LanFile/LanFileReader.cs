@@ -78,8 +78,7 @@ namespace Marshal.Exporting.Harvesting.LanFile
                     case Exporting.Harvesting.LanFile.LanFileHarvester.ColumnExtension:
                         return data.Extension;
                     case Exporting.Harvesting.LanFile.LanFileHarvester.ColumnURI:
-                        Uri uri = new Uri(data.FullName);
-                        return uri.AbsoluteUri;
+                        return new Uri(data.FullName).AbsoluteUri;
                     case LanFileHarvester.ColumnFileDirectoryName:
                         return data.Directory.Name;
                     case LanFileHarvester.ColumnFileDirectoryFullName:
