@@ -127,10 +127,10 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
         /// </summary>
         public override HarvesterReader ExecuteReader(ReportProgress progressCallback, Marshal.Model.QueryElement element, Dictionary<string, QryData> parentData, string filter, params object[] filterParams)
         {
-            // Parent keys are stored lower-cased, so lookups use ToLower on the dotted names. At
-            // least one export path key must be present, or the relative-directory base below
-            // could not be resolved.
-            if (!parentData.ContainsKey("Marshal.Exporting.Export.CurrentPath".ToLower()) && !parentData.ContainsKey("Marshal.Exporting.Export.ExportPath".ToLower()))
+            // Parent keys are stored lower-cased, as the Export path keys are. At least one export
+            // path key must be present, or the relative-directory base below could not be
+            // resolved.
+            if (!parentData.ContainsKey(Export.CurrentPathKey) && !parentData.ContainsKey(Export.ExportPathKey))
                 throw new Exception("MarshalHarvester.ExecuteReader -> Cannot resolve export path.");
 
             // Dots in FilterTag are escaped so the tag is matched literally as a pattern, not as
@@ -157,7 +157,7 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
                 this,
                 element,
                 this.Model,
-                parentData.ContainsKey("Marshal.Exporting.Export.CurrentPath".ToLower()) && !String.IsNullOrWhiteSpace(parentData["Marshal.Exporting.Export.CurrentPath".ToLower()].ValueAsString(false)) ? new DirectoryInfo(parentData["Marshal.Exporting.Export.CurrentPath".ToLower()].ValueAsString(false)) : new DirectoryInfo(parentData["Marshal.Exporting.Export.ExportPath".ToLower()].ValueAsString(false)),
+                parentData.ContainsKey(Export.CurrentPathKey) && !String.IsNullOrWhiteSpace(parentData[Export.CurrentPathKey].ValueAsString(false)) ? new DirectoryInfo(parentData[Export.CurrentPathKey].ValueAsString(false)) : new DirectoryInfo(parentData[Export.ExportPathKey].ValueAsString(false)),
                 exportDir,
                 exportName,
                 exportFilter,
@@ -263,15 +263,15 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
                         string key = "", value = "";
                         if (String.Compare("Command", commandNode.LocalName, true) == 0)
                         {
-                            foreach (XmlNode dsNode in commandNode.ChildNodes)
+                            foreach (XmlNode commandChildNode in commandNode.ChildNodes)
                             {
-                                if (String.Compare("Key", dsNode.LocalName, true) == 0)
+                                if (String.Compare("Key", commandChildNode.LocalName, true) == 0)
                                 {
-                                    key = dsNode.InnerText;
+                                    key = commandChildNode.InnerText;
                                 }
-                                else if (String.Compare("Value", dsNode.LocalName, true) == 0)
+                                else if (String.Compare("Value", commandChildNode.LocalName, true) == 0)
                                 {
-                                    value = dsNode.InnerText;
+                                    value = commandChildNode.InnerText;
                                 }
                             }
                             // A command is kept if either its key or its value is non-empty. The

@@ -49,7 +49,7 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
 
             // The progress handler relays engine messages. It rethrows any reported exception to
             // abort the run, so a failure ends construction with that exception.
-            var e = new Marshal.Exporting.Export((pp, userState) =>
+            var export = new Marshal.Exporting.Export((percentProgress, userState) =>
             {
                 if (userState != null)
                 {
@@ -60,7 +60,7 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
                         {
                             if (progress.IsException)
                             {
-                                progressCallback?.Invoke(pp, progress.Exception.Message);
+                                progressCallback?.Invoke(percentProgress, progress.Exception.Message);
                                 throw progress.Exception;
                             }
                             else if (progress.Stats != null && progress.Stats.TotalCount.HasValue)
@@ -70,23 +70,23 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
                                 {
                                     // Shows rows done over total, zero-padded to seven digits, for
                                     // example "0000042/0001000".
-                                    progressCallback?.Invoke(pp, $"MarshalReader: {progress.Stats.Counters[model].RowCount:0000000}/{progress.Stats.TotalCount.Value:0000000} {progress.Message}");
+                                    progressCallback?.Invoke(percentProgress, $"MarshalReader: {progress.Stats.Counters[model].RowCount:0000000}/{progress.Stats.TotalCount.Value:0000000} {progress.Message}");
                                 }
                                 else
-                                    progressCallback?.Invoke(pp, $"MarshalReader: {progress.Message}");
+                                    progressCallback?.Invoke(percentProgress, $"MarshalReader: {progress.Message}");
                             }
                             else
-                                progressCallback?.Invoke(pp, $"MarshalReader: {progress.Message}");
+                                progressCallback?.Invoke(percentProgress, $"MarshalReader: {progress.Message}");
                         }
                     }
                     else if (userState is string)
                     {
-                        progressCallback?.Invoke(pp, (string)userState);
+                        progressCallback?.Invoke(percentProgress, (string)userState);
                     }
                     else if (userState is Exception)
                     {
                         var ex = userState as Exception;
-                        progressCallback?.Invoke(pp, ex.Message);
+                        progressCallback?.Invoke(percentProgress, ex.Message);
                         throw ex;
                     }
                 }
@@ -97,7 +97,7 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
             {
                 using (var result = new MemoryStream())
                 {
-                    e.Run(this._model, result);
+                    export.Run(this._model, result);
                     // The stream is rewound so ApplyXml reads from the start.
                     result.Position = 0;
                     this.ApplyXml(result, harvester.DataElement);
@@ -105,7 +105,7 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
             }
             else
             {
-                var result = new FileInfo(e.Run(this._model, dir.FullName, exportName));
+                var result = new FileInfo(export.Run(this._model, dir.FullName, exportName));
 
                 // When the returned file is named after its own folder (abc\abc.xml), it is the
                 // single result. Otherwise the export's folder tree is searched for files that
@@ -113,7 +113,7 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
                 if (String.Compare(result.Name, String.Format("{0}.xml", result.Directory.Name), true) == 0)
                     this._resultFiles.Add(result);
                 else
-                    Travese(result.Directory, (f) =>
+                    Traverse(result.Directory, (f) =>
                     {
                         this._resultFiles.Add(f);
                     });
@@ -127,7 +127,7 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
         /// Depth-first walk that reports only *.xml files named after the folder that holds them.
         /// Files directly in a folder come before its subfolders.
         /// </summary>
-        private static void Travese(DirectoryInfo dir, Action<FileInfo> cb)
+        private static void Traverse(DirectoryInfo dir, Action<FileInfo> cb)
         {
             foreach (var file in dir.GetFiles("*.xml"))
             {
@@ -139,7 +139,7 @@ namespace Marshal.Exporting.Harvesting.MarshalModel
 
             foreach (var d in dir.GetDirectories())
             {
-                Travese(d, cb);
+                Traverse(d, cb);
             }
         }
 
