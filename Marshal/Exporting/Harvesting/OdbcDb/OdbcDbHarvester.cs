@@ -176,9 +176,7 @@ namespace Marshal.Exporting.Harvesting.OdbcDb
 				progressCallback(0, cmdString);
 			}
 
-			OdbcDbReader reader = new OdbcDbReader(this, element, parentData, cmdString, filterParams);
-
-			return reader;
+			return new OdbcDbReader(this, element, parentData, cmdString, filterParams);
 		}
 
 		protected override void LoadXml(XmlNode xmlNode)
@@ -477,12 +475,11 @@ namespace Marshal.Exporting.Harvesting.OdbcDb
 				return false;
 			}
 
-			OdbcDbHarvester cdh = compare as OdbcDbHarvester;
+			OdbcDbHarvester other = compare as OdbcDbHarvester;
 
 			// Equivalence depends on the connection string alone, using a culture-sensitive,
 			// case-sensitive comparison.
-			int compSrc = string.Compare(this.ConnectionString, cdh.ConnectionString);
-			return compSrc == 0;
+			return string.Compare(this.ConnectionString, other.ConnectionString) == 0;
 		}
 
 		public override string ToString()
