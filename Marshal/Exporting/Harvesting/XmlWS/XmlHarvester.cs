@@ -203,22 +203,22 @@ namespace Marshal.Exporting.Harvesting.XmlWS
                     Xslt = nd.InnerText;
                 else if (string.Compare("Commands", nd.LocalName, true) == 0)
                 {
-                    foreach (XmlNode nd2 in nd.ChildNodes)
+                    foreach (XmlNode commandNode in nd.ChildNodes)
                     {
                         string key = "";
                         string value = "";
 
-                        if (string.Compare("Command", nd2.LocalName, true) == 0)
+                        if (string.Compare("Command", commandNode.LocalName, true) == 0)
                         {
-                            foreach (XmlNode nd3 in nd2.ChildNodes)
+                            foreach (XmlNode commandChildNode in commandNode.ChildNodes)
                             {
-                                if (string.Compare("Key", nd3.LocalName, true) == 0)
+                                if (string.Compare("Key", commandChildNode.LocalName, true) == 0)
                                 {
-                                    key = nd3.InnerText;
+                                    key = commandChildNode.InnerText;
                                 }
-                                else if (string.Compare("Value", nd3.LocalName, true) == 0)
+                                else if (string.Compare("Value", commandChildNode.LocalName, true) == 0)
                                 {
-                                    value = nd3.InnerText;
+                                    value = commandChildNode.InnerText;
                                 }
                             }
 
