@@ -197,7 +197,7 @@ namespace Marshal.Exporting.Harvesting.EvtLog
         }
 
         /// <summary>
-        /// Clears both fields so a second call disposes nothing twice.
+        /// Clears each field so a second call disposes nothing twice.
         /// </summary>
         public override void Dispose()
         {
